@@ -1,5 +1,3 @@
-using Galvira.Crypto;
-using Galvira.Logging;
 using System;
 using System.IO;
 using System.Linq;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
-using Quatetec.SPM.AndroidMobile;
-using Quatetec.SPM.AndroidMobile.SPM.Quatetec.Encryption;
 
 namespace Quatetec.Encryption
 {
