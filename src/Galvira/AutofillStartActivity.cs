@@ -12,8 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Galvira.BotUtil;
 using Quatetec.AutofillService;
-using Quatetec.AutofillService.Model;
-using Quatetec.Encryption.Keychain;
+using static Quatetec.Encryption.Keychain;
 
 namespace Galvira {
 	[Activity]

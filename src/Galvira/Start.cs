@@ -8,9 +8,7 @@ using Galvira;
 using Galvira.BotUtil;
 using Galvira.BotWallet;
 using Quatetec;
-using Quatetec.Encryption.Database;
-using Quatetec.Encryption.Keychain;
-using Quatetec.AutofillService;
+using static Quatetec.Encryption.Keychain;
 
 namespace Galvira {
 	static class Start {

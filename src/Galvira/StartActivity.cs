@@ -64,7 +64,7 @@ namespace Galvira
 		{
 			View aDecor = this.Window.DecorView;
 			aDecor.SystemUiVisibility = StatusBarVisibility.Hidden;
-			this.Window.SetNavigationBarColor(Resources.GetColor(Quatetec.Spm.Resource.Color.white));
+			this.Window.SetNavigationBarColor(Resources.GetColor(Resource.Color.white));
 
 			await TryToGetPermissions();
 
@@ -90,10 +90,10 @@ namespace Galvira
 			m_aWalletManager.AsyncCompleted += WalletManager_AsyncCompleted;
 			m_aWalletManager.KeychainEntriesMerged += WalletManager_CloudKeychainEntriesMerged;
 
-			SetContentView(Quatetec.Spm.Resource.Layout.activity_start);
-			m_aBackButton = (ImageButton)FindViewById(Quatetec.Spm.Resource.Id.Back);
+			SetContentView(Resource.Layout.activity_start);
+			m_aBackButton = (ImageButton)FindViewById(Resource.Id.Back);
 			m_aBackButton.Click += (object a, EventArgs b) => { BackState(); };
-			m_aProgressBar = (ProgressBar)FindViewById(Quatetec.Spm.Resource.Id.ProgressBar);
+			m_aProgressBar = (ProgressBar)FindViewById(Resource.Id.ProgressBar);
 
 			Main.StartActivity = this;
 
@@ -354,11 +354,7 @@ namespace Galvira
 				UnregisterReceiver(m_aScreenOnBroadcastReceiver);
 				m_aScreenOnBroadcastReceiver = null;
 			}
-			if (m_aPendingLogOutIntent != null)
-			{
-				m_aAlarmManager.Cancel(m_aPendingLogOutIntent);
-				m_aPendingLogOutIntent = null;
-			}
+			m_aAlarmManager.Cancel(this);	// the logout alarm armed by OnReceiveScreenOff
 		}
 
 		internal WalletManager WalletManager
@@ -450,7 +446,7 @@ namespace Galvira
 		internal void ShowCloudMenu()
 		{
 			BotMenu aMenu = new BotMenu(this);
-			aMenu.MenuTitle = GetString(Quatetec.Spm.Resource.String.startactivity_menu_cloud_title);
+			aMenu.MenuTitle = GetString(Resource.String.startactivity_menu_cloud_title);
 			// Menu positions follow the order of AddItem, so the switch below must match it.
 			// Dropbox2 is 0, Google 1, Microsoft 2, Magenta 3.
 			if (m_aWalletManager.Cloud == null)
@@ -477,7 +473,7 @@ namespace Galvira
 			if (m_aWalletManager.Cloud != null)
 			{
 				BotMenuItem aDisconnectItem = new BotMenuItem();
-				aDisconnectItem.Text = GetString(Quatetec.Spm.Resource.String.startactivity_connection_disconnect);
+				aDisconnectItem.Text = GetString(Resource.String.startactivity_connection_disconnect);
 				aMenu.AddItem(aDisconnectItem);
 
 				// When connected, the only item is Disconnect at position 0.
@@ -558,7 +554,7 @@ namespace Galvira
 		{
 			if (!NetworkAvailable())
 			{
-				MsgBox.ShowError(Quatetec.Spm.Resource.String.messagebox_errorpostot);
+				MsgBox.ShowError(Resource.String.messagebox_errorpostot);
 				return;
 			}
 
@@ -566,7 +562,7 @@ namespace Galvira
 			{
 				if (m_aWalletManager.CloudStartPullFile(aWalletInfo))
 				{
-					_ShowProgressDialog(aWalletInfo.WalletName, Quatetec.Spm.Resource.String.startactivity_cloud_download_progresstitle);
+					_ShowProgressDialog(aWalletInfo.WalletName, Resource.String.startactivity_cloud_download_progresstitle);
 				}
 			}
 		}
@@ -575,7 +571,7 @@ namespace Galvira
 		{
 			if (!NetworkAvailable())
 			{
-				MsgBox.ShowError(Quatetec.Spm.Resource.String.messagebox_errorpostot);
+				MsgBox.ShowError(Resource.String.messagebox_errorpostot);
 				return;
 			}
 
@@ -583,7 +579,7 @@ namespace Galvira
 			{
 				if (m_aWalletManager.CloudStartPushFile(aWalletInfo))
 				{
-					_ShowProgressDialog(aWalletInfo.WalletName, Quatetec.Spm.Resource.String.startactivity_cloud_upload_progresstitle);
+					_ShowProgressDialog(aWalletInfo.WalletName, Resource.String.startactivity_cloud_upload_progresstitle);
 				}
 			}
 		}
@@ -604,7 +600,7 @@ namespace Galvira
 				if (aKeychain.Keychain.Is2FA())
 				{
 
-					MsgBox.ShowWarning(GetString(Quatetec.Spm.Resource.String.mainactivity_twofa_warning), aWalletInfo.WalletName, null);
+					MsgBox.ShowWarning(GetString(Resource.String.mainactivity_twofa_warning), aWalletInfo.WalletName, null);
 					return;
 				}
 			}
@@ -662,7 +658,7 @@ namespace Galvira
 			switch (nResult)
 			{
 				case SubFileResult.EvilPassword:
-					MsgBox.ShowError(Quatetec.Spm.Resource.String.messsagebox_wrongpassword);
+					MsgBox.ShowError(Resource.String.messsagebox_wrongpassword);
 					break;
 				case SubFileResult.FileChecksum:
 				case SubFileResult.FileInUse:
@@ -672,7 +668,7 @@ namespace Galvira
 				// This Busy comes from the keychain path only when it was not turned into Ok
 				// above.
 				case SubFileResult.Busy:
-					MsgBox.ShowError(Quatetec.Spm.Resource.String.messsagebox_wrongmasterkeychainpassword);
+					MsgBox.ShowError(Resource.String.messsagebox_wrongmasterkeychainpassword);
 					break;
 				case SubFileResult.Ok:
 					{
@@ -705,7 +701,7 @@ namespace Galvira
 			char[] aInvalidFilenameChars = Path.GetInvalidFileNameChars();
 			if (sName.IndexOfAny(aInvalidFilenameChars) >= 0)
 			{
-				MsgBox.ShowError(Quatetec.Spm.Resource.String.messgebox_wrongname);
+				MsgBox.ShowError(Resource.String.messgebox_wrongname);
 				return;
 			}
 
@@ -725,7 +721,7 @@ namespace Galvira
 				case StartActivityState.SetName:
 					if (m_aWalletManager.FindWallet(sFileName) != null)
 					{
-						MsgBox.ShowError(Quatetec.Spm.Resource.String.messagebox_duplicatefilename);
+						MsgBox.ShowError(Resource.String.messagebox_duplicatefilename);
 						break;
 					}
 					m_sCreateWalletName = sName;
@@ -774,18 +770,18 @@ namespace Galvira
 				}
 				else
 				{
-					MsgBox.ShowError(Quatetec.Spm.Resource.String.messagebox_createwalletfailed);
+					MsgBox.ShowError(Resource.String.messagebox_createwalletfailed);
 				}
 			}
 			else if (m_nState == StartActivityState.ChangePassword)
 			{
 				if (m_aWalletInfo.ChangePassword(sPassword))
 				{
-					MsgBox.ShowInfo(Quatetec.Spm.Resource.String.messagebox_passwordchanged);
+					MsgBox.ShowInfo(Resource.String.messagebox_passwordchanged);
 				}
 				else
 				{
-					MsgBox.ShowError(Quatetec.Spm.Resource.String.messagebox_error_passwordnotchanged);
+					MsgBox.ShowError(Resource.String.messagebox_error_passwordnotchanged);
 				}
 				_CloseWallet(false);
 				_SetState(StartActivityState.List);
@@ -845,7 +841,7 @@ namespace Galvira
 			}
 
 			_SetState(StartActivityState.Splash);
-			_ShowProgressDialog(m_aWalletInfo.WalletName, Quatetec.Spm.Resource.String.startactivity_opening);
+			_ShowProgressDialog(m_aWalletInfo.WalletName, Resource.String.startactivity_opening);
 
 			Start.StartMainActivity(this, REQUESTCODE_MAINACTIVITY);
 		}
@@ -863,11 +859,11 @@ namespace Galvira
 			}
 			if (aFragment != null)
 			{
-				ReplaceFragment(Quatetec.Spm.Resource.Id.fragment, aFragment);
+				ReplaceFragment(Resource.Id.fragment, aFragment);
 			}
 			else
 			{
-				RemoveFragment(Quatetec.Spm.Resource.Id.fragment);
+				RemoveFragment(Resource.Id.fragment);
 			}
 			m_nState = nState;
 		}
@@ -997,7 +993,7 @@ namespace Galvira
 					Quatetec.KeychainHelper aHelper = new Quatetec.KeychainHelper();
 					var sKeychainName = m_aWalletInfo.WalletName;
 					aHelper.SetDefaultKeychainName(sKeychainName);
-					_ShowProgressDialog(m_aWalletInfo.WalletName, Quatetec.Spm.Resource.String.startactivity_opening);
+					_ShowProgressDialog(m_aWalletInfo.WalletName, Resource.String.startactivity_opening);
 					sCrashInfo += "OpenKeychainOnFinishSync2::";
 					// OpenModel runs off the UI thread. The continuation is scheduled on the
 					// current synchronization context because it touches UI and starts activities.
@@ -1035,7 +1031,7 @@ namespace Galvira
 		{
 			Galvira.AppBase.App.Singleton.Logging.Message("StartActivity.OAuthActivity_OAuthResultEvent");
 			// Both handler registrations are removed so one auth result is handled once.
-			OAuthActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
+			CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
 			if (CloudActivity.Cloud != null)
 			{
 				CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;

@@ -8,7 +8,7 @@ using Android.Widget;
 using Android.Views;
 
 using AndroidColor = Android.Graphics.Color;
-using Quatetec.Encryption.Keychain;
+using static Quatetec.Encryption.Keychain;
 
 namespace Galvira
 {

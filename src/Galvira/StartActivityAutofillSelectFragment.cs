@@ -6,7 +6,7 @@ using Android.Util;
 using Android.Content;
 using Android.Widget;
 using Android.Content.PM;
-using Quatetec.Encryption.Keychain;
+using static Quatetec.Encryption.Keychain;
 using Android.Text;
 
 namespace Galvira

@@ -117,7 +117,7 @@ namespace Galvira
 					// IsKeychain, which compare it exactly. Example: "Home.WLT" gives the name
 					// "Home", but IsWallet is false.
 					string sExtension = System.IO.Path.GetExtension (m_sFilePath).ToLower();
-					if (sExtension == ".wlt" || sExtension == ".sollaza" || sExtension == ".esf")
+					if (sExtension == ".wlt" || sExtension == ".spm" || sExtension == ".esf")
 						{
 						return System.IO.Path.GetFileNameWithoutExtension (m_sFilePath);
 						}
@@ -228,7 +228,7 @@ namespace Galvira
 				if (m_sFilePath != null && m_sFilePath != "")
 					{
 					string sExtension = System.IO.Path.GetExtension (m_sFilePath);
-					return (sExtension == ".sollaza");
+					return (sExtension == ".spm");
 					}
 
 				return false;

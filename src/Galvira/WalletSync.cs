@@ -16,6 +16,7 @@ namespace Galvira
         /// <summary>
         /// Unknown is last (6), not zero; the default state is NoCloud.
         /// </summary>
-        Unknown
+        Unknown,
+        LocalAndRemoteInSync = InSync
     }
 }

@@ -7,7 +7,9 @@ using Android.Views;
 using Android.Widget;
 using Android.Util;
 using Android.Webkit;
-using Quatetec.Util;
+using Galvira;
+using Galvira.AppBase;
+using Galvira.Util;
 using Quatetec.Helper;
 using System.ComponentModel;
 using Android.Graphics.Drawables;
@@ -63,7 +65,7 @@ namespace Quatetec
 
 		private WebView m_aWebView;
 
-		private Quatetec.BotWallet.CustWebViewClient m_aWebClient;
+		private Galvira.BotWallet.CustWebViewClient m_aWebClient;
 
 		/// <summary>
 		/// Shared across instances. Cloud must be set before OnCreate, since OnCreate subscribes to
@@ -93,7 +95,7 @@ namespace Quatetec
             m_sOAuthName = OAuthNameParam;
             m_sOAuthDisplayName = OAuthDisplayNameParam;
 
-            m_sAppName = ((AppBase.AppBase)AppBase.AppBase.Singleton).Manifest.AppFullName;
+            m_sAppName = App.Singleton.Manifest.AppFullName;
 		}
 
         #region Create, Destroy, ...
@@ -118,7 +120,7 @@ namespace Quatetec
             aCookieManager.RemoveAllCookies(null);
 
             m_bCodeReceived = false;
-            m_aWebClient = new BotWallet.CustWebViewClient();
+            m_aWebClient = new Galvira.BotWallet.CustWebViewClient();
             m_aWebClient.PageStarted += WebClient_PageStarted;
             m_aWebView.SetWebViewClient(m_aWebClient);
 
@@ -145,8 +147,8 @@ namespace Quatetec
             m_aTitleIcon.SetImageDrawable(GetDrawableByName(sOAuthNameLower));
 
             // Labels setzen, die mittels Implementierung von TxtImpl gebaut sind
-            m_aTitleLabel.Text = TxtImpl.Get("oauthactivity_titlelabel_" + m_aOAuth.Name.ToLower(), null);
-            m_aPromptLabel.Text = TxtImpl.Get("oauthactivity_promptlabel_" + m_aOAuth.Name.ToLower(), null);
+            m_aTitleLabel.Text = Text.Get("oauthactivity_titlelabel_" + m_aOAuth.Name.ToLower(), null);
+            m_aPromptLabel.Text = Text.Get("oauthactivity_promptlabel_" + m_aOAuth.Name.ToLower(), null);
         }
 
         /// <summary>
@@ -209,7 +211,7 @@ namespace Quatetec
             if(Cloud == null)
                 return false;
             
-            if(Cloud.OAuthState != Quatetec.Util.OAuthState.Temporary)
+            if(Cloud.OAuthState != OAuthState.TemporaryCredentials)
                 return false;
 
             if (sUrl.IndexOf(m_aOAuth.RedirectUrl) != 0)
@@ -246,7 +248,7 @@ namespace Quatetec
 
             // Message boxes are shown in whichever activity is in front, so this screen registers
             // itself when it resumes.
-            Quatetec.Util.MsgBoxImpl.SetContext(this, ((AppBase.AppBase)AppBase.AppBase.Singleton).Caption);
+            MsgBox.SetContext(this);
         }
 
         #endregion
@@ -288,15 +290,14 @@ namespace Quatetec
 
             switch (State)
             {
-                case OAuthState.Unkown:
-                case OAuthState.TokenExpired:
+                case OAuthState.Null:
                     _UpdateState();
                     _ShowProgressDialog(Resource.String.oauthactivity_requestrequest);
                     // The reply arrives asynchronously through the Authorization event and then
                     // _Authorization.
                     Cloud.DoAuth();
                     break;
-                case OAuthState.Temporary:
+                case OAuthState.TemporaryCredentials:
                     // Temporary Secret vorhanden, Permanent aber noch nicht
                     Cloud.RequestToken(null);
                     _UpdateState();
@@ -352,17 +353,13 @@ namespace Quatetec
 				{
 					Log.Error(LOGTAG, "OAuth_Authorization: " + e.Error.Message);
 
-					Quatetec.Util.MsgBoxImpl.ShowError(
-						e.Error.Message,
-						null,
-						null
-					);
+					MsgBox.ShowError(e.Error.Message);
 				}
 			}
 			
 			// This is checked even after an error or a cancel. The login page opens only when a
 			// temporary secret exists.
-			if (Cloud.OAuthState == OAuthState.Temporary)
+			if (Cloud.OAuthState == OAuthState.TemporaryCredentials)
 			{
 				// Temporary Secret vorhanden, Permanent aber noch nicht
 				string sUrl = Cloud.BuildAuthorizationUrl();
@@ -410,10 +407,7 @@ namespace Quatetec
 			{
 				Log.Error(LOGTAG, "OAuth_Authorized: " + e.Error.Message);
 
-				Quatetec.Util.MsgBoxImpl.ShowError(
-					e.Error.Message,
-					null,
-					null);
+				MsgBox.ShowError(e.Error.Message);
 			}
 			else
 			{
@@ -451,7 +445,7 @@ namespace Quatetec
 
             switch (State)
             {
-                case OAuthState.Unkown:
+                case OAuthState.Null:
 
                     m_aStatusLabel.Text = GetString(Resource.String.oauthactivity_statusunkown);
                     m_aActionButton.Text = GetString(Resource.String.oauthactivity_actionbuttonlink);
@@ -461,7 +455,7 @@ namespace Quatetec
                     break;
 
                 // Kurzer Zwischenstatus bis anderes Layout des AAs angezeigt wird oder permanent shared secret vorliegt.
-                case OAuthState.Temporary:
+                case OAuthState.TemporaryCredentials:
 
                     if (m_aCloud.UseWebView)
                     {
@@ -474,7 +468,7 @@ namespace Quatetec
                     break;
 
                 // Zeigt ProgressDialog
-                case OAuthState.Requesting:
+                case OAuthState.RequestingToken:
 
                     _ShowProgressDialog(Resource.String.oauthactivity_requestrequest);
                     m_aStatusLabel.Text = GetString(Resource.String.oauthactivity_requestrequest);
@@ -490,15 +484,6 @@ namespace Quatetec
                     m_aActionButton.Enabled = false;
                     m_aDeleteButton.Enabled = false;
                     m_aDeleteButton.Visibility = ViewStates.Gone;
-                    break;
-
-                case OAuthState.TokenExpired:
-
-                    m_aStatusLabel.Text = string.Format(GetString(Resource.String.oauthactivity_statustokenexpired), m_sAppName, m_sOAuthDisplayName);
-                    m_aActionButton.Text = GetString(Resource.String.oauthactivity_actionbuttonrelink);
-                    m_aActionButton.Enabled = true;
-                    m_aDeleteButton.Enabled = true;
-                    m_aDeleteButton.Visibility = ViewStates.Visible;
                     break;
             }
         }
@@ -533,7 +518,7 @@ namespace Quatetec
 
 			if (connectivityManager == null)
 			{
-				Quatetec.Util.MsgBoxImpl.ShowError(TxtImpl.Get("oauthactivity_noconnectivitymanager", null), null, null);
+				MsgBox.ShowError(Text.Get("oauthactivity_noconnectivitymanager"));
 				return false;
 			}
 
@@ -542,13 +527,13 @@ namespace Quatetec
 
 			if (activeConnection == null)
 			{
-				Quatetec.Util.MsgBoxImpl.ShowError(TxtImpl.Get("oauthactivity_noactivenetworkinfo", null), null, null);
+				MsgBox.ShowError(Text.Get("oauthactivity_noactivenetworkinfo"));
 				return false;
 			}
 			
 			if (!activeConnection.IsAvailable)
 			{
-				Quatetec.Util.MsgBoxImpl.ShowError(TxtImpl.Get("oauthactivity_networknotavailable", null), null, null);
+				MsgBox.ShowError(Text.Get("oauthactivity_networknotavailable"));
 				return false;
 			}
 
@@ -568,7 +553,7 @@ namespace Quatetec
         {
             // For example, "oauthactivity_statustemporary" with the service name "X" looks up
             // "oauthactivity_statustemporary_x".
-            string sRes = TxtImpl.Get(sId + "_" + sCloudServiceId.ToLower(), null);
+            string sRes = Text.Get(sId + "_" + sCloudServiceId.ToLower(), null);
             
             return sRes;
         }

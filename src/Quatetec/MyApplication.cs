@@ -3,6 +3,7 @@ using Android.Runtime;
 using Android.Content;
 using System;
 using Android.Util;
+using Galvira;
 
 
 namespace Quatetec

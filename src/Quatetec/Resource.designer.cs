@@ -1,6 +1,6 @@
 #pragma warning disable 1591
 
-namespace Quatetec {
+namespace Galvira {
 	
 	
 	[System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.2.120")]

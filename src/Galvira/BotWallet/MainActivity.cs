@@ -1,7 +1,6 @@
 #region Usings
 
 using System;
-using System.Diagnostics;
 
 using Android.App;
 using Android.Content;

@@ -52,7 +52,7 @@ namespace Galvira.BotWallet
         {
             base.OnCreate(aBundle);
 
-            m_aMainState = Galvira.BotWallet.Main.MainState;
+            m_aMainState = Main.MainState;
 
             this.SetContentView(Resource.Layout.preview_activity);
 

@@ -7,7 +7,6 @@ using Android.Views;
 using Android.Widget;
 using Android.Content;
 
-using Quatetec.BotWallet;
 using Galvira.BotUtil;
 using Galvira.Forms;
 using Galvira.BranoRel.Model;

@@ -6,7 +6,6 @@ using Galvira.BotWallet;
 using Galvira.BranoRel.Model;
 using Galvira.Forms;
 
-using SteblfyAndroidApp;
 using System.Collections.Generic;
 
 namespace Galvira.BotWallet

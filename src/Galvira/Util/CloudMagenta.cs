@@ -9,13 +9,10 @@ using System.Xml;
 using System.IO;
 using System.Runtime.CompilerServices;
 
-using Xamarin.Auth;
 using Newtonsoft.Json.Linq;
 
 using Galvira.AppBase;
 using Quatetec.Helper;
-using Galvira.CredProto;
-using Quatetec.Safe;
 
 namespace Galvira.Util
 {
@@ -904,7 +901,7 @@ namespace Galvira.Util
 
 		private HttpWebRequest _BeginHttpRequest(string sUrl, string sMethod)
 		{
-			HttpWebRequest aRequest = (HttpWebRequest)WebRequest.Create(sUrl);
+			HttpWebRequest aRequest = (HttpWebRequest)WebRequest.Create(WebHelper.CloudUri(sUrl));
 
 			aRequest.ProtocolVersion = HttpVersion.Version11;
 			aRequest.Method = sMethod;
@@ -1172,7 +1169,7 @@ namespace Galvira.Util
 				aFile.FileName = aFileObject[ "name" ].ValueAsString;
 
 				// Names may come percent-encoded, so they are decoded to match local file names.
-				aFile.FileName = Quatetec.Safe.UrlQueryParam.PercentDecode( aFile.FileName );
+				aFile.FileName = UrlQueryParam.PercentDecode( aFile.FileName );
 
 				aFile.FileSize = (int)aFileObject[ "size" ].ValueAsNumber;
 

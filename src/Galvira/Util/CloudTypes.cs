@@ -47,6 +47,8 @@ namespace Galvira.Util
         FindingAllFiles,
         PushingFile,
         PullingFile,
-        DeletingFile
+        DeletingFile,
+        Unknown = Null,                             // not connected: no tokens
+        FileOperationInProgress = DeletingFile      // the file operation CloudCancel does not list by name
     }
 }

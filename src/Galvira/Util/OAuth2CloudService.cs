@@ -587,7 +587,7 @@ namespace Galvira.Util
 				m_sCurrentAction = userToken.ToString();
 				m_sCurrentUrl = uri.AbsoluteUri;
 				LogRequest(uri, method, m_sCurrentAction, data);
-				m_aWebClient.UploadStringAsync(uri, method, data, userToken);
+				m_aWebClient.UploadStringAsync(WebHelper.CloudUri(uri), method, data, userToken);
 			}
 			catch (WebException ex)
 			{
@@ -607,7 +607,7 @@ namespace Galvira.Util
 
 			try
 			{
-				m_aWebClient.DownloadStringAsync(uri, userToken);
+				m_aWebClient.DownloadStringAsync(WebHelper.CloudUri(uri), userToken);
 			}
 			catch (Exception ex)
 			{
@@ -622,7 +622,7 @@ namespace Galvira.Util
 
 			try
 			{
-				m_aWebClient.UploadDataAsync(uri, method, data, userToken);
+				m_aWebClient.UploadDataAsync(WebHelper.CloudUri(uri), method, data, userToken);
 			}
 			catch (Exception ex)
 			{
@@ -638,7 +638,7 @@ namespace Galvira.Util
 
 			try
 			{
-				m_aWebClient.DownloadFileAsync(uri, fileName, userToken);
+				m_aWebClient.DownloadFileAsync(WebHelper.CloudUri(uri), fileName, userToken);
 			}
 			catch (Exception ex)
 			{
@@ -678,10 +678,11 @@ namespace Galvira.Util
 					{
 						sContent = "Error readinf reponsestream: " + ex1.Message;
 					}
+					System.Net.HttpStatusCode statusCode = httpWebResponse.StatusCode;
 					streamReader.Close();
 					responseStream.Close();
 					httpWebResponse.Close();
-					return httpWebResponse.StatusCode;
+					return statusCode;
 				}
 			}
 			// NoContent is returned when the error carries no HTTP response.

@@ -60,7 +60,7 @@ namespace Galvira.Util
       // false; only a successful response counts as online. Other exception types are not caught.
       try
       {
-        System.Net.HttpWebRequest aWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(sCheckUrl);
+        System.Net.HttpWebRequest aWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(Quatetec.Helper.WebHelper.CloudUri(sCheckUrl));
         // In milliseconds; the call blocks the calling thread up to this long.
         aWebRequest.Timeout = 5000; // 5 seconds
         System.Net.WebResponse aWebResponse = aWebRequest.GetResponse();

@@ -6,7 +6,7 @@ using Android.App;
 using Android.Content.Res;
 using Android.Content;
 
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 /// <summary>
 /// A lightweight fragment hosted by BotFragmentActivity. Its view is created once and reused until
@@ -112,4 +112,4 @@ public class BotFragment {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

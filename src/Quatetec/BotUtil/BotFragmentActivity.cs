@@ -6,7 +6,7 @@ using Android.App;
 using Android.Util;
 using Android.Views;
 
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 /// <summary>
 /// Hosts at most one BotFragment and forwards the activity's lifecycle to it. Start and stop are
@@ -133,4 +133,4 @@ public class BotFragmentActivity : Activity {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

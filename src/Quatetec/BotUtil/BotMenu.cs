@@ -1,4 +1,4 @@
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 using System;
 using System.Collections.Generic;
@@ -93,4 +93,4 @@ public class BotMenu {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

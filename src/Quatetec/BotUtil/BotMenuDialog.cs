@@ -3,7 +3,7 @@ using Android.Content;
 using Android.OS;
 using Android.Widget;
 
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 internal class BotMenuDialog : Dialog {
   private BotMenu           m_aMenu;
@@ -52,4 +52,4 @@ internal class BotMenuDialog : Dialog {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

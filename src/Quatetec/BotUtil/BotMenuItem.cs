@@ -3,7 +3,7 @@ using System;
 using Android.Graphics.Drawables;
 using Android.Content;
 
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 public class BotMenuItem {
   private int       m_nImageDrawableResID;
@@ -57,4 +57,4 @@ public class BotMenuItem {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Android.Views;
 using Android.Widget;
 
-namespace Quatetec.BotUtil {
+namespace Galvira.BotUtil {
 
 /// <summary>
 /// Adapts the menu list for BotMenuDialog. Items are reached through the indexer, not through
@@ -76,4 +76,4 @@ internal class BotMenuListAdapter : BaseAdapter {
   }
 }
 
-} // namespace Quatetec.BotUtil
+} // namespace Galvira.BotUtil

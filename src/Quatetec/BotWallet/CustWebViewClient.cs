@@ -5,11 +5,11 @@ using Android.Graphics;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
-using Quatetec.BranoRel.Model;
-using Quatetec.AppBase;
+using Galvira.BranoRel.Model;
+using Galvira.AppBase;
 using System.ComponentModel;
 
-namespace Quatetec.BotWallet
+namespace Galvira.BotWallet
 {
 	/// <summary>
 	/// Custom WebViewClient

@@ -11,13 +11,13 @@ using Android.Text;
 using Android.Views;
 using Android.Widget;
 using Java.Lang;
-using Quatetec.BranoRel;
-using Quatetec.BranoRel.Model;
-using Quatetec.Util;
+using Galvira.BranoRel;
+using Galvira.BranoRel.Model;
+using Galvira.Util;
 
 #endregion
 
-namespace Quatetec.BotWallet
+namespace Galvira.BotWallet
 {
     /// <summary>
     /// Dialog for creating a folder of a chosen type in the current wallet. ConfigChanges -1
@@ -92,7 +92,7 @@ namespace Quatetec.BotWallet
         {
             base.OnResume();
             // Message boxes are bound to this activity while it is in front.
-            MsgBoxImpl.SetContext(this, AppBase.AppBase.Singleton.Caption);
+            MsgBox.SetContext(this);
         }
 
         #endregion
@@ -134,12 +134,12 @@ namespace Quatetec.BotWallet
             // The name is checked before the type. Nothing is saved if either check fails.
             if (sName == null || sName == "")
             {
-                MsgBoxImpl.ShowInfo(TxtImpl.Get("folderfragment_errorname"));
+                MsgBox.ShowInfo(Text.Get("folderfragment_errorname"));
                 return;
             }
             if (aFolderInfo == null)
             {
-                MsgBoxImpl.ShowInfo(TxtImpl.Get("folderfragment_errortype"));
+                MsgBox.ShowInfo(Text.Get("folderfragment_errortype"));
                 return;
             }
 
@@ -224,10 +224,10 @@ namespace Quatetec.BotWallet
 
             aIconView = (ImageView)aView.FindViewById(global::Android.Resource.Id.Icon);
             // Both icon slots show the icon for the folder's type.
-            aIconView.SetImageResource(WalletIcons.GetIconResourceId(aFolderInfo.ObjectType));
+            aIconView.SetImageResource(MainState.GetIconResourceId(aFolderInfo.ObjectType));
 
             aIconView = (ImageView)aView.FindViewById(global::Android.Resource.Id.Icon2);
-            aIconView.SetImageResource(WalletIcons.GetIconResourceId(aFolderInfo.ObjectType));
+            aIconView.SetImageResource(MainState.GetIconResourceId(aFolderInfo.ObjectType));
 
             return aView;
         }

@@ -13,13 +13,14 @@ using Android.Widget;
 using Android.Text;
 using Android.Util;
 using Android.Net;
-using Quatetec.Util;
-using Quatetec.BranoRel.Model;
-using Quatetec.Forms;
-using Quatetec.AppBase;
+using Galvira.Util;
+using Galvira.BranoRel.Model;
+using Galvira.Forms;
+using Galvira.AppBase;
+using Quatetec;
 
 
-namespace Quatetec.BotWallet
+namespace Galvira.BotWallet
 {
   /// <summary>
   /// Keyboard and orientation changes are declared as handled, so rotating the device keeps this
@@ -44,14 +45,14 @@ namespace Quatetec.BotWallet
     private string m_sScript;
 
     /// <summary>
-    /// The wallet state is shared through Quatetec.Main.MainState; the object shown here is whatever
+    /// The wallet state is shared through Main.MainState; the object shown here is whatever
     /// it holds as current when the activity resumes.
     /// </summary>
     protected override void OnCreate ( Bundle aBundle )
     {
       base.OnCreate( aBundle );
 
-      m_aMainState = Quatetec.Main.MainState;
+      m_aMainState = Main.MainState;
       SetContentView( Resource.Layout.webview );
 
       m_aEditImageButton = FindViewById<ImageButton>( Resource.Id.webviewEditImageButton );
@@ -62,7 +63,7 @@ namespace Quatetec.BotWallet
 
       // Editing is offered only when keychain info is present and import/export is allowed as a
       // feature; otherwise the button takes no layout space.
-      this.m_aEditImageButton.Visibility = (Quatetec.MainBase.KeychainInfo != null && AppBase.AppBase.IsFeatureAllowed(AppBase.AppBase.Feature.KeychainImportExport)) ? ViewStates.Visible : ViewStates.Gone;
+      this.m_aEditImageButton.Visibility = (Main.KeychainInfo != null && App.IsFeatureAllowed(App.Feature.EditEntry)) ? ViewStates.Visible : ViewStates.Gone;
       
       m_aWebView = FindViewById<WebView>( Resource.Id.webviewImageWebView );
       // JavaScript must stay enabled, because autofill runs an injected script in the page after
@@ -129,7 +130,7 @@ namespace Quatetec.BotWallet
     {
       base.OnResume();
 
-      MsgBoxImpl.SetContext( this, AppBase.AppBase.Singleton.Caption );
+      MsgBox.SetContext( this );
       this._UpdateView();
     }
 
@@ -401,7 +402,7 @@ namespace Quatetec.BotWallet
         if (aObject is WalletLinkObject)
         {
           WalletLinkObject aLinkObject = (WalletLinkObject)aObject;
-          aObject = aLinkObject.LinkTarget;
+          aObject = (WalletObject)aLinkObject.LinkTarget;
         }
 
         return aObject;
@@ -427,7 +428,7 @@ namespace Quatetec.BotWallet
       ActionBar aActionBar = ActionBar;
       // aObject is not checked for null here, unlike in OnPageFinished; entering this screen with
       // no current object throws.
-      aActionBar.Title = Quatetec.Util.Txt.GetFavTitle( aObject.Name );
+      aActionBar.Title = Txt.GetFavTitle( aObject.Name, this );
 
       string sUrl = aObject.URL; 
       if (sUrl != null)

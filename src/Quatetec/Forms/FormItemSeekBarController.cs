@@ -6,7 +6,7 @@ using Android.Widget;
 
 #endregion
 
-namespace Quatetec.Forms
+namespace Galvira.Forms
 {
 	/// <summary>
 	/// Wraps a SeekBar as a form item. Its text form is the progress as an integer string.

@@ -3,8 +3,6 @@ using System.Collections.Specialized;
 using System.Collections.Generic;
 using Galvira.AppBase;
 using Galvira.Crypto;
-using Galvira.Http;
-using Galvira.Logging;
 using System.Net;
 using System.Text;
 using System.IO;
@@ -197,6 +195,25 @@ namespace Quatetec.Helper
             }
 
             return queryString;
+        }
+
+        /// <summary>
+        /// The address to request for a cloud URL. When the "CloudServer" preference holds a base
+        /// URL (the local stand-in of the cloud hosts), the request goes there, the original host
+        /// as the first path segment: https://api.dropboxapi.com/2/files/upload becomes
+        /// http://127.0.0.1:5000/api.dropboxapi.com/2/files/upload. URLs on that server stay.
+        /// </summary>
+        public static Uri CloudUri(Uri aUri)
+        {
+            string sServer = App.Singleton.Settings.GetValue("CloudServer");
+            if (string.IsNullOrEmpty(sServer) || aUri.AbsoluteUri.StartsWith(sServer.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase))
+                return aUri;
+            return new Uri(sServer.TrimEnd('/') + "/" + aUri.Authority + aUri.PathAndQuery);
+        }
+
+        public static Uri CloudUri(string sUrl)
+        {
+            return CloudUri(new Uri(sUrl));
         }
 
         public static string DownloadString(string sUri, Dictionary<string, string> parameters, string sRequesType = METHOD_GET)

@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 
 using Galvira.Csv;
-using Galvira.SubFS;
 using Galvira.Util;
 
 namespace Galvira.BranoRel.Model

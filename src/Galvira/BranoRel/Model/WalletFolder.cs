@@ -9,7 +9,7 @@ using Galvira.AppBase;
 using Galvira.Csv;
 using Galvira.Util;
 using Quatetec;
-using Quatetec.Encryption.Keychain;
+using static Quatetec.Encryption.Keychain;
 
 
 namespace Galvira.BranoRel.Model
@@ -45,6 +45,15 @@ namespace Galvira.BranoRel.Model
 		internal const int WALLETFOLDER_INDEX_SCHEMAGUID			= 5;
 		internal const int WALLETFOLDER_INDEX_TABLEGUID				= 6;
 		internal const int WALLETFOLDER_COUNT_VALUES				= 7;
+
+		/// <summary>
+		/// OIDs of the root and of the link (meta) folders the wallet makes: most visited is the
+		/// history, favorites the categories folder.
+		/// </summary>
+		public const int LINKSFOLDER_OID_ROOT				= WalletModel.ROOTFOLDEROID;
+		public const int LINKSFOLDER_OID_MOSTVISITED		= WalletModel.HISTORYFOLDEROID;
+		public const int LINKSFOLDER_OID_SEARCH				= WalletModel.SEARCHFOLDEROID;
+		public const int LINKSFOLDER_OID_FAVORITES			= WalletModel.CATEGORIESFOLDEROID;
 
 		#endregion
 

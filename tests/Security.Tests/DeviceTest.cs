@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using AndroidHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    /// <summary>Runs the app on the device stand-in with its own data folder.</summary>
+    public abstract class DeviceTest : IDisposable
+    {
+        protected readonly string DataDir = Directory.CreateTempSubdirectory("device").FullName;
+
+        /// <summary>The app's documents folder (GetExternalFilesDir), where keychains live.</summary>
+        protected string Documents => Directory.CreateDirectory(Path.Combine(DataDir, "files")).FullName;
+
+        protected void Start(bool storageMounted = true, IDictionary<string, string> prefs = null)
+        {
+            Device.Start(typeof(Galvira.StartActivity).Assembly, DataDir, storageMounted, prefs);
+            Device.Idle();
+        }
+
+        protected static void Do(Action action)
+        {
+            action();
+            Device.Idle();
+        }
+
+        protected static string Screen => Device.Dump();
+
+        public virtual void Dispose()
+        {
+            Device.Stop();
+            Directory.Delete(DataDir, true);
+        }
+    }
+}
