@@ -1,5 +1,6 @@
 // Stand-in for the Android device itself (no Android type): AndroidHost.Device holds the host state (activity stack,
-// dialogs, menus, receivers, alarms, clock, clipboard, log) and the device's controls used by stubs/Device and tests.
+// dialogs, menus, receivers, alarms, clock, clipboard, log), the browser for sign-in pages that return to the app,
+// and the device's controls used by stubs/Device and tests.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -217,6 +218,7 @@ namespace AndroidHost
             if (intent.Component == null)
             {
                 SentIntents.Add(intent);
+                Browse(intent);
                 return;
             }
             Post(() =>
@@ -302,6 +304,94 @@ namespace AndroidHost
                 r.Receiver.OnReceive(Application, intent);
         }
 
+        // ---- the browser, for sign-in pages that return to the app -----------------------------------------------
+
+        /// <summary>Where the host fetches an http(s) URL: with the app's "CloudServer" preference set (the local stand-in of
+        /// the cloud hosts), http(s)://&lt;host&gt;/&lt;path&gt; goes to &lt;CloudServer&gt;/&lt;host&gt;/&lt;path&gt;, as the app's
+        /// own requests do (Quatetec.Helper.WebHelper.CloudUri). Call on the UI thread.</summary>
+        internal static string ThroughCloudServer(string url) => ThroughCloudServer(url, CloudServer());
+
+        static string CloudServer() => Application?.GetSharedPreferences("App", FileCreationMode.Private).GetString("CloudServer", null)?.TrimEnd('/');
+
+        static string ThroughCloudServer(string url, string server)
+        {
+            if (string.IsNullOrEmpty(server) || !System.Uri.TryCreate(url, UriKind.Absolute, out System.Uri uri)
+                || (uri.Scheme != "http" && uri.Scheme != "https") || url.StartsWith(server + "/", StringComparison.OrdinalIgnoreCase))
+                return url;
+            return server + "/" + uri.Authority + uri.PathAndQuery;
+        }
+
+        /// <summary>The activity whose intent-filter in AndroidManifest.xml (in the output folder) declares a URL scheme.</summary>
+        static Type ActivityForScheme(string scheme)
+        {
+            string file = ResTable.Match(ResourceRoot, "AndroidManifest.xml", false);
+            if (file == null || App == null) return null;
+            const string ns = "http://schemas.android.com/apk/res/android";
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(file);
+            foreach (System.Xml.XmlElement data in doc.SelectNodes("//activity/intent-filter/data"))
+            {
+                if (!string.Equals(data.GetAttribute("scheme", ns), scheme, StringComparison.OrdinalIgnoreCase)) continue;
+                string name = ((System.Xml.XmlElement)data.ParentNode.ParentNode).GetAttribute("name", ns);
+                return App.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
+                    && (t.GetCustomAttribute<ActivityAttribute>()?.Name ?? t.Namespace?.ToLowerInvariant() + "." + t.Name) == name);
+            }
+            return null;
+        }
+
+        /// <summary>Plays the browser for a sign-in page: an ActionView of an http(s) URL whose redirect_uri has a scheme an
+        /// activity of the app declares. The browser comes in front (the top activity pauses and stops), fetches the page
+        /// (through the CloudServer preference) and follows the server's redirects; a redirect to the app's scheme comes
+        /// back to that activity as a new intent (OnNewIntent, the activity on top; else a new one), then the app is in front
+        /// again. Other intents are only recorded.</summary>
+        static void Browse(Intent intent)
+        {
+            string url = intent.DataString;
+            if (intent.Action != Intent.ActionView || url == null || !System.Uri.TryCreate(url, UriKind.Absolute, out System.Uri page)
+                || (page.Scheme != "http" && page.Scheme != "https")) return;
+            string redirect = System.Web.HttpUtility.ParseQueryString(page.Query)["redirect_uri"];
+            if (redirect == null || !System.Uri.TryCreate(redirect, UriKind.Absolute, out System.Uri back)) return;
+            Type target = ActivityForScheme(back.Scheme);
+            if (target == null) return;
+
+            Activity top = TopActivity;
+            if (top != null && top.m_state == Activity.State.Resumed) top.PerformPause();
+            if (top != null && top.m_state == Activity.State.Paused) top.PerformStop();
+            string server = CloudServer();
+            Application app = Application;
+            BeginWork();
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false })
+                    { Timeout = TimeSpan.FromSeconds(30) };
+                for (int hops = 0; hops < 10 && (url.StartsWith("http://") || url.StartsWith("https://")); hops++)
+                {
+                    using var r = await http.GetAsync(ThroughCloudServer(url, server));
+                    if ((int)r.StatusCode / 100 != 3 || r.Headers.Location == null) return null;
+                    System.Uri to = r.Headers.Location;
+                    url = to.IsAbsoluteUri ? to.OriginalString : new System.Uri(new System.Uri(url), to).ToString();
+                }
+                return url.StartsWith(back.Scheme + ":", StringComparison.OrdinalIgnoreCase) ? url : null;
+            }).ContinueWith(t =>
+            {
+                if (Application != app) return;     // the device was stopped meanwhile
+                EndWork();
+                Post(() =>
+                {
+                    if (!t.IsCompletedSuccessfully)
+                        Android.Util.Log.Warn("Browser", intent.DataString + ": " + t.Exception?.GetBaseException().Message);
+                    Activity a = TopActivity;
+                    if (t.IsCompletedSuccessfully && t.Result != null)
+                    {
+                        var answer = new Intent(Intent.ActionView, Android.Net.Uri.Parse(t.Result));
+                        if (a != null && a.GetType() == target) a.CallNewIntent(answer);
+                        else { answer.Component = target; Launch(Application, answer, -1); return; }
+                    }
+                    if (a != null && !s_screenOff) a.BringBack();
+                });
+            });
+        }
+
         // ---- the device's controls ---------------------------------------------------------------------------
 
         /// <summary>Moves the device clock forward and fires the alarms that fall due.</summary>
@@ -346,7 +436,9 @@ namespace AndroidHost
         }
 
         /// <summary>A visible view of the top activity (or of the open dialog) by its id name. Views without an id (the
-        /// app's forms) are found by their text or hint; a label's name gives the input that follows the label.</summary>
+        /// app's forms) are found by their text or hint; a label's name gives the input that follows the label (a label right
+        /// before its input wins over a title or input holding the same text). An image button is found by its image as the
+        /// screen shows it ("&lt;name&gt;"), a spinner by the text of its selected entry.</summary>
         public static View Find(string idName)
         {
             var views = Visible(Root()).ToList();
@@ -355,10 +447,15 @@ namespace AndroidHost
                 View v = views.FirstOrDefault(x => x.Id == id);
                 if (v != null) return v;
             }
-            int i = views.FindIndex(x => x is TextView t && (t.Text == idName || t.Hint == idName));
+            static bool IsInput(View x) => x is EditText || x is CompoundButton || x is AdapterView || x is ProgressBar;
+            int i = views.FindIndex(x => x.GetType() == typeof(TextView) && ((TextView)x).Text == idName
+                && IsInput(views.Skip(views.IndexOf(x) + 1).FirstOrDefault(y => IsInput(y) || !(y is ViewGroup))));
+            if (i < 0) i = views.FindIndex(x => x is TextView t && (t.Text == idName || t.Hint == idName));
+            if (i < 0) i = views.FindIndex(x => x is ImageView && x.Describe() == idName);
+            if (i < 0) i = views.FindIndex(x => x is Spinner sp && sp.Describe().StartsWith("\"" + idName + "\" ("));
             if (i < 0) return null;
             if (views[i].GetType() != typeof(TextView)) return views[i];
-            return views.Skip(i + 1).FirstOrDefault(x => x is EditText || x is CompoundButton || x is AdapterView || x is ProgressBar) ?? views[i];
+            return views.Skip(i + 1).FirstOrDefault(IsInput) ?? views[i];
         }
 
         static View Need(string idName) => Find(idName) ?? throw new InvalidOperationException("no visible view '" + idName + "'");

@@ -1,5 +1,7 @@
 // Stand-in for Mono.Android's Android.Webkit: a plain WebView that fetches pages with HttpClient (no rendering, no
 // script engine), reports them to its WebViewClient, keeps Url/Title/history, and records the scripts it is given.
+// With the app's "CloudServer" preference set, pages are fetched from that server as the app's own requests are
+// (Device.ThroughCloudServer); the client still sees the pages' own addresses.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -66,7 +68,9 @@ namespace Android.Webkit
             if (resultCallback != null) Device.Post(() => resultCallback.OnReceiveValue("null"));
         }
 
-        internal override string Describe() => Url == null ? null : "<" + Url + ">" + (string.IsNullOrEmpty(Title) ? "" : " \"" + Title + "\"");
+        /// <summary>The address and title, then the end of each script run (its last line, as the fill call).</summary>
+        internal override string Describe() => Url == null ? null : "<" + Url + ">" + (string.IsNullOrEmpty(Title) ? "" : " \"" + Title + "\"")
+            + string.Concat(EvaluatedScripts.ConvertAll(s => " script: " + s.Trim().Substring(s.Trim().LastIndexOf('\n') + 1).Trim()));
 
         /// <summary>Like Android: OnPageStarted from the UI loop, the page fetched in the background, a server redirect
         /// offered to ShouldOverrideUrlLoading, then the page committed to history and OnPageFinished.</summary>
@@ -89,20 +93,27 @@ namespace Android.Webkit
             m_client.OnPageStarted(this, url, null);
             if (gen != m_generation) return;
             Device.BeginWork();
-            Task.Run(() => Fetch(url)).ContinueWith(t =>
+            string fetchUrl = Device.ThroughCloudServer(url);
+            Task.Run(() => Fetch(url, fetchUrl)).ContinueWith(t =>
             {
                 Device.EndWork();
                 Device.Post(() => Loaded(url, gen, addToHistory, t));
             });
         }
 
-        static async Task<(HttpStatusCode Status, string Location, string Body)> Fetch(string url)
+        /// <summary>Fetches fetchUrl (the page's address, or where the CloudServer preference sends it); a redirect is
+        /// resolved against the page's own address. Other schemes than http(s) (about:blank, an app's redirect scheme)
+        /// are not fetched: an empty page.</summary>
+        static async Task<(HttpStatusCode Status, string Location, string Body)> Fetch(string url, string fetchUrl)
         {
-            if (url == "about:blank") return (HttpStatusCode.OK, null, "");
+            if (!fetchUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !fetchUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+                return (HttpStatusCode.OK, null, "");
             using var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = CookieManager.Instance.Cookies };
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
-            using HttpResponseMessage r = await http.GetAsync(url);
-            string location = r.Headers.Location == null ? null : new Uri(new Uri(url), r.Headers.Location).ToString();
+            using HttpResponseMessage r = await http.GetAsync(fetchUrl);
+            // An absolute Location is passed on as the server wrote it (System.Uri would lower-case an app scheme's host).
+            System.Uri to = r.Headers.Location;
+            string location = to == null ? null : to.IsAbsoluteUri ? to.OriginalString : new Uri(new Uri(url), to).ToString();
             return (r.StatusCode, location, await r.Content.ReadAsStringAsync());
         }
 

@@ -9,8 +9,8 @@ using AndroidHost;
 static class Program
 {
     const string HELP = @"Commands:
-  tap <id>                  tap a view
-  type <id> <text>          type text into a view
+  tap <id>                  tap a view (by id, text, label or <image>)
+  type <id> <text>          type text into a view (""label with spaces"" in quotes)
   row <list-id> <n>         pick row n of a list
   long <list-id> <n>        long-press row n of a list (context menu)
   menu                      open the options menu
@@ -22,8 +22,10 @@ static class Program
   wait <ms>                 let time pass on the device clock
   finger good|bad           touch the fingerprint sensor
   autofill <domain>         another app asks to fill its login form
+  autofill                  what the app handed back to that form
   clipboard                 print the clipboard
   intents                   print the intents handed to other apps
+  log                       print the device log (Log.*, App Center crashes)
   screen                    print the screen again
   quit";
 
@@ -50,7 +52,9 @@ static class Program
         }
 
         Device.Start(typeof(Galvira.StartActivity).Assembly, dataDir, mounted, prefs);
-        Device.Idle();
+        // Without the local cloud server the phone has no network, so nothing calls a real host.
+        Device.NetworkAvailable = prefs.ContainsKey("CloudServer");
+        Settle();
         Console.WriteLine(Device.Dump());
 
         string line;
@@ -64,7 +68,7 @@ static class Program
             try
             {
                 string output = Run(line);
-                Device.Idle();
+                Settle();
                 if (output != null)
                     Console.WriteLine(output);
             }
@@ -84,8 +88,8 @@ static class Program
         string Arg(int n) => words.Length > n ? words[n] : throw new ArgumentException("missing argument; type help");
         switch (words[0])
         {
-            case "tap": Device.Tap(Arg(1)); return null;
-            case "type": Device.Type(Arg(1), words.Length > 2 ? words[2] : ""); return null;
+            case "tap": Device.Tap(Quoted(line, out _)); return null;
+            case "type": Device.Type(Quoted(line, out string text), text); return null;
             case "row": Device.PickRow(Arg(1), int.Parse(Arg(2))); return null;
             case "long": Device.LongPress(Arg(1), int.Parse(Arg(2))); return null;
             case "menu": Device.OpenOptionsMenu(); return null;
@@ -99,11 +103,36 @@ static class Program
                 return null;
             case "wait": Device.AdvanceTime(long.Parse(Arg(1))); return null;
             case "finger": Device.Finger(Arg(1) == "good"); return null;
-            case "autofill": return Device.RequestAutofill(Arg(1));
+            case "autofill": return words.Length == 1 ? Device.AutofillResult ?? "no autofill request waits" : Device.RequestAutofill(Arg(1));
             case "clipboard": return "clipboard: " + Device.Clipboard;
             case "intents": return string.Join(Environment.NewLine, Device.SentIntents);
+            case "log": lock (Device.Log) return string.Join(Environment.NewLine, Device.Log);
             case "help": return HELP;
             default: throw new ArgumentException("unknown command; type help");
         }
+    }
+
+    /// <summary>Lets the work the app started on worker threads (opening a keychain, cloud requests) report
+    /// back through the UI loop before the screen is printed.</summary>
+    static void Settle()
+    {
+        Device.Idle();
+        for (int i = 0; i < 8; i++)
+        {
+            System.Threading.Thread.Sleep(100);
+            Device.Idle();
+        }
+    }
+
+    /// <summary>The command's first argument, in double quotes when it has spaces (a form's label: "User name");
+    /// rest is what follows it.</summary>
+    static string Quoted(string line, out string rest)
+    {
+        string args = line.Substring(line.IndexOf(' ') + 1).Trim();
+        if (line.IndexOf(' ') < 0 || args.Length == 0) throw new ArgumentException("missing argument; type help");
+        int end = args.StartsWith('"') ? args.IndexOf('"', 1) : -1;
+        string first = end > 0 ? args.Substring(1, end - 1) : args.Split(' ', 2)[0];
+        rest = (end > 0 ? args.Substring(end + 1) : args.Substring(first.Length)).Trim();
+        return first;
     }
 }

@@ -10,6 +10,15 @@ namespace Security.Tests
     {
         public static string Make(string folder, string name, string password, params (string title, Dictionary<string, string> data)[] entries)
         {
+            var typed = new List<(GenericEntry.EntryType, string, Dictionary<string, string>)>();
+            foreach (var (title, data) in entries)
+                typed.Add((GenericEntry.EntryType.Password, title, data));
+            return MakeTyped(folder, name, password, typed.ToArray());
+        }
+
+        /// <summary>As Make, with each entry's type given.</summary>
+        public static string MakeTyped(string folder, string name, string password, params (GenericEntry.EntryType type, string title, Dictionary<string, string> data)[] entries)
+        {
             Keychain keychain = new Keychain();
             keychain.Create();
             keychain.FullPath = Path.Combine(folder, name + ".spm");
@@ -19,9 +28,9 @@ namespace Security.Tests
             keychain.GetInfoCache().SetPassword(derived);
             header.Save(true);
             keychain.GetInfoCache().Save(true);
-            foreach (var (title, data) in entries)
+            foreach (var (type, title, data) in entries)
             {
-                PasswordEntry entry = new PasswordEntry();
+                GenericEntry entry = new GenericEntry(type);
                 entry.Title = title;
                 foreach (var pair in data)
                     entry.SetData(pair.Key, pair.Value);
@@ -29,6 +38,14 @@ namespace Security.Tests
                 entry.Save(true);
             }
             return keychain.FullPath;
+        }
+
+        /// <summary>Marks the keychain's header as a 2FA keychain (container flags bits 0-1 = 2).</summary>
+        public static void MarkTwoFactor(string spmPath)
+        {
+            using FileStream file = new FileStream(spmPath, FileMode.Open, FileAccess.ReadWrite);
+            file.Position = 4;
+            file.Write(System.BitConverter.GetBytes(2), 0, 4);
         }
 
         public static Dictionary<string, string> Login(string user, string password, string url = "")

@@ -255,9 +255,15 @@ namespace Galvira.BranoRel.Model
 							App.Singleton.Logging.Message("Category object not found for guid: " + entry.GetGuid() + " oid:" + entryOID.ToString());
 							continue;
 							}
-						// This branch casts this folder to WalletLinkFolder, so any folder placed
-						// under OID 3 must be a link folder.
-						WalletObject o = (this as WalletLinkFolder).LinkHere(keychainProjectedFolderTarget);
+						// An entry linked here by an earlier listing keeps its link, so the list and
+						// the preview's siblings (prev/next) hold the same objects. This branch casts
+						// this folder to WalletLinkFolder, so any folder placed under OID 3 must be a
+						// link folder.
+						WalletObject o = null;
+						foreach (WalletLinkObject aLink in Objects)
+							if (aLink.TargetOID == entryOID) { o = aLink; break; }
+						if (o == null)
+							o = (this as WalletLinkFolder).LinkHere(keychainProjectedFolderTarget);
 						if (o != null)
 							{
 							objectsInFolder.Add(o);
