@@ -34,23 +34,35 @@ static class Program
         string dataDir = Path.Combine(Environment.CurrentDirectory, "device-data");
         bool mounted = true;
         var prefs = new Dictionary<string, string>();
+        var keychains = new List<(string name, string password)>();
+        var entries = new List<(string keychain, string[] fields)>();
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
             {
                 case "--data": dataDir = Path.GetFullPath(args[++i]); break;
                 case "--unmounted": mounted = false; break;
+                case "--keychain":
+                    string[] keychain = args[++i].Split('=', 2);
+                    keychains.Add((keychain[0], keychain.Length > 1 ? keychain[1] : ""));
+                    break;
+                case "--entry":
+                    string[] entry = args[++i].Split('=', 2);
+                    entries.Add((entry[0], entry.Length > 1 ? entry[1].Split(',') : new string[0]));
+                    break;
                 case "--pref":
                     string[] pair = args[++i].Split('=', 2);
                     prefs[pair[0]] = pair.Length > 1 ? pair[1] : "";
                     break;
                 default:
-                    Console.WriteLine("usage: Device [--data DIR] [--unmounted] [--pref KEY=VALUE]...");
+                    Console.WriteLine("usage: Device [--data DIR] [--unmounted] [--pref KEY=VALUE]... [--keychain NAME=PASSWORD [--entry NAME=TITLE,USER,PASSWORD[,URL]]...]...");
                     Console.WriteLine(HELP);
                     return 2;
             }
         }
 
+        foreach (var (name, password) in keychains)
+            CopyKeychain(Path.Combine(dataDir, "files"), name, password, entries.FindAll(e => e.keychain == name).ConvertAll(e => e.fields));
         Device.Start(typeof(Galvira.StartActivity).Assembly, dataDir, mounted, prefs);
         // Without the local cloud server the phone has no network, so nothing calls a real host.
         Device.NetworkAvailable = prefs.ContainsKey("CloudServer");
@@ -109,6 +121,33 @@ static class Program
             case "log": lock (Device.Log) return string.Join(Environment.NewLine, Device.Log);
             case "help": return HELP;
             default: throw new ArgumentException("unknown command; type help");
+        }
+    }
+
+    /// <summary>A keychain copied onto the phone: made with the program's own Keychain class, one Password
+    /// entry a record (title, username, password, url). A keychain already on the phone stays as it is.</summary>
+    static void CopyKeychain(string folder, string name, string password, List<string[]> records)
+    {
+        Directory.CreateDirectory(folder);
+        if (File.Exists(Path.Combine(folder, name + ".spm")))
+            return;
+        var keychain = new Quatetec.Encryption.Keychain();
+        keychain.Create();
+        keychain.FullPath = Path.Combine(folder, name + ".spm");
+        var header = keychain.GetHeader();
+        byte[] derived = header._DerivePassword(System.Text.Encoding.UTF8.GetBytes(password), header.Salt, header.Rounds);
+        header.SetPassword(derived);
+        keychain.GetInfoCache().SetPassword(derived);
+        header.Save(true);
+        keychain.GetInfoCache().Save(true);
+        foreach (string[] record in records)
+        {
+            var entry = new Quatetec.Encryption.Keychain.PasswordEntry { Title = record[0] };
+            string[] keys = { "username", "password", "url" };
+            for (int i = 1; i < record.Length && i <= keys.Length; i++)
+                entry.SetData(keys[i - 1], record[i]);
+            keychain.AttachEntry(entry);
+            entry.Save(true);
         }
     }
 

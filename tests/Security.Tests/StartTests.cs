@@ -39,6 +39,8 @@ namespace Security.Tests
             Do(() => Device.Tap("imageButtonInfo"));
 
             string about = ((Android.Widget.TextView)Device.Find("textView")).Text;
+            Assert.Contains("Security keeps your passwords in encrypted keychains.", about);
+            Assert.Contains("Version: 1.0", about);
             Assert.Contains(Documents, about);
             Do(() => Device.Back());
             Assert.NotNull(Device.Find("textViewListPrompt"));
@@ -47,17 +49,17 @@ namespace Security.Tests
         [Fact]
         public void RefreshListsAKeychainAddedLaterAndDeleteRemovesOne()
         {
-            KeychainMaker.Make(Documents, "Private", "pw1");
+            KeychainMaker.Make(Documents, "Private", "pw1", ("Mail", KeychainMaker.Login("anna", "pw")));
             Start();
-            KeychainMaker.Make(Documents, "Later", "pw2");
+            KeychainMaker.Make(Documents, "Later", "pw2", ("Shop", KeychainMaker.Login("bob", "pw")));
 
             Do(() => Device.Tap("imageButtonRefresh"));
             Assert.Contains("\"Later\"", Screen);
 
-            Do(() => Device.LongPress("list", 0));
+            Do(() => Device.LongPress("list", 0)); // rows are sorted by name: row 0 is Later
             Do(() => Device.ChooseMenuItem("menuDeletefileContextrow"));
 
-            Assert.Single(Directory.GetFiles(Documents, "*.spm"));
+            Assert.Equal(new[] { "Private" }, Directory.GetFiles(Documents).Select(f => Path.GetFileName(f).Split('_', '.')[0]).Distinct());
         }
     }
 }
