@@ -12,13 +12,12 @@ namespace Quatetec
     /// </summary>
     internal static class NTPServerRequest
     {
-        private const string DEFAULT_SERVER = "pool.ntp.org";
         private const int TIMEOUT_MS = 1000;
 
         /// <summary>
         /// The current UTC time from the SNTP server named by the "NTPServer" preference
         /// ("host" or "host:port"; the local cloud stand-in's host and port when "CloudServer" is
-        /// set), or the device clock when the server does not answer in time.
+        /// set), or the device clock when none is set or the server does not answer in time.
         /// </summary>
         public static DateTime Get()
         {
@@ -30,7 +29,7 @@ namespace Quatetec
                 if (!string.IsNullOrEmpty(sCloudServer))
                     sServer = new Uri(sCloudServer).Authority;
                 if (string.IsNullOrEmpty(sServer))
-                    sServer = DEFAULT_SERVER;
+                    throw new InvalidOperationException("No time server set");
 
                 int nPort = 123;
                 int iColon = sServer.LastIndexOf(':');

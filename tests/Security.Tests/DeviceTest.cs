@@ -19,6 +19,8 @@ namespace Security.Tests
         protected void Start(bool storageMounted = true, IDictionary<string, string> prefs = null)
         {
             Device.Start(typeof(Galvira.StartActivity).Assembly, DataDir, storageMounted, prefs);
+            // Without the local cloud server the phone has no network, so nothing calls a real host.
+            Device.NetworkAvailable = prefs != null && prefs.ContainsKey("CloudServer");
             Device.Idle();
         }
 

@@ -35,13 +35,6 @@ namespace Security.Tests
             return data;
         }
 
-        /// <summary>Starts the app on a phone without network, so the login's online probe calls no real host.</summary>
-        void StartOffline()
-        {
-            Start();
-            Device.NetworkAvailable = false;
-        }
-
         static void LogIn(int row, string password)
         {
             Do(() => Device.PickRow("list", row));
@@ -58,7 +51,7 @@ namespace Security.Tests
         [Fact]
         public void LoginWithTheMasterPasswordShowsTheFoldersAndAWrongOneIsReported()
         {
-            StartOffline();
+            Start();
 
             Do(() => Device.PickRow("list", PRIVATE));
             Do(() => Device.Type("PasswordEditText", "wrong"));
@@ -82,7 +75,7 @@ namespace Security.Tests
         public void ATwoFactorKeychainIsRefusedWithItsMessage()
         {
             KeychainMaker.MarkTwoFactor(Path.Combine(Documents, "Work.spm"));
-            StartOffline();
+            Start();
 
             Do(() => Device.PickRow("list", WORK));
 
@@ -95,11 +88,11 @@ namespace Security.Tests
         [Fact]
         public void TheKeychainLastOpenedOpensItselfAtStart()
         {
-            StartOffline();
+            Start();
             LogIn(WORK, "pw2");
             Device.Stop();
 
-            StartOffline();
+            Start();
 
             Assert.Equal("Enter the password of Work", Text("loginTitleSubTextView"));
             Do(() => Device.Type("PasswordEditText", "pw2"));
@@ -111,7 +104,7 @@ namespace Security.Tests
         [Fact]
         public void BrowseFoldersAndCategoriesUpAndBack()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
 
             Do(() => Device.PickRow("list", CATEGORIES));
@@ -139,7 +132,7 @@ namespace Security.Tests
         [Fact]
         public void SearchFindsRecordsByNameNotesOrField()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
             Do(() => Device.PickRow("list", SEARCH));
 
@@ -160,7 +153,7 @@ namespace Security.Tests
         [Fact]
         public void PreviewShowsTheFieldsCopiesOneAndHandsActionsToTheDevice()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
             Do(() => Device.PickRow("list", IDENTITIES));
             Do(() => Device.PickRow("list", 0));
@@ -200,7 +193,7 @@ namespace Security.Tests
         [Fact]
         public void PrevAndNextWalkACategoryFolder()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
             Do(() => Device.PickRow("list", CATEGORIES));
             Do(() => Device.PickRow("list", 1));
@@ -216,7 +209,7 @@ namespace Security.Tests
         [Fact]
         public void AddEditAndDeleteAreSavedAndSeenAfterLoggingInAgain()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
             Do(() => Device.PickRow("list", PASSWORDS));
 
@@ -243,7 +236,7 @@ namespace Security.Tests
             Assert.Equal(4, Directory.GetFiles(Documents, "Private_*.spe").Length);
 
             Device.Stop();
-            StartOffline();
+            Start();
             Do(() => Device.Type("PasswordEditText", "pw1"));
             Do(() => Device.Tap("OKButton"));
             Device.WaitFor(() => Device.TopActivity is MainActivity);
@@ -260,7 +253,7 @@ namespace Security.Tests
         [Fact]
         public void TheKeyButtonGeneratesAPasswordOfTheChosenLengthAndModeIntoTheField()
         {
-            StartOffline();
+            Start();
             LogIn(PRIVATE, "pw1");
             Do(() => Device.PickRow("list", PASSWORDS));
             Do(() => Device.PickRow("list", 0));
