@@ -64,6 +64,7 @@ namespace Security.Tests
         private static void LogInAndShowPasswords(string password)
         {
             Do(() => Device.PickRow("list", 0));
+            Device.WaitFor(() => Device.Find("PasswordEditText") != null); // an outdated keychain is pulled first
             Device.Type("PasswordEditText", password);
             Device.Tap("OKButton");
             Device.WaitFor(() => Device.TopActivity?.GetType().Name == "MainActivity");
