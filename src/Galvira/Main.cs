@@ -75,7 +75,7 @@ namespace Galvira
 		/// </summary>
 		public static void CreateModel(SubFile aSubFile)
 		{
-			Wallet aWallet = Wallet.CreateWallet(_NewModel(), aSubFile, Txt.Get("Wallet_RootFolderName"));
+			Wallet aWallet = Wallet.CreateWallet(NewModel(), aSubFile, Txt.Get("Wallet_RootFolderName"));
 			aWallet.CreateDefaultContent();
 			MainState = new MainState(aWallet);
 		}
@@ -85,7 +85,7 @@ namespace Galvira
 		/// </summary>
 		public static void OpenModel(SubFile aSubFile)
 		{
-			Wallet aWallet = Wallet.OpenWallet(_NewModel(), aSubFile);
+			Wallet aWallet = Wallet.OpenWallet(NewModel(), aSubFile);
 			MainState = new MainState(aWallet);
 		}
 
@@ -114,7 +114,7 @@ namespace Galvira
 			}
 		}
 
-		private static WalletModel _NewModel()
+		internal static WalletModel NewModel()
 		{
 			InitMain();
 			return new WalletModel(App.Singleton.AppPath, g_sHistoryFolderPath, g_sUserSchemasPath, g_sUserIconsPath);

@@ -1030,12 +1030,8 @@ namespace Galvira
 		private void OAuthActivity_OAuthResultEvent(object sender, OAuthResultEventArgs e)
 		{
 			Galvira.AppBase.App.Singleton.Logging.Message("StartActivity.OAuthActivity_OAuthResultEvent");
-			// Both handler registrations are removed so one auth result is handled once.
+			// The handler registration is removed so one auth result is handled once.
 			CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
-			if (CloudActivity.Cloud != null)
-			{
-				CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
-			}
 			Galvira.AppBase.App.Singleton.Logging.Message("OAuthResult = " + e.OAuthResult.ToString());
 			if (e.OAuthResult == Android.App.Result.Ok)
 			{

@@ -25,9 +25,9 @@ namespace Quatetec
     /// The container is rebuilt (CreateFile) once more than this many local entries are newer
     /// than their version in it.
     /// </summary>
-    public const int THRESHOLD = 10;
+    private const int THRESHOLD = 10;
 
-    public const string CONTAINER_EXTENSION = "spc";
+    private const string CONTAINER_EXTENSION = "spc";
     private const string CONTAINER_INFIX = "_container_";
 
     private KeychainInfo m_aKeychainInfo;
@@ -315,13 +315,6 @@ namespace Quatetec
         return null;
 
       string sDigits = sFileName.Substring(sPrefix.Length, sFileName.Length - sPrefix.Length - sSuffix.Length);
-      if (sDigits.Length == 0)
-        return null;
-      foreach (char c in sDigits)
-      {
-        if (c < '0' || c > '9')
-          return null;
-      }
       long nTimestamp;
       if (!long.TryParse(sDigits, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out nTimestamp))
         return null;
@@ -341,9 +334,7 @@ namespace Quatetec
     {
       if (t == DateTime.MinValue)
         return long.MinValue;
-      if (t.Kind == DateTimeKind.Local)
-        t = t.ToUniversalTime();
-      return new DateTimeOffset(DateTime.SpecifyKind(t, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
+      return new DateTimeOffset(TimeHelper.ToUtc(t)).ToUnixTimeMilliseconds();
     }
   }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using Galvira;
 using Galvira.AppBase;
 using Galvira.BotWallet;
-using Galvira.BranoRel.Model;
 using Galvira.SubFileSystem;
 
 namespace Quatetec
@@ -106,7 +105,7 @@ namespace Quatetec
           return;
         }
 
-        KeychainWallet aWallet = new KeychainWallet(_NewModel(), m_aKeychain);
+        KeychainWallet aWallet = new KeychainWallet(Main.NewModel(), m_aKeychain);
         Main.KeychainInfo = this;
         Main.MainState = new MainState(aWallet);
       }
@@ -219,20 +218,6 @@ namespace Quatetec
         if (m_aManager.ModifiedTimes != null)
           m_aManager.ModifiedTimes[sPath] = DateTime.MinValue;
       }
-    }
-
-    /// <summary>
-    /// The wallet model of a keychain, with the same folders Main uses for wallets: visit
-    /// history in local app data, user schemas and icons in app data.
-    /// </summary>
-    private static WalletModel _NewModel()
-    {
-      Main.InitMain();
-      string sHistoryFolderPath = Path.Combine(App.Singleton.LocalAppDataPath, "History");
-      Directory.CreateDirectory(sHistoryFolderPath);
-      return new WalletModel(App.Singleton.AppPath, sHistoryFolderPath,
-                             Path.Combine(App.Singleton.AppDataPath, "Schemas"),
-                             Path.Combine(App.Singleton.AppDataPath, "Icons"));
     }
 
     private static KeychainEx _NewKeychain(string sFilePath)

@@ -20,26 +20,20 @@ namespace CloudHost
                 return;
 
             // RPC endpoints take their argument as the JSON body, content endpoints in the
-            // Dropbox-API-Arg header (or the "arg" query parameter).
+            // Dropbox-API-Arg header.
             bool fContent = r.Host == "content.dropboxapi.com";
-            JsonElement aArg = _ParseJson(fContent ? (r.Header("Dropbox-API-Arg") ?? r.Query("arg")) : r.BodyText());
+            JsonElement aArg = _ParseJson(fContent ? r.Header("Dropbox-API-Arg") : r.BodyText());
             string sName = (_JsonString(aArg, "path") ?? "").TrimStart('/');
 
             switch (r.Path)
             {
                 case "/2/files/list_folder":
-                case "/2/files/list_folder/continue":
-                {
-                    string sNext;
-                    string[] vsPage = _Page(_FileNames(), _JsonString(aArg, "cursor"), int.MaxValue, out sNext);
                     r.Json(200, new Dictionary<string, object>
                     {
-                        ["entries"] = vsPage.Select(_DropboxMetadata).ToArray(),
-                        ["cursor"] = sNext ?? _FileNames().Length.ToString(),
-                        ["has_more"] = sNext != null,
+                        ["entries"] = _FileNames().Select(_DropboxMetadata).ToArray(),
+                        ["has_more"] = false,
                     });
                     return;
-                }
 
                 case "/2/files/upload":
                 {
@@ -60,7 +54,6 @@ namespace CloudHost
                         _DropboxError(r, 409, "path/not_found/");
                         return;
                     }
-                    r.AddHeader("Dropbox-API-Result", JsonSerializer.Serialize(_DropboxMetadata(sName)));
                     r.Bytes(200, System.IO.File.ReadAllBytes(_PathOf(sName)));
                     return;
 
@@ -92,7 +85,6 @@ namespace CloudHost
                 ["id"] = "id:" + _IdOf(sName),
                 ["client_modified"] = sModified,
                 ["server_modified"] = sModified,
-                ["rev"] = _Revision(sName).ToString("x9"),
                 ["size"] = _Size(sName),
                 ["is_downloadable"] = true,
             };

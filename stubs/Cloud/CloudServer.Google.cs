@@ -40,8 +40,6 @@ namespace CloudHost
                 _GoogleUpload(r, sName);
             else if (!fUpload && r.Method == "GET" && r.Query("alt") == "media")
                 r.Bytes(200, System.IO.File.ReadAllBytes(_PathOf(sName)));
-            else if (!fUpload && r.Method == "GET")
-                r.Json(200, _GoogleFile(sName));
             else if (!fUpload && r.Method == "DELETE")
             {
                 _DeleteFile(sName);
@@ -53,7 +51,7 @@ namespace CloudHost
 
         /// <summary>
         /// files.list. The app's files are seen only in the appDataFolder space. The query (q) may
-        /// join with "and": name = '...', 'appDataFolder' in parents, trashed = false.
+        /// name one file: name = '...'.
         /// </summary>
         private void _GoogleList(Req r)
         {
@@ -62,35 +60,21 @@ namespace CloudHost
             string sQuery = r.Query("q");
             if (!string.IsNullOrWhiteSpace(sQuery))
             {
-                foreach (string sTerm in Regex.Split(sQuery.Trim(), @"\s+and\s+"))
+                Match m = Regex.Match(sQuery.Trim(), @"^name\s*=\s*'((?:[^'\\]|\\.)*)'$");
+                if (!m.Success)
                 {
-                    Match m = Regex.Match(sTerm, @"^name\s*=\s*'((?:[^'\\]|\\.)*)'$");
-                    if (m.Success)
-                    {
-                        string sWanted = Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1");
-                        vsNames = vsNames.Where(s => s == sWanted);
-                    }
-                    else if (Regex.IsMatch(sTerm, @"^'appDataFolder'\s+in\s+parents$") || Regex.IsMatch(sTerm, @"^trashed\s*=\s*false$"))
-                        continue;
-                    else
-                    {
-                        _GoogleError(r, 400, "Invalid Value");
-                        return;
-                    }
+                    _GoogleError(r, 400, "Invalid Value");
+                    return;
                 }
+                string sWanted = Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1");
+                vsNames = vsNames.Where(s => s == sWanted);
             }
 
-            int nPageSize = int.TryParse(r.Query("pageSize"), out int n) ? n : 100;
-            string sNext;
-            string[] vsPage = _Page(vsNames.ToArray(), r.Query("pageToken"), nPageSize, out sNext);
-            Dictionary<string, object> aList = new Dictionary<string, object>
+            r.Json(200, new Dictionary<string, object>
             {
                 ["kind"] = "drive#fileList",
-                ["files"] = vsPage.Select(_GoogleFile).ToArray(),
-            };
-            if (sNext != null)
-                aList["nextPageToken"] = sNext;
-            r.Json(200, aList);
+                ["files"] = vsNames.Select(_GoogleFile).ToArray(),
+            });
         }
 
         /// <summary>
@@ -140,7 +124,6 @@ namespace CloudHost
                 ["parents"] = new string[] { "appDataFolder" },
                 ["size"] = _Size(sName).ToString(),
                 ["modifiedTime"] = _IsoTime(_Modified(sName)),
-                ["headRevisionId"] = _IdOf(sName) + "." + _Revision(sName),
             };
         }
 

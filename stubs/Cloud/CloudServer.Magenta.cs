@@ -3,7 +3,6 @@
 // folder's files, as CloudMagenta calls them.
 using System;
 using System.Collections.Generic;
-using System.Net;
 using System.Text;
 
 namespace CloudHost
@@ -11,8 +10,8 @@ namespace CloudHost
     public partial class CloudServer
     {
         /// <summary>The account id (ANID) and e-mail address the OCS user endpoint reports.</summary>
-        public const string MAGENTA_ANID = "120049010000000001234567";
-        public const string MAGENTA_EMAIL = "magenta.user@example.com";
+        private const string MAGENTA_ANID = "120049010000000001234567";
+        private const string MAGENTA_EMAIL = "magenta.user@example.com";
 
         private const string DAV_FILES = "/remote.php/dav/files/";
 
@@ -94,7 +93,7 @@ namespace CloudHost
                         }
                         return;
 
-                    case "PROPFIND":
+                    case "PROPFIND":        // Depth 1: the folder and its files
                         if (!fFolderExists)
                         {
                             r.Status(404);
@@ -102,10 +101,9 @@ namespace CloudHost
                         }
                         StringBuilder sb = new StringBuilder();
                         sb.Append(_DavFolderResponse(sFolderHref));
-                        if (r.Header("Depth") != "0")
-                            foreach (string sName in _FileNames())
-                                sb.Append(_DavFileResponse(sFolderHref, sName));
-                        _DavMultiStatus(r, sb.ToString());
+                        foreach (string sName in _FileNames())
+                            sb.Append(_DavFileResponse(sFolderHref, sName));
+                        r.Text(207, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<d:multistatus xmlns:d=\"DAV:\">" + sb + "</d:multistatus>", "application/xml");
                         return;
                 }
                 r.Status(405);
@@ -125,7 +123,6 @@ namespace CloudHost
                     bool fExisted = _Exists(sFile);
                     DateTime dtNow = _NowSeconds();
                     _WriteFile(sFile, r.Body(), dtNow);
-                    r.AddHeader("ETag", _DavETag(sFile));
                     r.AddHeader("Date", dtNow.ToString("r"));
                     r.Status(fExisted ? 204 : 201);
                     return;
@@ -135,30 +132,14 @@ namespace CloudHost
                     if (!_Exists(sFile))
                         r.Status(404);
                     else
-                    {
-                        r.AddHeader("ETag", _DavETag(sFile));
-                        r.AddHeader("Last-Modified", _Modified(sFile).ToString("r"));
                         r.Bytes(200, System.IO.File.ReadAllBytes(_PathOf(sFile)));
-                    }
                     return;
 
                 case "DELETE":
                     r.Status(_DeleteFile(sFile) ? 204 : 404);
                     return;
-
-                case "PROPFIND":
-                    if (!_Exists(sFile))
-                        r.Status(404);
-                    else
-                        _DavMultiStatus(r, _DavFileResponse(sFolderHref, sFile));
-                    return;
             }
             r.Status(405);
-        }
-
-        private string _DavETag(string sName)
-        {
-            return "\"" + _IdOf(sName) + "-" + _Revision(sName) + "\"";
         }
 
         private static string _DavFolderResponse(string sHref)
@@ -174,14 +155,8 @@ namespace CloudHost
                 + "<d:resourcetype/>"
                 + "<d:getlastmodified>" + _Modified(sName).ToString("r") + "</d:getlastmodified>"
                 + "<d:getcontentlength>" + _Size(sName) + "</d:getcontentlength>"
-                + "<d:getetag>" + WebUtility.HtmlEncode(_DavETag(sName)) + "</d:getetag>"
                 + "<d:getcontenttype>application/octet-stream</d:getcontenttype>"
                 + "</d:prop><d:status>HTTP/1.1 200 OK</d:status></d:propstat></d:response>";
-        }
-
-        private static void _DavMultiStatus(Req r, string sResponses)
-        {
-            r.Text(207, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<d:multistatus xmlns:d=\"DAV:\">" + sResponses + "</d:multistatus>", "application/xml");
         }
     }
 }

@@ -41,17 +41,11 @@ namespace CloudHost
             }
             string sRest = r.Path.Substring(ONEDRIVE_APPROOT.Length);
 
-            // GET approot/children: the listing, paged by @odata.nextLink.
+            // GET approot/children: the listing.
             if (sRest == "/children" && r.Method == "GET")
             {
-                if (_Bearer(r) == null)
-                    return;
-                string sNext;
-                string[] vsPage = _Page(_FileNames(), r.Query("$skiptoken"), int.MaxValue, out sNext);
-                Dictionary<string, object> aList = new Dictionary<string, object> { ["value"] = vsPage.Select(_OneDriveItem).ToArray() };
-                if (sNext != null)
-                    aList["@odata.nextLink"] = "https://api.onedrive.com" + ONEDRIVE_APPROOT + "/children?$skiptoken=" + sNext;
-                r.Json(200, aList);
+                if (_Bearer(r) != null)
+                    r.Json(200, new Dictionary<string, object> { ["value"] = _FileNames().Select(_OneDriveItem).ToArray() });
                 return;
             }
 
@@ -122,7 +116,6 @@ namespace CloudHost
                 ["id"] = _IdOf(sName),
                 ["name"] = sName,
                 ["size"] = _Size(sName),
-                ["eTag"] = "\"" + _IdOf(sName) + "." + _Revision(sName) + "\"",
                 ["lastModifiedDateTime"] = sModified,
                 ["file"] = new Dictionary<string, object> { ["mimeType"] = "application/octet-stream" },
                 ["fileSystemInfo"] = new Dictionary<string, object> { ["createdDateTime"] = sModified, ["lastModifiedDateTime"] = sModified },

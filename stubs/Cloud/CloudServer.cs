@@ -1,8 +1,8 @@
 // Stand-in of the cloud hosts the app calls: one HttpListener on 127.0.0.1 serves them all. The app's
 // "CloudServer" preference (Quatetec.Helper.WebHelper.CloudUri) sends https://<host>/<path>?<query> here as
 // <Url>/<host>/<path>?<query>; the first path segment names the host. Files of every service are the files
-// of one folder. Sign-in approves at once. This file: start/stop, routing, sign-in, tokens, the relay,
-// the probe; the file endpoints are in CloudServer.<Service>.cs, SNTP in SntpResponder.cs.
+// of one folder. Sign-in approves at once. This file: start/stop, routing, sign-in, tokens, the probe;
+// the file endpoints are in CloudServer.<Service>.cs, SNTP in SntpResponder.cs.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -13,41 +13,29 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace CloudHost
 {
-    public partial class CloudServer : IDisposable
+    public partial class CloudServer
     {
+        /// <summary>expires_in of issued access tokens.</summary>
+        private const int TOKEN_LIFETIME_SECONDS = 3600;
+
         private HttpListener m_aListener;
         private SntpResponder m_aSntp;
         private readonly object m_aLock = new object();
-        private readonly List<string> m_vRequests = new List<string>();
 
         // Issued authorization codes: code -> (redirect_uri, PKCE challenge, scope).
         private readonly Dictionary<string, string[]> m_aCodes = new Dictionary<string, string[]>();
-        // The vendor relay's saved redirects: installation guid -> query of the redirect.
-        private readonly Dictionary<string, string> m_aRelay = new Dictionary<string, string>();
-        // Write count per file name, the files' revision.
-        private readonly Dictionary<string, int> m_aRevisions = new Dictionary<string, int>();
 
         /// <summary>Base URL for the app's "CloudServer" preference, e.g. http://127.0.0.1:5000.</summary>
         public string Url { get; private set; }
+        /// <summary>The HTTP server's TCP port; the SNTP responder answers on the same number over UDP.</summary>
         public int Port { get; private set; }
         /// <summary>The folder whose files every service lists, uploads, downloads and deletes.</summary>
         public string Folder { get; private set; }
-        /// <summary>UDP port of the SNTP responder: the HTTP port's number.</summary>
-        public int NtpPort { get { return Port; } }
-        /// <summary>Added to the time the SNTP responder reports.</summary>
-        public TimeSpan TimeOffset { get { return m_aSntp.Offset; } set { m_aSntp.Offset = value; } }
-        /// <summary>expires_in of issued access tokens.</summary>
-        public int TokenLifetimeSeconds { get; set; } = 3600;
-        /// <summary>Most entries in one page of a listing; the services page on.</summary>
-        public int PageSize { get; set; } = 1000;
-        /// <summary>Every request served, as "METHOD host/path?query".</summary>
-        public string[] Requests { get { lock (m_vRequests) return m_vRequests.ToArray(); } }
-        /// <summary>Each request as it is served (on a worker thread).</summary>
+        /// <summary>Each request as it is served (on a worker thread), as "METHOD host/path?query".</summary>
         public event Action<string> RequestServed;
 
         public void Start(string sFolder, int nPort = 0)
@@ -93,11 +81,6 @@ namespace CloudHost
             }
         }
 
-        public void Dispose()
-        {
-            Stop();
-        }
-
         private static int _FreeTcpPort()
         {
             TcpListener aTcp = new TcpListener(IPAddress.Loopback, 0);
@@ -128,8 +111,6 @@ namespace CloudHost
         private void _Handle(Req r)
         {
             string sLine = r.Method + " " + r.Host + r.Path + (r.QueryString != "" ? "?" + r.QueryString : "");
-            lock (m_vRequests)
-                m_vRequests.Add(sLine);
             try
             {
                 _Route(r);
@@ -151,11 +132,10 @@ namespace CloudHost
             {
                 // Sign-in pages and token endpoints
                 case "www.dropbox.com":                     // /oauth2/authorize
-                case "login.live.com":                      // /oauth20_authorize.srf, /oauth20_token.srf, /oauth20_logout.srf
+                case "login.live.com":                      // /oauth20_authorize.srf, /oauth20_token.srf
                 case "accounts.login.idm.telekom.com":      // /oauth2/auth, /oauth2/tokens
-                case "www.magentacloud.de":                 // /oauth2/token
                 case "accounts.google.com":                 // /o/oauth2/v2/auth
-                case "oauth2.googleapis.com":               // /token, /revoke
+                case "oauth2.googleapis.com":               // /token
                     _OAuth(r);
                     return;
 
@@ -181,11 +161,6 @@ namespace CloudHost
                 case "www.googleapis.com":
                     _Google(r);
                     return;
-
-                case "vendor.example":                      // /scripts/products/<prodid>/extauth/index.php
-                case "quatetec.com":                        // /scripts/products/<prodid>/extauth/TelekomCloud.php
-                    _Relay(r);
-                    return;
             }
 
             // Any other host: the online probe (http://google.com) and the pages of the web view.
@@ -208,8 +183,6 @@ namespace CloudHost
                 _Authorize(r);
             else if ((sLast == "token" || sLast == "tokens" || sLast == "oauth20_token.srf") && r.Method == "POST")
                 _Token(r);
-            else if (sLast == "oauth20_logout.srf" || sLast == "revoke")
-                r.Text(200, "");
             else
                 r.Status(404);
         }
@@ -280,7 +253,7 @@ namespace CloudHost
             {
                 ["access_token"] = _NewSecret("at"),
                 ["token_type"] = "bearer",
-                ["expires_in"] = TokenLifetimeSeconds,
+                ["expires_in"] = TOKEN_LIFETIME_SECONDS,
                 ["scope"] = sScope ?? "",
             };
             if (fNewRefreshToken)
@@ -312,37 +285,6 @@ namespace CloudHost
         }
 
         //=========================================================================================
-        // The vendor's relay: the sign-in page's redirect lands on action=save (code and state in the
-        // query), the app may fetch it by installation guid with action=get and clear it with reset.
-
-        private void _Relay(Req r)
-        {
-            string sGuid = r.Query("guid") ?? "";
-            switch (r.Query("action"))
-            {
-                case "save":
-                    lock (m_aLock)
-                        m_aRelay[sGuid] = r.QueryString;
-                    r.Text(200, "<html><body>Authorization received. Return to the app.</body></html>", "text/html");
-                    return;
-
-                case "get":
-                    string sSaved;
-                    lock (m_aLock)
-                        m_aRelay.TryGetValue(sGuid, out sSaved);
-                    r.Text(200, sSaved ?? "");
-                    return;
-
-                case "reset":
-                    lock (m_aLock)
-                        m_aRelay.Remove(sGuid);
-                    r.Text(200, "OK");
-                    return;
-            }
-            r.Status(400);
-        }
-
-        //=========================================================================================
         // The folder's files
 
         private string[] _FileNames()
@@ -369,10 +311,8 @@ namespace CloudHost
             string sPath = _PathOf(sName);
             lock (m_aLock)
             {
-                bool fExisted = File.Exists(sPath);
                 File.WriteAllBytes(sPath, vbData);
                 File.SetLastWriteTimeUtc(sPath, dtModifiedUtc);
-                m_aRevisions[sName] = m_aRevisions.TryGetValue(sName, out int n) ? n + 1 : (fExisted ? 2 : 1);
             }
         }
 
@@ -398,13 +338,6 @@ namespace CloudHost
             return new FileInfo(_PathOf(sName)).Length;
         }
 
-        /// <summary>Counts the writes of a name through this server; a file found in the folder at start is revision 1.</summary>
-        private int _Revision(string sName)
-        {
-            lock (m_aLock)
-                return m_aRevisions.TryGetValue(sName, out int n) ? n : 1;
-        }
-
         /// <summary>The stable id of a file: its name, base64url.</summary>
         private static string _IdOf(string sName)
         {
@@ -422,15 +355,6 @@ namespace CloudHost
             {
                 return null;
             }
-        }
-
-        /// <summary>One page of a listing: the entries from the offset sToken (null: 0); sNext is null on the last page.</summary>
-        private T[] _Page<T>(T[] vAll, string sToken, int nPageSize, out string sNext)
-        {
-            int nStart = int.TryParse(sToken, out int n) ? n : 0;
-            int nCount = Math.Max(1, Math.Min(nPageSize, PageSize));
-            sNext = nStart + nCount < vAll.Length ? (nStart + nCount).ToString() : null;
-            return vAll.Skip(nStart).Take(nCount).ToArray();
         }
 
         private static string _IsoTime(DateTime dtUtc, bool fMilliseconds = true)

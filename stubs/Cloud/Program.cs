@@ -22,7 +22,7 @@ namespace CloudHost
 
             Console.WriteLine("CloudServer=" + aServer.Url);
             Console.WriteLine("Folder: " + aServer.Folder);
-            Console.WriteLine("SNTP: udp 127.0.0.1:" + aServer.NtpPort);
+            Console.WriteLine("SNTP: udp 127.0.0.1:" + aServer.Port);
             Console.WriteLine("Ctrl+C stops.");
 
             ManualResetEventSlim aStop = new ManualResetEventSlim();

@@ -11,9 +11,6 @@ namespace CloudHost
     {
         private UdpClient m_aUdp;
 
-        /// <summary>Added to the clock of this machine in the answers.</summary>
-        public TimeSpan Offset { get; set; }
-
         public void Start(int nPort)
         {
             m_aUdp = new UdpClient(new IPEndPoint(IPAddress.Loopback, nPort));
@@ -51,7 +48,7 @@ namespace CloudHost
                 if (vbRequest.Length < 48 || (vbRequest[0] & 0x07) != 3)
                     continue;       // client requests (mode 3) only
 
-                DateTime dtNow = DateTime.UtcNow + Offset;
+                DateTime dtNow = DateTime.UtcNow;
                 byte[] vbReply = new byte[48];
                 vbReply[0] = (byte)((vbRequest[0] & 0x38) | 4);     // LI 0, the client's version, mode 4 (server)
                 vbReply[1] = 1;                                     // stratum 1: a reference clock

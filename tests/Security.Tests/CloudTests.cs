@@ -63,11 +63,7 @@ namespace Security.Tests
         /// <summary>Opens the keychain of the list's first row and its Passwords category.</summary>
         private static void LogInAndShowPasswords(string password)
         {
-            Do(() => Device.PickRow("list", 0));
-            Device.WaitFor(() => Device.Find("PasswordEditText") != null); // an outdated keychain is pulled first
-            Device.Type("PasswordEditText", password);
-            Device.Tap("OKButton");
-            Device.WaitFor(() => Device.TopActivity?.GetType().Name == "MainActivity");
+            LogIn(0, password);
             Do(() => Device.PickRow("list", 3));
         }
 
@@ -142,11 +138,7 @@ namespace Security.Tests
                 File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
                 File.Copy(file, Path.Combine(m_cloudDir, Path.GetFileName(file)), true);
             }
-            Keychain cloud = new Keychain();
-            cloud.Create();
-            cloud.FullPath = Path.Combine(m_cloudDir, "Private.spm");
-            cloud.SetPassword("pw1");
-            Assert.Equal(0, cloud.Open());
+            Keychain cloud = KeychainMaker.Open(m_cloudDir, "Private", "pw1");
             cloud.GetEntry("Mail").SetData("username", "anna.cloud");
             cloud.GetEntry("Mail").Save();
             cloud.Close();

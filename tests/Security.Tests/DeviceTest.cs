@@ -32,6 +32,26 @@ namespace Security.Tests
 
         protected static string Screen => Device.Dump();
 
+        /// <summary>Picks the keychain of the start list's row and opens it with its master password.</summary>
+        protected static void LogIn(int row, string password)
+        {
+            Do(() => Device.PickRow("list", row));
+            EnterPassword(password);
+        }
+
+        /// <summary>
+        /// Types the master password on the login screen (which comes only after an outdated keychain is pulled
+        /// from the cloud) and waits until the keychain shows its folders.
+        /// </summary>
+        protected static void EnterPassword(string password)
+        {
+            Device.WaitFor(() => Device.Find("PasswordEditText") != null);
+            Device.Type("PasswordEditText", password);
+            Device.Tap("OKButton");
+            Device.WaitFor(() => Device.TopActivity is Galvira.BotWallet.MainActivity);
+            Device.Idle();
+        }
+
         public virtual void Dispose()
         {
             Device.Stop();

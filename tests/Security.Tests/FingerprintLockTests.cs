@@ -14,10 +14,7 @@ namespace Security.Tests
         {
             KeychainMaker.Make(Documents, "Private", "pw1", ("Mail", KeychainMaker.Login("anna", "s3cret")));
             Start();
-            Do(() => Device.PickRow("list", 0));
-            Device.Type("PasswordEditText", "pw1");
-            Device.Tap("OKButton");
-            Device.WaitFor(() => Shows("MainActivity"));
+            LogIn(0, "pw1");
         }
 
         [Fact]

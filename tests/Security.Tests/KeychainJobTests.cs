@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Android.Widget;
 using AndroidHost;
-using Galvira.BotWallet;
 using Xunit;
 using static Quatetec.Encryption.Keychain;
 
@@ -33,15 +32,6 @@ namespace Security.Tests
         {
             data[key] = value;
             return data;
-        }
-
-        static void LogIn(int row, string password)
-        {
-            Do(() => Device.PickRow("list", row));
-            Do(() => Device.Type("PasswordEditText", password));
-            Do(() => Device.Tap("OKButton"));
-            Device.WaitFor(() => Device.TopActivity is MainActivity);
-            Device.Idle();
         }
 
         static string Title => Device.TopActivity.Title;
@@ -95,14 +85,12 @@ namespace Security.Tests
             Start();
 
             Assert.Equal("Enter the password of Work", Text("loginTitleSubTextView"));
-            Do(() => Device.Type("PasswordEditText", "pw2"));
-            Do(() => Device.Tap("OKButton"));
-            Device.WaitFor(() => Device.TopActivity is MainActivity);
+            EnterPassword("pw2");
             Assert.Equal("Work", Title);
         }
 
         [Fact]
-        public void BrowseFoldersAndCategoriesUpAndBack()
+        public void BrowseFoldersAndCategoriesUpAndBackAndWalkACategorysRecords()
         {
             Start();
             LogIn(PRIVATE, "pw1");
@@ -115,6 +103,16 @@ namespace Security.Tests
             Assert.Contains("\"Mail\"", Screen);
             Assert.Contains("\"Shop\"", Screen);
             Assert.DoesNotContain("\"Bank\"", Screen);
+
+            // Prev and next walk the category's records only.
+            Do(() => Device.PickRow("list", 0));
+            Assert.Equal("Mail", Title);
+            Do(() => Device.Tap("rightArrowImageButton"));
+            Assert.Equal("Shop", Title);
+            Do(() => Device.Tap("leftArrowImageButton"));
+            Assert.Equal("Mail", Title);
+            Do(() => Device.Back());
+            Assert.Equal("Online", Title);
 
             Do(() => Device.ChooseMenuItem("home"));
             Assert.Equal("Categories", Title);
@@ -191,22 +189,6 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void PrevAndNextWalkACategoryFolder()
-        {
-            Start();
-            LogIn(PRIVATE, "pw1");
-            Do(() => Device.PickRow("list", CATEGORIES));
-            Do(() => Device.PickRow("list", 1));
-            Do(() => Device.PickRow("list", 0));
-            Assert.Equal("Mail", Title);
-
-            Do(() => Device.Tap("rightArrowImageButton"));
-            Assert.Equal("Shop", Title);
-            Do(() => Device.Tap("leftArrowImageButton"));
-            Assert.Equal("Mail", Title);
-        }
-
-        [Fact]
         public void AddEditAndDeleteAreSavedAndSeenAfterLoggingInAgain()
         {
             Start();
@@ -237,9 +219,7 @@ namespace Security.Tests
 
             Device.Stop();
             Start();
-            Do(() => Device.Type("PasswordEditText", "pw1"));
-            Do(() => Device.Tap("OKButton"));
-            Device.WaitFor(() => Device.TopActivity is MainActivity);
+            EnterPassword("pw1");
             Do(() => Device.PickRow("list", PASSWORDS));
             Assert.DoesNotContain("\"Bank\"", Screen);
             Do(() => Device.PickRow("list", 0));

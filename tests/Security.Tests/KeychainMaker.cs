@@ -48,6 +48,17 @@ namespace Security.Tests
             file.Write(System.BitConverter.GetBytes(2), 0, 4);
         }
 
+        /// <summary>Opens the keychain &lt;name&gt;.spm of the folder with the password (no entries with a wrong one).</summary>
+        public static Keychain Open(string folder, string name, string password)
+        {
+            Keychain keychain = new Keychain();
+            keychain.Create();
+            keychain.FullPath = Path.Combine(folder, name + ".spm");
+            keychain.SetPassword(password);
+            keychain.Open();
+            return keychain;
+        }
+
         public static Dictionary<string, string> Login(string user, string password, string url = "")
         {
             return new Dictionary<string, string> { { "username", user }, { "password", password }, { "url", url } };

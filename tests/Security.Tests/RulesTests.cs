@@ -49,15 +49,7 @@ namespace Security.Tests
             Assert.Equal("1", Open("new").GetEntry("Mail").GetData("password"));
         }
 
-        private Keychain Open(string password)
-        {
-            Keychain keychain = new Keychain();
-            keychain.Create();
-            keychain.FullPath = Path.Combine(m_folder, "Vault.spm");
-            keychain.SetPassword(password);
-            keychain.Open();
-            return keychain;
-        }
+        private Keychain Open(string password) => KeychainMaker.Open(m_folder, "Vault", password);
 
         [Fact]
         public void ADamagedWalletFileIsReportedAndNotOpened()

@@ -90,10 +90,7 @@ namespace Security.Tests
                 ("Local", KeychainMaker.Login("anna", "it's\\me", site + "/login")),
                 ("Moved", KeychainMaker.Login("bob", "hunter2", site + "/moved")));
             Start();
-            Do(() => Device.PickRow("list", 0));
-            Do(() => Device.Type("PasswordEditText", "pw1"));
-            Device.Tap("OKButton");
-            Device.WaitFor(() => Device.TopActivity is MainActivity);
+            LogIn(0, "pw1");
             Do(() => Device.PickRow("list", RowOf(o => o is WalletFolder f && f.GetAllObjects(false).Any(r => r.Name == "Local"))));
 
             // From the preview: the web view action of the address field.

@@ -20,10 +20,6 @@ namespace Galvira.Crypto
 
 		private byte[] m_vbPassword = new byte[0];
 
-		public CrySimpleCrypt()
-		{
-		}
-
 		/// <summary>
 		/// Sets the password for the following Encrypt and Decrypt calls. Null counts as empty.
 		/// </summary>

@@ -37,10 +37,6 @@ namespace Galvira.SubFileSystem
     bool m_fOpen;
     bool m_fDirty;
 
-    public SubFile()
-    {
-    }
-
     #region Properties
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using Galvira.Util;
 
 namespace Galvira.SubFileSystem
 {
@@ -36,11 +37,7 @@ namespace Galvira.SubFileSystem
     /// </summary>
     public static int ConvertDateTime(DateTime tDateTime)
     {
-      if (tDateTime.Kind == DateTimeKind.Local)
-      {
-        tDateTime = tDateTime.ToUniversalTime();
-      }
-      return (int)(DateTime.SpecifyKind(tDateTime, DateTimeKind.Utc) - g_tEpoch).TotalSeconds;
+      return (int)(TimeHelper.ToUtc(tDateTime) - g_tEpoch).TotalSeconds;
     }
   }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Galvira.AppBase;
+using Quatetec.Helper;
 
 namespace Galvira.Util
 {
@@ -48,7 +49,7 @@ namespace Galvira.Util
 			{
 				lock (m_aLock)
 				{
-					DateTime tUTC = _ToUtc(value);
+					DateTime tUTC = TimeHelper.ToUtc(value);
 					if (tUTC == DateTime.MinValue)
 					{
 						m_fDirty |= m_vTimes.Remove(sFilePath);
@@ -67,7 +68,7 @@ namespace Galvira.Util
 					CloudFile aCloudFile;
 					bool fFromCloud = m_vCloudFiles != null &&
 						m_vCloudFiles.TryGetValue(Path.GetFileName(sFilePath), out aCloudFile) &&
-						aCloudFile != null && _ToUtc(aCloudFile.Modified) == tUTC;
+						aCloudFile != null && TimeHelper.ToUtc(aCloudFile.Modified) == tUTC;
 					if (fFromCloud)
 						m_fDirty |= m_vLocalSaves.Remove(sFilePath);
 					else
@@ -159,26 +160,9 @@ namespace Galvira.Util
 			}
 		}
 
-		private static DateTime _ToUtc(DateTime t)
-		{
-			if (t.Kind == DateTimeKind.Local)
-				t = t.ToUniversalTime();
-			return DateTime.SpecifyKind(t, DateTimeKind.Utc);
-		}
-
 		private static string _Quote(string s)
 		{
-			StringBuilder sb = new StringBuilder("\"");
-			foreach (char c in s)
-			{
-				if (c == '"' || c == '\\')
-					sb.Append('\\').Append(c);
-				else if (c < ' ')
-					sb.Append("\\u").Append(((int)c).ToString("x4"));
-				else
-					sb.Append(c);
-			}
-			return sb.Append('"').ToString();
+			return "\"" + WebHelper.JsonEscapeString(s) + "\"";
 		}
 	}
 }

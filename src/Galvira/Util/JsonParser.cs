@@ -79,10 +79,7 @@ namespace Galvira.Util
 		/// </summary>
 		public static string DateTimeToString(DateTime dt, bool fMilliseconds)
 		{
-			if (dt.Kind == DateTimeKind.Local)
-				dt = dt.ToUniversalTime();
-
-			return dt.ToString(fMilliseconds ? "yyyy-MM-dd'T'HH:mm:ss.fff'Z'" : "yyyy-MM-dd'T'HH:mm:ss'Z'",
+			return TimeHelper.ToUtc(dt).ToString(fMilliseconds ? "yyyy-MM-dd'T'HH:mm:ss.fff'Z'" : "yyyy-MM-dd'T'HH:mm:ss'Z'",
 				CultureInfo.InvariantCulture);
 		}
 

@@ -13,5 +13,15 @@ namespace Galvira.Util
             DateTime dtUtc = DateTimeOffset.FromUnixTimeSeconds(nUnixSeconds).UtcDateTime;
             return fLocalTime ? dtUtc.ToLocalTime() : dtUtc;
         }
+
+        /// <summary>
+        /// The time in UTC: a local time is converted, an unspecified one is taken as UTC.
+        /// </summary>
+        public static DateTime ToUtc(DateTime t)
+        {
+            if (t.Kind == DateTimeKind.Local)
+                t = t.ToUniversalTime();
+            return DateTime.SpecifyKind(t, DateTimeKind.Utc);
+        }
     }
 }

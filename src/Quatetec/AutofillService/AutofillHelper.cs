@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Android.Content;
 using Android.Service.Autofill;
@@ -11,16 +10,12 @@ namespace Quatetec.AutofillService
     {
         /// <summary>
         /// A response with one dataset per entry that fills a view of the form; null when none does.
-        /// fDatasetAuth (each dataset behind its own unlock) is not offered: the service already locks
-        /// the whole response behind AutofillStartActivity.
+        /// fDatasetAuth (each dataset behind its own unlock) is not offered and is ignored: the service
+        /// already locks the whole response behind AutofillStartActivity.
         /// </summary>
         public static FillResponse NewResponse(Context aContext, bool fDatasetAuth, AutofillFieldMetadataCollection aAutofillFields,
             Dictionary<string, FilledAutofillFieldCollection> vClientFormDataMap)
         {
-            if (fDatasetAuth)
-            {
-                throw new NotSupportedException("dataset authentication");
-            }
             if (vClientFormDataMap == null)
             {
                 return null;
