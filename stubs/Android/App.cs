@@ -50,7 +50,6 @@ namespace Android.App
             void OnActivityResumed(Activity activity);
             void OnActivityPaused(Activity activity);
             void OnActivityStopped(Activity activity);
-            void OnActivitySaveInstanceState(Activity activity, Bundle outState);
             void OnActivityDestroyed(Activity activity);
         }
     }
@@ -118,7 +117,7 @@ namespace Android.App
         {
             if (m_optionsMenu == null)
             {
-                var m = new Menu(this, false);
+                var m = new Menu(false);
                 if (!OnCreateOptionsMenu(m)) return null;
                 m_optionsMenu = m;
             }
@@ -139,6 +138,13 @@ namespace Android.App
         internal void PerformStop() => Dispatch(State.Stopped, OnStop, c => c.OnActivityStopped(this));
         internal void PerformDestroy() => Dispatch(State.Destroyed, OnDestroy, c => c.OnActivityDestroyed(this));
         internal void CallNewIntent(Intent intent) => OnNewIntent(intent);
+
+        /// <summary>Out of sight: paused, then stopped.</summary>
+        internal void PerformHide()
+        {
+            if (m_state == State.Resumed) PerformPause();
+            if (m_state == State.Paused) PerformStop();
+        }
 
         /// <summary>Back on top: pending results, then OnRestart/OnStart when stopped, then OnResume.</summary>
         internal void BringBack()
@@ -273,8 +279,7 @@ namespace Android.App
 
         internal virtual void PickItem(int index)
         {
-            AdapterView list = ContentList ?? throw new InvalidOperationException("the dialog has no items");
-            list.PerformItemClick(list.RowView(index), index, list.RawAdapter.GetItemId(index));
+            (ContentList ?? throw new InvalidOperationException("the dialog has no items")).ClickRow(index);
         }
     }
 
@@ -410,7 +415,7 @@ namespace Android.App
     }
 
     [Flags]
-    public enum PendingIntentFlags { CancelCurrent = 0x10000000, Mutable = 0x2000000 }
+    public enum PendingIntentFlags { CancelCurrent = 0x10000000 }
 
     public sealed class PendingIntent : Java.Lang.Object
     {

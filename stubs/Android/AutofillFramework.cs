@@ -17,10 +17,8 @@ namespace Android.Content
 {
     public sealed class ComponentName : Java.Lang.Object
     {
-        public ComponentName(string pkg, string cls) { PackageName = pkg; ClassName = cls; }
+        internal ComponentName(string pkg) { PackageName = pkg; }
         public string PackageName { get; }
-        public string ClassName { get; }
-        public override string ToString() => PackageName + "/" + ClassName;
     }
 }
 
@@ -79,8 +77,6 @@ namespace Android.App.Assist
             internal string[] AutofillHints;
 
             public AutofillId AutofillId { get; internal set; }
-            /// <summary>The resource id name of the view ("username"); null for a node without an id.</summary>
-            public string IdEntry { get; internal set; }
             /// <summary>The domain of the web page the node shows; null outside a web view.</summary>
             public string WebDomain { get; internal set; }
             public bool IsFocused { get; internal set; }
@@ -106,7 +102,6 @@ namespace Android.Views.Autofill
     {
         AutofillValue(string text) { TextValue = text; }
         public static AutofillValue ForText(string value) => value == null ? null : new AutofillValue(value);
-        public bool IsText => true;
         public string TextValue { get; }
     }
 }
@@ -118,9 +113,7 @@ namespace Android.Widget
     {
         internal readonly Dictionary<int, string> Texts = new Dictionary<int, string>();
 
-        public RemoteViews(string packageName, int layoutId) { Package = packageName; LayoutId = layoutId; }
-        public string Package { get; }
-        public int LayoutId { get; }
+        public RemoteViews(string packageName, int layoutId) { }
 
         public void SetTextViewText(int viewId, string text) => Texts[viewId] = text;
     }
@@ -139,15 +132,13 @@ namespace Android.Service.Autofill
 
     public sealed class FillContext : Java.Lang.Object
     {
-        internal FillContext(int requestId, AssistStructure structure) { RequestId = requestId; Structure = structure; }
-        public int RequestId { get; }
+        internal FillContext(AssistStructure structure) { Structure = structure; }
         public AssistStructure Structure { get; }
     }
 
     public sealed class FillRequest : Java.Lang.Object
     {
-        internal FillRequest(int id, IList<FillContext> contexts) { Id = id; FillContexts = contexts; }
-        public int Id { get; }
+        internal FillRequest(IList<FillContext> contexts) { FillContexts = contexts; }
         /// <summary>The forms of the session so far, the current one last.</summary>
         public IList<FillContext> FillContexts { get; }
     }
@@ -156,18 +147,15 @@ namespace Android.Service.Autofill
     public sealed class FillCallback : Java.Lang.Object
     {
         readonly Action<FillResponse> m_success;
-        readonly Action<string> m_failure;
         bool m_called;
 
-        internal FillCallback(Action<FillResponse> success, Action<string> failure) { m_success = success; m_failure = failure; }
+        internal FillCallback(Action<FillResponse> success) { m_success = success; }
 
-        public void OnSuccess(FillResponse response) { Once(); m_success(response); }
-        public void OnFailure(string message) { Once(); m_failure(message); }
-
-        void Once()
+        public void OnSuccess(FillResponse response)
         {
             if (m_called) throw new InvalidOperationException("already called");
             m_called = true;
+            m_success(response);
         }
     }
 
@@ -179,7 +167,6 @@ namespace Android.Service.Autofill
     public sealed class SaveCallback : Java.Lang.Object
     {
         internal SaveCallback() { }
-        public void OnSuccess() { }
         public void OnFailure(string message) { }
     }
 

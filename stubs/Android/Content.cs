@@ -93,10 +93,9 @@ namespace Android.Content
         public string Action { get; set; }
         public Android.Net.Uri Data { get; set; }
         public string DataString => Data?.ToString();
-        public ActivityFlags Flags { get; set; }
 
         public Intent SetAction(string action) { Action = action; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
+        public Intent SetFlags(ActivityFlags flags) => this;
         public Intent PutExtra(string name, string value) { m_extras[name] = value; return this; }
         public Intent PutExtra(string name, Android.OS.IParcelable value) { m_extras[name] = value; return this; }
         public string GetStringExtra(string name) => m_extras.TryGetValue(name, out object v) ? v as string : null;
@@ -222,7 +221,7 @@ namespace Android.Content.PM
 
     public enum LaunchMode { Multiple = 0, SingleTask = 2 }
 
-    public enum Permission { Denied = -1, Granted = 0 }
+    public enum Permission { Granted = 0 }
 
     [Flags]
     public enum PackageInfoFlags { None = 0 }
@@ -235,15 +234,7 @@ namespace Android.Content.PM
     public class PackageManager : Java.Lang.Object
     {
         /// <summary>An attribute of &lt;output&gt;/AndroidManifest.xml's root (package, android:versionName), if the file is there.</summary>
-        internal static string Manifest(string attribute)
-        {
-            string file = ResTable.Match(Device.ResourceRoot, "AndroidManifest.xml", false);
-            if (file == null) return null;
-            var doc = new XmlDocument();
-            doc.Load(file);
-            XmlAttribute a = doc.DocumentElement.Attributes[attribute];
-            return a == null ? null : a.Value;
-        }
+        internal static string Manifest(string attribute) => Device.AndroidManifest()?.DocumentElement.Attributes[attribute]?.Value;
 
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {

@@ -17,7 +17,6 @@ namespace AndroidHost
 {
     public static partial class Device
     {
-        static int s_autofillRequestId;
         static AssistStructure s_autofillForm;
         static Activity s_autofillActivity;
         static Application s_autofillApplication;
@@ -47,32 +46,23 @@ namespace AndroidHost
             bool web = packageOrWebDomain.Contains("://");
             string package = web ? "com.android.chrome" : packageOrWebDomain;
             var root = new AssistStructure.ViewNode { WebDomain = web ? new Uri(packageOrWebDomain).Host : null };
-            root.Children.Add(new AssistStructure.ViewNode
-            {
-                AutofillId = new AutofillId(1), IdEntry = web ? null : "username", AutofillHints = new[] { "username" }, IsFocused = true
-            });
-            root.Children.Add(new AssistStructure.ViewNode
-            {
-                AutofillId = new AutofillId(2), IdEntry = web ? null : "password", AutofillHints = new[] { "password" }
-            });
-            var form = new AssistStructure(new ComponentName(package, package + ".LoginActivity"), new AssistStructure.WindowNode(root));
+            root.Children.Add(new AssistStructure.ViewNode { AutofillId = new AutofillId(1), AutofillHints = new[] { "username" }, IsFocused = true });
+            root.Children.Add(new AssistStructure.ViewNode { AutofillId = new AutofillId(2), AutofillHints = new[] { "password" } });
+            var form = new AssistStructure(new ComponentName(package), new AssistStructure.WindowNode(root));
             s_autofillForm = form;
             s_autofillActivity = null;
 
             var service = (AutofillService)Activator.CreateInstance(serviceType, true);
             service.OnCreate();
             FillResponse response = null;
-            string failure = null;
             bool answered = false;
-            var request = new FillRequest(++s_autofillRequestId, new List<FillContext> { new FillContext(s_autofillRequestId, form) });
-            service.OnFillRequest(request, new CancellationSignal(), new FillCallback(
-                r => { response = r; answered = true; }, m => { failure = m; answered = true; }));
+            var request = new FillRequest(new List<FillContext> { new FillContext(form) });
+            service.OnFillRequest(request, new CancellationSignal(), new FillCallback(r => { response = r; answered = true; }));
             WaitFor(() => answered, 10000);
             service.OnDestroy();
 
             var sb = new StringBuilder("autofill request for ")
                 .AppendLine(web ? root.WebDomain + " (in " + package + ")" : package);
-            if (failure != null) return sb.Append("failed: ").Append(failure).ToString();
             if (response == null) return sb.Append("no response").ToString();
             Describe(sb, response);
             if (response.Authentication == null) return sb.ToString().TrimEnd();

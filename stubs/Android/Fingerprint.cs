@@ -18,7 +18,7 @@ namespace Android.Hardware.Fingerprints
     /// <summary>The error codes of FingerprintManager.AuthenticationCallback.OnAuthenticationError (platform values).</summary>
     public enum FingerprintState
     {
-        ErrorHwUnavailable = 1, ErrorCanceled = 5, ErrorLockout = 7, ErrorUserCanceled = 10
+        ErrorCanceled = 5, ErrorLockout = 7, ErrorUserCanceled = 10
     }
 
     [Flags]
@@ -38,19 +38,17 @@ namespace Android.Hardware.Fingerprints
             AuthenticationCallback callback, Handler handler)
         {
             if (cancel != null && cancel.IsCanceled) return;
-            FingerprintSensor.Listen(new FingerprintSensor.Scan(crypto, callback), cancel);
+            FingerprintSensor.Listen(new FingerprintSensor.Scan(callback), cancel);
         }
 
         public class CryptoObject : Java.Lang.Object
         {
-            public CryptoObject(Cipher cipher) { Cipher = cipher; }
-            public Cipher Cipher { get; }
+            public CryptoObject(Cipher cipher) { }
         }
 
         public class AuthenticationResult : Java.Lang.Object
         {
-            internal AuthenticationResult(CryptoObject crypto) { CryptoObject = crypto; }
-            public CryptoObject CryptoObject { get; }
+            internal AuthenticationResult() { }
         }
 
         public abstract class AuthenticationCallback : Java.Lang.Object
@@ -58,18 +56,17 @@ namespace Android.Hardware.Fingerprints
             public virtual void OnAuthenticationSucceeded(AuthenticationResult result) { }
             public virtual void OnAuthenticationFailed() { }
             public virtual void OnAuthenticationError(FingerprintState errorCode, Java.Lang.ICharSequence errString) { }
-            public virtual void OnAuthenticationHelp(FingerprintState helpCode, Java.Lang.ICharSequence helpString) { }
         }
     }
 
     /// <summary>The sensor's state for the running device (reset when AndroidHost.Device starts another application).</summary>
     internal static class FingerprintSensor
     {
+        /// <summary>One Authenticate call (a callback may listen again).</summary>
         internal sealed class Scan
         {
-            internal readonly FingerprintManager.CryptoObject Crypto;
             internal readonly FingerprintManager.AuthenticationCallback Callback;
-            internal Scan(FingerprintManager.CryptoObject crypto, FingerprintManager.AuthenticationCallback callback) { Crypto = crypto; Callback = callback; }
+            internal Scan(FingerprintManager.AuthenticationCallback callback) { Callback = callback; }
         }
 
         const int MaxFailedAttempts = 5;
@@ -93,17 +90,17 @@ namespace Android.Hardware.Fingerprints
             Check();
             if (Device.NowMillis < s_lockedUntil)
             {
-                Error(scan, FingerprintState.ErrorLockout, "Too many attempts. Try again later.");
+                Error(scan, FingerprintState.ErrorLockout);
                 return;
             }
-            if (s_scan != null) Error(s_scan, FingerprintState.ErrorCanceled, "Fingerprint operation canceled.");
+            if (s_scan != null) Error(s_scan, FingerprintState.ErrorCanceled);
             s_scan = scan;
             if (cancel != null)
                 cancel.Canceled += () =>
                 {
                     if (s_scan != scan) return;
                     s_scan = null;
-                    Error(scan, FingerprintState.ErrorCanceled, "Fingerprint operation canceled.");
+                    Error(scan, FingerprintState.ErrorCanceled);
                 };
         }
 
@@ -117,7 +114,7 @@ namespace Android.Hardware.Fingerprints
             {
                 s_scan = null;
                 s_failed = 0;
-                Device.Post(() => scan.Callback.OnAuthenticationSucceeded(new FingerprintManager.AuthenticationResult(scan.Crypto)));
+                Device.Post(() => scan.Callback.OnAuthenticationSucceeded(new FingerprintManager.AuthenticationResult()));
             }
             else if (++s_failed < MaxFailedAttempts)
                 Device.Post(() => scan.Callback.OnAuthenticationFailed());
@@ -127,13 +124,13 @@ namespace Android.Hardware.Fingerprints
                 s_failed = 0;
                 s_lockedUntil = Device.NowMillis + LockoutMillis;
                 Device.Post(() => scan.Callback.OnAuthenticationFailed());
-                Error(scan, FingerprintState.ErrorLockout, "Too many attempts. Try again later.");
+                Error(scan, FingerprintState.ErrorLockout);
             }
             return true;
         }
 
-        static void Error(Scan scan, FingerprintState code, string message) =>
-            Device.Post(() => scan.Callback.OnAuthenticationError(code, new Java.Lang.String(message)));
+        static void Error(Scan scan, FingerprintState code) => Device.Post(() => scan.Callback.OnAuthenticationError(code,
+            new Java.Lang.String(code == FingerprintState.ErrorLockout ? "Too many attempts. Try again later." : "Fingerprint operation canceled.")));
     }
 }
 
@@ -169,12 +166,11 @@ namespace Android.Security.Keystore
     {
         KeyGenParameterSpec() { }
         public string KeystoreAlias { get; private set; }
-        public KeyStorePurpose Purposes { get; private set; }
 
         public sealed class Builder : Java.Lang.Object
         {
             readonly KeyGenParameterSpec m_spec = new KeyGenParameterSpec();
-            public Builder(string keystoreAlias, KeyStorePurpose purposes) { m_spec.KeystoreAlias = keystoreAlias; m_spec.Purposes = purposes; }
+            public Builder(string keystoreAlias, KeyStorePurpose purposes) { m_spec.KeystoreAlias = keystoreAlias; }
             /// <summary>The stand-in's keys are AES/CBC/PKCS7Padding only, so the modes and paddings are taken as given.</summary>
             public Builder SetBlockModes(params string[] blockModes) => this;
             public Builder SetEncryptionPaddings(params string[] paddings) => this;
@@ -203,10 +199,7 @@ namespace Java.Security.Spec
 
 namespace Java.Security
 {
-    public interface IKey
-    {
-        string Algorithm { get; }
-    }
+    public interface IKey { }
 
     public class GeneralSecurityException : Exception
     {
@@ -233,7 +226,7 @@ namespace Java.Security
 
         public void Load(ILoadStoreParameter param) => m_loaded = true;
         public bool ContainsAlias(string alias) => Keys().ContainsKey(alias);
-        public IKey GetKey(string alias, char[] password) => Keys().TryGetValue(alias, out byte[] k) ? new AndroidKeyStore.SecretKey(alias, k) : null;
+        public IKey GetKey(string alias, char[] password) => Keys().TryGetValue(alias, out byte[] k) ? new AndroidKeyStore.SecretKey(k) : null;
         public void DeleteEntry(string alias) { Keys(); AndroidKeyStore.Delete(alias); }
 
         Dictionary<string, byte[]> Keys()
@@ -273,10 +266,8 @@ namespace Java.Security
 
         internal sealed class SecretKey : Java.Lang.Object, ISecretKey
         {
-            internal readonly string Alias;
             internal readonly byte[] Material;
-            internal SecretKey(string alias, byte[] material) { Alias = alias; Material = material; }
-            public string Algorithm => "AES";
+            internal SecretKey(byte[] material) { Material = material; }
         }
     }
 }
@@ -308,7 +299,7 @@ namespace Javax.Crypto
         {
             byte[] key = RandomNumberGenerator.GetBytes(32);
             AndroidKeyStore.Add(m_spec.KeystoreAlias, key);
-            return new AndroidKeyStore.SecretKey(m_spec.KeystoreAlias, key);
+            return new AndroidKeyStore.SecretKey(key);
         }
     }
 

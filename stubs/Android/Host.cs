@@ -21,7 +21,7 @@ namespace AndroidHost
         static readonly Queue<Action> s_queue = new Queue<Action>();
         static Thread s_uiThread;
         static SynchronizationContext s_oldContext;
-        static int s_busy;
+        static int s_busy, s_session;
         static long s_clockOffsetMs;
         static bool s_screenOff, s_stopping;
         static int s_toastsDumped;
@@ -42,7 +42,6 @@ namespace AndroidHost
         public static bool NetworkAvailable { get; set; } = true;
         public static Application Application { get; private set; }
         public static string Clipboard { get; set; }
-        public static bool KeyboardShown { get; internal set; }
         public static List<Intent> SentIntents { get; } = new List<Intent>();
         public static List<string> Log { get; } = new List<string>();
         public static List<string> Toasts { get; } = new List<string>();
@@ -51,8 +50,6 @@ namespace AndroidHost
         public static Activity TopActivity => s_activities.Count == 0 ? null : s_activities[s_activities.Count - 1];
         /// <summary>The open dialog in front (an AlertDialog, ProgressDialog, DatePickerDialog or the app's own Dialog).</summary>
         public static Dialog Dialog => s_dialogs.LastOrDefault(d => d.OwnerActivity == null || d.OwnerActivity == TopActivity);
-        /// <summary>The open options or context menu.</summary>
-        public static IMenu Menu => OpenMenu;
 
         public static DateTime Now => DateTime.UtcNow.AddMilliseconds(s_clockOffsetMs);
         internal static long NowMillis => new DateTimeOffset(Now).ToUnixTimeMilliseconds();
@@ -108,8 +105,8 @@ namespace AndroidHost
                 lock (s_lock) s_queue.Clear();
                 s_activities.Clear(); s_dialogs.Clear(); Receivers.Clear(); Alarms.Clear(); Preferences.Clear();
                 SentIntents.Clear(); Log.Clear(); Toasts.Clear();
-                OpenMenu = null; Focused = null; Application = null; Clipboard = null; s_uiThread = null; s_busy = 0;
-                s_clockOffsetMs = 0; s_screenOff = s_stopping = false; s_toastsDumped = 0; KeyboardShown = false; NetworkAvailable = true;
+                OpenMenu = null; Focused = null; Application = null; Clipboard = null; s_uiThread = null; s_busy = 0; s_session++;
+                s_clockOffsetMs = 0; s_screenOff = s_stopping = false; s_toastsDumped = 0; NetworkAvailable = true;
                 Android.Webkit.CookieManager.Instance.RemoveAllCookies(null);
                 if (App != null) EndProcess(App);
             }
@@ -151,9 +148,10 @@ namespace AndroidHost
             if (OnUiThread) action(); else Post(action);
         }
 
-        /// <summary>Work outside the UI loop that Idle waits for (web page loads).</summary>
-        internal static void BeginWork() => Interlocked.Increment(ref s_busy);
-        internal static void EndWork() { Interlocked.Decrement(ref s_busy); lock (s_lock) Monitor.PulseAll(s_lock); }
+        /// <summary>Work outside the UI loop that Idle waits for (web page loads); work of an earlier start
+        /// of the device that ends late is not counted.</summary>
+        internal static int BeginWork() { Interlocked.Increment(ref s_busy); return s_session; }
+        internal static void EndWork(int session) { if (session == s_session) Interlocked.Decrement(ref s_busy); lock (s_lock) Monitor.PulseAll(s_lock); }
 
         /// <summary>Runs the queued UI actions (and alarms that are due) until the queue is empty.</summary>
         public static void Pump()
@@ -199,16 +197,6 @@ namespace AndroidHost
         sealed class UiContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state) => Device.Post(() => d(state));
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (OnUiThread) { d(state); return; }
-                using var done = new ManualResetEventSlim();
-                Exception error = null;
-                Device.Post(() => { try { d(state); } catch (Exception e) { error = e; } finally { done.Set(); } });
-                done.Wait();
-                if (error != null) throw error;
-            }
-            public override SynchronizationContext CreateCopy() => this;
         }
 
         // ---- activity stack (called by Context/Activity) -----------------------------------------------------
@@ -321,18 +309,25 @@ namespace AndroidHost
             return server + "/" + uri.Authority + uri.PathAndQuery;
         }
 
+        /// <summary>&lt;output&gt;/AndroidManifest.xml, null if the file is not there.</summary>
+        internal static System.Xml.XmlDocument AndroidManifest()
+        {
+            string file = ResTable.Match(ResourceRoot, "AndroidManifest.xml", false);
+            if (file == null) return null;
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(file);
+            return doc;
+        }
+
         /// <summary>The activity whose intent-filter in AndroidManifest.xml (in the output folder) declares a URL scheme.</summary>
         static Type ActivityForScheme(string scheme)
         {
-            string file = ResTable.Match(ResourceRoot, "AndroidManifest.xml", false);
-            if (file == null || App == null) return null;
-            const string ns = "http://schemas.android.com/apk/res/android";
-            var doc = new System.Xml.XmlDocument();
-            doc.Load(file);
+            System.Xml.XmlDocument doc = AndroidManifest();
+            if (doc == null || App == null) return null;
             foreach (System.Xml.XmlElement data in doc.SelectNodes("//activity/intent-filter/data"))
             {
-                if (!string.Equals(data.GetAttribute("scheme", ns), scheme, StringComparison.OrdinalIgnoreCase)) continue;
-                string name = ((System.Xml.XmlElement)data.ParentNode.ParentNode).GetAttribute("name", ns);
+                if (!string.Equals(data.GetAttribute("scheme", Inflater.NsAndroid), scheme, StringComparison.OrdinalIgnoreCase)) continue;
+                string name = ((System.Xml.XmlElement)data.ParentNode.ParentNode).GetAttribute("name", Inflater.NsAndroid);
                 return App.GetTypes().FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t)
                     && (t.GetCustomAttribute<ActivityAttribute>()?.Name ?? t.Namespace?.ToLowerInvariant() + "." + t.Name) == name);
             }
@@ -354,28 +349,23 @@ namespace AndroidHost
             Type target = ActivityForScheme(back.Scheme);
             if (target == null) return;
 
-            Activity top = TopActivity;
-            if (top != null && top.m_state == Activity.State.Resumed) top.PerformPause();
-            if (top != null && top.m_state == Activity.State.Paused) top.PerformStop();
+            TopActivity?.PerformHide();
             string server = CloudServer();
             Application app = Application;
-            BeginWork();
+            var cookies = new System.Net.CookieContainer();
+            int work = BeginWork();
             System.Threading.Tasks.Task.Run(async () =>
             {
-                using var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false })
-                    { Timeout = TimeSpan.FromSeconds(30) };
                 for (int hops = 0; hops < 10 && (url.StartsWith("http://") || url.StartsWith("https://")); hops++)
                 {
-                    using var r = await http.GetAsync(ThroughCloudServer(url, server));
-                    if ((int)r.StatusCode / 100 != 3 || r.Headers.Location == null) return null;
-                    System.Uri to = r.Headers.Location;
-                    url = to.IsAbsoluteUri ? to.OriginalString : new System.Uri(new System.Uri(url), to).ToString();
+                    var r = await Android.Webkit.WebView.Fetch(url, ThroughCloudServer(url, server), cookies);
+                    if ((int)r.Status / 100 != 3 || r.Location == null) return null;
+                    url = r.Location;
                 }
                 return url.StartsWith(back.Scheme + ":", StringComparison.OrdinalIgnoreCase) ? url : null;
             }).ContinueWith(t =>
             {
                 if (Application != app) return;     // the device was stopped meanwhile
-                EndWork();
                 Post(() =>
                 {
                     if (!t.IsCompletedSuccessfully)
@@ -389,6 +379,7 @@ namespace AndroidHost
                     }
                     if (a != null && !s_screenOff) a.BringBack();
                 });
+                EndWork(work);
             });
         }
 
@@ -404,9 +395,7 @@ namespace AndroidHost
         public static void ScreenOff()
         {
             s_screenOff = true;
-            Activity top = TopActivity;
-            if (top != null && top.m_state == Activity.State.Resumed) top.PerformPause();
-            if (top != null && top.m_state == Activity.State.Paused) top.PerformStop();
+            TopActivity?.PerformHide();
             Broadcast(new Intent(Intent.ActionScreenOff));
             Application?.OnTrimMemory(TrimMemory.UiHidden);
             Pump();
@@ -480,7 +469,7 @@ namespace AndroidHost
         public static void Type(string idName, string text)
         {
             View v = Need(idName);
-            if (v is ProgressBar pb) pb.SetProgress(int.Parse(text), true);
+            if (v is ProgressBar pb) pb.Progress = int.Parse(text);
             else
             {
                 v.RequestFocus();
@@ -494,7 +483,7 @@ namespace AndroidHost
         {
             var list = (AdapterView)Need(listIdName);
             if (list is Spinner s) s.SetSelection(position);
-            else list.PerformItemClick(list.RowView(position), position, list.RawAdapter.GetItemId(position));
+            else list.ClickRow(position);
             Pump();
         }
 
@@ -509,7 +498,7 @@ namespace AndroidHost
             if (list.m_contextMenuOwner != null)
             {
                 var info = new AdapterView.AdapterContextMenuInfo(position);
-                var menu = new Menu(list.Context, true);
+                var menu = new Menu(true);
                 list.m_contextMenuOwner.OnCreateContextMenu(menu, list, info);
                 if (menu.Items.Count > 0) OpenMenu = menu;
             }

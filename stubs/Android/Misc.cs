@@ -1,5 +1,5 @@
 // Stand-in for the smaller parts of Mono.Android (Android.Text, .Graphics, .Util, .Net, .OS, .Runtime, Android.Manifest,
-// marker namespaces the code imports), the Android Support libraries ([NonNull] and marker namespaces),
+// marker namespaces the code imports), the Android Support libraries (marker namespaces),
 // Microsoft.AppCenter (Start, Analytics, Crashes.TrackError -> the device log) and Xamarin.Auth (namespace marker).
 using System;
 using System.Collections.Generic;
@@ -30,17 +30,9 @@ namespace Android.Text
         TextFlagNoSuggestions = 0x80000
     }
 
-    public class TextChangedEventArgs : EventArgs
-    {
-        public TextChangedEventArgs(IEnumerable<char> text) { Text = text; }
-        public IEnumerable<char> Text { get; }
-    }
+    public class TextChangedEventArgs : EventArgs { }
 
-    public class AfterTextChangedEventArgs : EventArgs
-    {
-        public AfterTextChangedEventArgs(string editable) { Editable = editable; }
-        public string Editable { get; }
-    }
+    public class AfterTextChangedEventArgs : EventArgs { }
 
     /// <summary>The old text-only clipboard; its text is AndroidHost.Device.Clipboard.</summary>
     public class ClipboardManager : Java.Lang.Object
@@ -77,12 +69,10 @@ namespace Android.Graphics
 
     public class Typeface : Java.Lang.Object
     {
-        readonly string m_name;
-        Typeface(string name) { m_name = name; }
-        public static Typeface Default { get; } = new Typeface("default");
-        public static Typeface Monospace { get; } = new Typeface("monospace");
-        public static Typeface SansSerif { get; } = new Typeface("sans-serif");
-        public override string ToString() => m_name;
+        Typeface() { }
+        public static Typeface Default { get; } = new Typeface();
+        public static Typeface Monospace { get; } = new Typeface();
+        public static Typeface SansSerif { get; } = new Typeface();
     }
 
     public class Bitmap : Java.Lang.Object { }
@@ -103,7 +93,7 @@ namespace Android.Util
     /// <summary>android.util.Log: every entry goes to AndroidHost.Device.Log as "E/tag: message".</summary>
     public static class Log
     {
-        static int Write(string level, string tag, string msg) { lock (Device.Log) Device.Log.Add(level + "/" + tag + ": " + msg); return 0; }
+        internal static int Write(string level, string tag, string msg) { lock (Device.Log) Device.Log.Add(level + "/" + tag + ": " + msg); return 0; }
         public static int Error(string tag, string msg) => Write("E", tag, msg);
         public static int Warn(string tag, string msg) => Write("W", tag, msg);
     }
@@ -193,23 +183,16 @@ namespace Android.Hardware.Fingerprints { internal static class NamespaceMarker 
 namespace Android.Support.V4.App { internal static class NamespaceMarker { } }
 namespace Android.Support.V4.Content { internal static class NamespaceMarker { } }
 namespace Android.Support.V7.App { internal static class NamespaceMarker { } }
+namespace Android.Support.Annotations { internal static class NamespaceMarker { } }
 namespace Xamarin.Auth { internal static class NamespaceMarker { } }
-
-namespace Android.Support.Annotations
-{
-    [AttributeUsage(AttributeTargets.All)]
-    public sealed class NonNullAttribute : Attribute { }
-}
 
 namespace Microsoft.AppCenter
 {
     /// <summary>App Center: Start records the services it was started with in the device log.</summary>
     public static class AppCenter
     {
-        public static void Start(string appSecret, params Type[] services)
-        {
-            lock (Device.Log) Device.Log.Add("AppCenter/Start: " + string.Join(", ", services.Select(s => s.Name)));
-        }
+        public static void Start(string appSecret, params Type[] services) =>
+            Android.Util.Log.Write("AppCenter", "Start", string.Join(", ", services.Select(s => s.Name)));
     }
 }
 
@@ -226,7 +209,7 @@ namespace Microsoft.AppCenter.Crashes
         public static void TrackError(Exception exception, IDictionary<string, string> properties = null, params object[] attachments)
         {
             string props = properties == null ? "" : " {" + string.Join(", ", properties.Select(p => p.Key + "=" + p.Value)) + "}";
-            lock (Device.Log) Device.Log.Add("AppCenter/Crashes: " + exception.GetType().Name + ": " + exception.Message + props);
+            Android.Util.Log.Write("AppCenter", "Crashes", exception.GetType().Name + ": " + exception.Message + props);
         }
     }
 }

@@ -113,10 +113,10 @@ namespace AndroidHost
             return sb.ToString();
         }
 
-        /// <summary>A folder of Resources (or Assets) matched case-insensitively.</summary>
-        internal string Dir(string name, string top = "Resources")
+        /// <summary>A folder of Resources matched case-insensitively.</summary>
+        internal string Dir(string name)
         {
-            string dir = Match(Root, top, true);
+            string dir = Match(Root, "Resources", true);
             return dir == null ? null : Match(dir, name, true);
         }
 

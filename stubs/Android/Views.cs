@@ -24,12 +24,12 @@ namespace Android.Views
     public enum WindowManagerFlags { Secure = 0x2000 }
 
     [Flags]
-    public enum SoftInput { StateHidden = 2, StateAlwaysHidden = 3, StateAlwaysVisible = 5, AdjustResize = 0x10 }
+    public enum SoftInput { StateHidden = 2, StateAlwaysHidden = 3, AdjustResize = 0x10 }
 
     [Flags]
     public enum StatusBarVisibility { Visible = 0, Hidden = 1 }
 
-    public enum FocusSearchDirection { Up = 33, Down = 130 }
+    public enum FocusSearchDirection { Up = 33 }
 
     public class View : Java.Lang.Object
     {
@@ -79,8 +79,7 @@ namespace Android.Views
             while (root.Parent != null) root = root.Parent;
             var all = root.Descendants(true).Where(v => v.Focusable && v is TextView && v.Shown).ToList();
             int i = all.IndexOf(this);
-            int j = direction == FocusSearchDirection.Up ? i - 1 : i + 1;
-            return i < 0 || j < 0 || j >= all.Count ? null : all[j];
+            return i <= 0 ? null : all[i - 1];
         }
 
         public void SetBackgroundResource(int resId) { }
@@ -145,9 +144,8 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1, WrapContent = -2;
-            public LayoutParams(int width, int height) { Width = width; Height = height; }
+            public LayoutParams(int width, int height) { Width = width; }
             public int Width { get; set; }
-            public int Height { get; set; }
         }
 
         public class MarginLayoutParams : LayoutParams
@@ -205,9 +203,6 @@ namespace Android.Views
     public interface IMenu
     {
         IMenuItem FindItem(int id);
-        IMenuItem GetItem(int index);
-        int Size();
-        void Clear();
     }
 
     public interface IContextMenu : IMenu
@@ -220,9 +215,6 @@ namespace Android.Views
     public interface IMenuItem
     {
         int ItemId { get; }
-        string Title { get; }
-        bool IsVisible { get; }
-        bool IsEnabled { get; }
         IMenuItem SetVisible(bool visible);
         IMenuItem SetEnabled(bool enabled);
     }
@@ -231,11 +223,10 @@ namespace Android.Views
     internal sealed class Menu : IContextMenu
     {
         internal readonly List<MenuItem> Items = new List<MenuItem>();
-        internal readonly Context Context;
         internal readonly bool IsContext;
         internal string HeaderTitle;
 
-        internal Menu(Context context, bool isContext) { Context = context; IsContext = isContext; }
+        internal Menu(bool isContext) { IsContext = isContext; }
 
         internal IMenuItem Add(int itemId, string title)
         {
@@ -245,9 +236,6 @@ namespace Android.Views
         }
 
         public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
-        public IMenuItem GetItem(int index) => Items[index];
-        public int Size() => Items.Count;
-        public void Clear() => Items.Clear();
         public IContextMenu SetHeaderTitle(string title) { HeaderTitle = title; return this; }
     }
 
@@ -380,10 +368,10 @@ namespace Android.Views.InputMethods
     [Flags]
     public enum ShowFlags { Implicit = 1 }
 
-    /// <summary>The soft keyboard; whether it shows is AndroidHost.Device.KeyboardShown.</summary>
+    /// <summary>The soft keyboard (nothing is drawn, so it only answers).</summary>
     public class InputMethodManager : Java.Lang.Object
     {
-        public bool ShowSoftInput(View view, ShowFlags flags) { Device.KeyboardShown = true; return true; }
-        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) { Device.KeyboardShown = false; return true; }
+        public bool ShowSoftInput(View view, ShowFlags flags) => true;
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => true;
     }
 }

@@ -15,10 +15,7 @@ using AndroidHost;
 
 namespace Android.Webkit
 {
-    public interface IValueCallback
-    {
-        void OnReceiveValue(Java.Lang.Object value);
-    }
+    public interface IValueCallback { }
 
     public class WebSettings : Java.Lang.Object
     {
@@ -62,11 +59,7 @@ namespace Android.Webkit
         public void GoBack() { if (CanGoBack()) Load(m_history[--m_index], false); }
         public void GoForward() { if (CanGoForward()) Load(m_history[++m_index], false); }
 
-        public void EvaluateJavascript(string script, IValueCallback resultCallback)
-        {
-            EvaluatedScripts.Add(script);
-            if (resultCallback != null) Device.Post(() => resultCallback.OnReceiveValue("null"));
-        }
+        public void EvaluateJavascript(string script, IValueCallback resultCallback) => EvaluatedScripts.Add(script);
 
         /// <summary>The address and title, then the end of each script run (its last line, as the fill call).</summary>
         internal override string Describe() => Url == null ? null : "<" + Url + ">" + (string.IsNullOrEmpty(Title) ? "" : " \"" + Title + "\"")
@@ -92,23 +85,23 @@ namespace Android.Webkit
             Url = url;
             m_client.OnPageStarted(this, url, null);
             if (gen != m_generation) return;
-            Device.BeginWork();
+            int work = Device.BeginWork();
             string fetchUrl = Device.ThroughCloudServer(url);
-            Task.Run(() => Fetch(url, fetchUrl)).ContinueWith(t =>
+            Task.Run(() => Fetch(url, fetchUrl, CookieManager.Instance.Cookies)).ContinueWith(t =>
             {
-                Device.EndWork();
                 Device.Post(() => Loaded(url, gen, addToHistory, t));
+                Device.EndWork(work);
             });
         }
 
-        /// <summary>Fetches fetchUrl (the page's address, or where the CloudServer preference sends it); a redirect is
-        /// resolved against the page's own address. Other schemes than http(s) (about:blank, an app's redirect scheme)
-        /// are not fetched: an empty page.</summary>
-        static async Task<(HttpStatusCode Status, string Location, string Body)> Fetch(string url, string fetchUrl)
+        /// <summary>Fetches fetchUrl (the page's address, or where the CloudServer preference sends it) with the given
+        /// cookies; a redirect is resolved against the page's own address. Other schemes than http(s) (about:blank, an
+        /// app's redirect scheme) are not fetched: an empty page. The device's browser fetches its pages here too.</summary>
+        internal static async Task<(HttpStatusCode Status, string Location, string Body)> Fetch(string url, string fetchUrl, CookieContainer cookies)
         {
             if (!fetchUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !fetchUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 return (HttpStatusCode.OK, null, "");
-            using var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = CookieManager.Instance.Cookies };
+            using var handler = new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies };
             using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
             using HttpResponseMessage r = await http.GetAsync(fetchUrl);
             // An absolute Location is passed on as the server wrote it (System.Uri would lower-case an app scheme's host).
@@ -154,10 +147,6 @@ namespace Android.Webkit
         public static CookieManager Instance { get; } = new CookieManager();
         internal CookieContainer Cookies { get; private set; } = new CookieContainer();
 
-        public void RemoveAllCookies(IValueCallback callback)
-        {
-            Cookies = new CookieContainer();
-            if (callback != null) Device.Post(() => callback.OnReceiveValue(new Java.Lang.Boxed(true)));
-        }
+        public void RemoveAllCookies(IValueCallback callback) => Cookies = new CookieContainer();
     }
 }

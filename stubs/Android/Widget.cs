@@ -29,10 +29,9 @@ namespace Android.Widget
             get => m_text;
             set
             {
-                string old = m_text;
                 m_text = value ?? "";
-                TextChanged?.Invoke(this, new TextChangedEventArgs(m_text));
-                AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(m_text));
+                TextChanged?.Invoke(this, new TextChangedEventArgs());
+                AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs());
             }
         }
 
@@ -54,15 +53,6 @@ namespace Android.Widget
         public void SetSingleLine(bool singleLine) { }
         public void SetSelectAllOnFocus(bool selectAllOnFocus) { }
 
-        /// <summary>The editor action (the keyboard's Done/Go key); true if a handler took it.</summary>
-        public bool OnEditorAction(int actionCode)
-        {
-            var e = new EditorActionEventArgs(true, actionCode);
-            if (EditorAction == null) return false;
-            EditorAction(this, e);
-            return e.Handled;
-        }
-
         internal override string Describe()
         {
             bool password = TransformationMethod is PasswordTransformationMethod
@@ -75,9 +65,7 @@ namespace Android.Widget
 
         public class EditorActionEventArgs : EventArgs
         {
-            public EditorActionEventArgs(bool handled, int actionId) { Handled = handled; ActionId = actionId; }
             public bool Handled { get; set; }
-            public int ActionId { get; }
         }
     }
 
@@ -104,7 +92,7 @@ namespace Android.Widget
             {
                 if (m_checked == value) return;
                 m_checked = value;
-                CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
+                CheckedChange?.Invoke(this, new CheckedChangeEventArgs());
             }
         }
 
@@ -120,11 +108,7 @@ namespace Android.Widget
 
         internal override string Describe() => (m_checked ? "[x] " : "[ ] ") + Text;
 
-        public class CheckedChangeEventArgs : EventArgs
-        {
-            public CheckedChangeEventArgs(bool isChecked) { IsChecked = isChecked; }
-            public bool IsChecked { get; }
-        }
+        public class CheckedChangeEventArgs : EventArgs { }
     }
 
     public class CheckBox : CompoundButton
@@ -176,9 +160,9 @@ namespace Android.Widget
 
         public bool Indeterminate { get; set; }
         public int Max { get; set; } = 100;
-        public int Progress { get => m_progress; set => SetProgress(value, false); }
+        public int Progress { get => m_progress; set => SetProgress(value); }
 
-        internal virtual void SetProgress(int value, bool fromUser) => m_progress = Math.Max(0, Math.Min(Max, value));
+        internal virtual void SetProgress(int value) => m_progress = Math.Max(0, Math.Min(Max, value));
         internal override string Describe() => Indeterminate ? "(busy)" : m_progress + "/" + Max;
     }
 
@@ -189,19 +173,14 @@ namespace Android.Widget
         public int KeyProgressIncrement { get; set; } = 1;
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
 
-        internal override void SetProgress(int value, bool fromUser)
+        internal override void SetProgress(int value)
         {
             int old = Progress;
-            base.SetProgress(value, fromUser);
-            if (Progress != old) ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(Progress, fromUser));
+            base.SetProgress(value);
+            if (Progress != old) ProgressChanged?.Invoke(this, new ProgressChangedEventArgs());
         }
 
-        public class ProgressChangedEventArgs : EventArgs
-        {
-            public ProgressChangedEventArgs(int progress, bool fromUser) { Progress = progress; FromUser = fromUser; }
-            public int Progress { get; }
-            public bool FromUser { get; }
-        }
+        public class ProgressChangedEventArgs : EventArgs { }
     }
 
     // ---- adapters and adapter views -------------------------------------------------------------------------
@@ -209,7 +188,6 @@ namespace Android.Widget
     public interface IAdapter
     {
         int Count { get; }
-        Java.Lang.Object GetItem(int position);
         long GetItemId(int position);
         View GetView(int position, View convertView, ViewGroup parent);
     }
@@ -326,22 +304,17 @@ namespace Android.Widget
             Visibility = empty ? ViewStates.Gone : ViewStates.Visible;
         }
 
-        public bool PerformItemClick(View view, int position, long id)
-        {
-            if (ItemClick == null) return false;
-            ItemClick(this, new ItemClickEventArgs(this, view, position, id));
-            return true;
-        }
+        /// <summary>A tap on a row (ItemClick with the row the adapter made).</summary>
+        internal void ClickRow(int position) => ItemClick?.Invoke(this, new ItemClickEventArgs(RowView(position), position, m_adapter.GetItemId(position)));
 
         internal void FireSelected(int position)
         {
-            if (position >= 0) ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, RowView(position), position, m_adapter.GetItemId(position)));
+            if (position >= 0) ItemSelected?.Invoke(this, new ItemSelectedEventArgs(RowView(position), position, m_adapter.GetItemId(position)));
         }
 
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id) { Parent = parent; View = view; Position = position; Id = id; }
-            public AdapterView Parent { get; }
+            public ItemClickEventArgs(View view, int position, long id) { View = view; Position = position; Id = id; }
             public View View { get; }
             public int Position { get; }
             public long Id { get; }
@@ -349,7 +322,7 @@ namespace Android.Widget
 
         public class ItemSelectedEventArgs : ItemClickEventArgs
         {
-            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id) : base(parent, view, position, id) { }
+            public ItemSelectedEventArgs(View view, int position, long id) : base(view, position, id) { }
         }
 
         public class AdapterContextMenuInfo : Java.Lang.Object, IContextMenuContextMenuInfo
