@@ -163,7 +163,8 @@ namespace CloudHost
                     return;
             }
 
-            // Any other host: the online probe (http://google.com) and the pages of the web view.
+            // Any other host: the online probe (http://google.com), the vendor's redirect relay page and the
+            // pages of the web view.
             if (r.Method == "GET" || r.Method == "HEAD")
                 r.Text(200, "<html><head><title>" + WebUtility.HtmlEncode(r.Host) + "</title></head><body>"
                     + WebUtility.HtmlEncode(r.Host + r.Path) + "</body></html>", "text/html");
