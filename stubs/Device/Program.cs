@@ -124,31 +124,20 @@ static class Program
         }
     }
 
-    /// <summary>A keychain copied onto the phone: made with the program's own Keychain class, one Password
-    /// entry a record (title, username, password, url). A keychain already on the phone stays as it is.</summary>
+    /// <summary>A keychain copied onto the phone, one Password entry a record (title, username, password,
+    /// url). A keychain already on the phone stays as it is.</summary>
     static void CopyKeychain(string folder, string name, string password, List<string[]> records)
     {
-        Directory.CreateDirectory(folder);
         if (File.Exists(Path.Combine(folder, name + ".spm")))
             return;
-        var keychain = new Quatetec.Encryption.Keychain();
-        keychain.Create();
-        keychain.FullPath = Path.Combine(folder, name + ".spm");
-        var header = keychain.GetHeader();
-        byte[] derived = header._DerivePassword(System.Text.Encoding.UTF8.GetBytes(password), header.Salt, header.Rounds);
-        header.SetPassword(derived);
-        keychain.GetInfoCache().SetPassword(derived);
-        header.Save(true);
-        keychain.GetInfoCache().Save(true);
-        foreach (string[] record in records)
+        string[] keys = { "username", "password", "url" };
+        KeychainFiles.Make(folder, name, password, records.ConvertAll(record =>
         {
-            var entry = new Quatetec.Encryption.Keychain.PasswordEntry { Title = record[0] };
-            string[] keys = { "username", "password", "url" };
+            var data = new Dictionary<string, string>();
             for (int i = 1; i < record.Length && i <= keys.Length; i++)
-                entry.SetData(keys[i - 1], record[i]);
-            keychain.AttachEntry(entry);
-            entry.Save(true);
-        }
+                data[keys[i - 1]] = record[i];
+            return (Quatetec.Encryption.Keychain.GenericEntry.EntryType.Password, record[0], data);
+        }));
     }
 
     /// <summary>Lets the work the app started on worker threads (opening a keychain, cloud requests) report
@@ -173,5 +162,34 @@ static class Program
         string first = end > 0 ? args.Substring(1, end - 1) : args.Split(' ', 2)[0];
         rest = (end > 0 ? args.Substring(end + 1) : args.Substring(first.Length)).Trim();
         return first;
+    }
+}
+
+/// <summary>Keychain files made with the program's own Keychain class, as a phone would hold them
+/// (the device's keychains and the tests' data).</summary>
+public static class KeychainFiles
+{
+    public static string Make(string folder, string name, string password,
+        IEnumerable<(Quatetec.Encryption.Keychain.GenericEntry.EntryType type, string title, Dictionary<string, string> data)> entries)
+    {
+        Directory.CreateDirectory(folder);
+        var keychain = new Quatetec.Encryption.Keychain();
+        keychain.Create();
+        keychain.FullPath = Path.Combine(folder, name + ".spm");
+        var header = keychain.GetHeader();
+        byte[] derived = header._DerivePassword(System.Text.Encoding.UTF8.GetBytes(password), header.Salt, header.Rounds);
+        header.SetPassword(derived);
+        keychain.GetInfoCache().SetPassword(derived);
+        header.Save(true);
+        keychain.GetInfoCache().Save(true);
+        foreach (var (type, title, data) in entries)
+        {
+            var entry = new Quatetec.Encryption.Keychain.GenericEntry(type) { Title = title };
+            foreach (var pair in data)
+                entry.SetData(pair.Key, pair.Value);
+            keychain.AttachEntry(entry);
+            entry.Save(true);
+        }
+        return keychain.FullPath;
     }
 }

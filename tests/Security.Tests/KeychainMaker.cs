@@ -19,25 +19,7 @@ namespace Security.Tests
         /// <summary>As Make, with each entry's type given.</summary>
         public static string MakeTyped(string folder, string name, string password, params (GenericEntry.EntryType type, string title, Dictionary<string, string> data)[] entries)
         {
-            Keychain keychain = new Keychain();
-            keychain.Create();
-            keychain.FullPath = Path.Combine(folder, name + ".spm");
-            HeaderEntry header = keychain.GetHeader();
-            byte[] derived = header._DerivePassword(System.Text.Encoding.UTF8.GetBytes(password), header.Salt, header.Rounds);
-            header.SetPassword(derived);
-            keychain.GetInfoCache().SetPassword(derived);
-            header.Save(true);
-            keychain.GetInfoCache().Save(true);
-            foreach (var (type, title, data) in entries)
-            {
-                GenericEntry entry = new GenericEntry(type);
-                entry.Title = title;
-                foreach (var pair in data)
-                    entry.SetData(pair.Key, pair.Value);
-                keychain.AttachEntry(entry);
-                entry.Save(true);
-            }
-            return keychain.FullPath;
+            return KeychainFiles.Make(folder, name, password, entries);
         }
 
         /// <summary>Marks the keychain's header as a 2FA keychain (container flags bits 0-1 = 2).</summary>
