@@ -27,7 +27,7 @@ namespace Galvira.Util
                     break;
 
                 case JsonType.Array:
-                    m_aValue = new List<JsonValue>();
+                    m_aValue = new JsonValue[0];
                     break;
 
                 case JsonType.String:
@@ -57,7 +57,7 @@ namespace Galvira.Util
 
 				IDictionary<string, JsonValue> oValueObject = ValueAsObject;
 				if (oValueObject != null)
-					oRep = oValueObject[sName];
+					oValueObject.TryGetValue(sName, out oRep);
 
 				return oRep;
 			}
@@ -177,7 +177,7 @@ namespace Galvira.Util
 							oStr.Append(", ");
 
 						oStr.Append("\"");
-						oStr.Append(oEntry.Key);
+						oStr.Append(Quatetec.Helper.WebHelper.JsonEscapeString(oEntry.Key));
 						oStr.Append("\": ");
 						oStr.Append(oEntry.Value.ToString());
 						bEntryAdded = true;
@@ -209,12 +209,12 @@ namespace Galvira.Util
 
 
 				case JsonType.String:
-					sResult = "\"" + ValueAsString + "\"";
+					sResult = "\"" + Quatetec.Helper.WebHelper.JsonEscapeString(ValueAsString) + "\"";
 					break;
 
 
 				case JsonType.Number:
-					sResult = ValueAsNumber.ToString();
+					sResult = ValueAsNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
 					break;
 
 
