@@ -71,7 +71,7 @@ namespace Quatetec.Helper
             }
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     nvc.Add(singlePair[0], Uri.UnescapeDataString(singlePair[1]));
@@ -94,7 +94,7 @@ namespace Quatetec.Helper
             }
             foreach (string vp in Regex.Split(s, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
+                string[] singlePair = vp.Split(new char[] { '=' }, 2);
                 if (singlePair.Length == 2)
                 {
                     dict[singlePair[0]] = Uri.UnescapeDataString(singlePair[1]);
@@ -233,10 +233,10 @@ namespace Quatetec.Helper
 
             WebHeaderCollection headers = new WebHeaderCollection();
             headers[HttpRequestHeader.Host] = uri.Host + ":" + uri.Port.ToString();
-            headers[HttpRequestHeader.Connection] = "keep-alive";
+            headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.AcceptEncoding] = "deflate";
             headers[HttpRequestHeader.CacheControl] = "max-age=0";
-            headers[HttpRequestHeader.Connection] = "keep-alive";
+            headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
             string tempResult;
@@ -259,10 +259,10 @@ namespace Quatetec.Helper
                     byte[] buffer = new byte[2048];
                     StringBuilder sb = new StringBuilder();
                     int bytes = -1;
+                    Decoder decoder = Encoding.UTF8.GetDecoder();
                     do
                     {
                         bytes = sslStream.Read(buffer, 0, buffer.Length);
-                        Decoder decoder = Encoding.UTF8.GetDecoder();
                         char[] chars = new char[decoder.GetCharCount(buffer, 0, bytes)];
                         decoder.GetChars(buffer, 0, bytes, chars, 0);
                         sb.Append(chars);
