@@ -23,7 +23,7 @@ namespace Galvira.Util
 			m_nSignatureMethod = nSignatureMethod;
 
 			m_aWebClient = new WebClient();
-			m_aWebClient.DownloadStringCompleted += WebClient_DownloadStringCompleted;
+			m_aWebClient.UploadStringCompleted += WebClient_UploadStringCompleted;
 		}
 
 		public void Dispose()
@@ -112,7 +112,7 @@ namespace Galvira.Util
 			oUriBuilder.Query = oParams.ToString();
 
 			_SetState(OAuthState.RequestingTemporaryCredentials);
-			m_aWebClient.DownloadStringAsync(oUriBuilder.Uri);
+			m_aWebClient.UploadStringAsync(oUriBuilder.Uri, "POST", "");
 		}
 
 		//-----------------------------------------------------------------------------
@@ -165,7 +165,7 @@ namespace Galvira.Util
 			oUriBuilder.Query = oParams.ToString();
 
 			_SetState(OAuthState.RequestingToken);
-			m_aWebClient.DownloadStringAsync(oUriBuilder.Uri);
+			m_aWebClient.UploadStringAsync(oUriBuilder.Uri, "POST", "");
 		}
 
 		//-----------------------------------------------------------------------------
@@ -259,7 +259,7 @@ namespace Galvira.Util
 
 
 
-		private void WebClient_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
+		private void WebClient_UploadStringCompleted(object sender, UploadStringCompletedEventArgs e)
 		{
 			if (m_nState != OAuthState.RequestingTemporaryCredentials && m_nState != OAuthState.RequestingToken)
 				return;
