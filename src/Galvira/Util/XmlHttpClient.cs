@@ -119,6 +119,7 @@ namespace Galvira.Util
           // parsed.
           HttpWebResponse aWebRes = (HttpWebResponse)e.Response;
           nHttpStatusCode = aWebRes.StatusCode;
+          aWebRes.Close();
         }
         else
         {
