@@ -48,6 +48,8 @@ namespace Android.Views
         public bool FocusableInTouchMode { get; set; } = true;
         public bool Clickable { get; set; }
         public StatusBarVisibility SystemUiVisibility { get; set; }
+        /// <summary>The soft keyboard is not modelled, so no window has a token.</summary>
+        public IBinder WindowToken => null;
 
         public event EventHandler Click;
         public event EventHandler<FocusChangeEventArgs> FocusChange;

@@ -257,5 +257,26 @@ namespace Security.Tests
             Do(() => Device.Tap("FormOKButton"));
             Assert.Contains("\"Password\" | \"" + digits + "\"", Screen);
         }
+
+        [Fact]
+        public void TheKeyButtonKeepsToTheCharsetOfAFieldWithNoLengthLimit()
+        {
+            Start();
+            // The user's schema in place of the keychain's passwords schema: capitals only, no length limit.
+            string schemas = Directory.CreateDirectory(Path.Combine(Galvira.AppBase.App.Singleton.AppDataPath, "Schemas")).FullName;
+            File.WriteAllText(Path.Combine(schemas, "Passwords.xml"), "<WalletSchema><GUID>4b435348-0000-0000-0000-000000000005</GUID>"
+                + "<Name>Password</Name><IsKeychainSchema>true</IsKeychainSchema><Fields><Field><ColName>password</ColName>"
+                + "<Caption>password</Caption><Type>Password</Type><MaxLength>0</MaxLength><Charset>ABCDEFGH</Charset></Field></Fields></WalletSchema>");
+            LogIn(PRIVATE, "pw1");
+            Do(() => Device.PickRow("list", PASSWORDS));
+            Do(() => Device.PickRow("list", 0));
+            Do(() => Device.Tap("editImageButton"));
+
+            Do(() => Device.Tap("<ic_vpn_key_black_36dp>"));
+            Do(() => Device.Tap("<ic_action_refresh>"));
+            string text = Text("Password");
+            Assert.Equal(8, text.Length);
+            Assert.True(text.All(c => "ABCDEFGH".Contains(c)), text);
+        }
     }
 }

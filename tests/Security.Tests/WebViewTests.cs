@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -83,12 +85,15 @@ namespace Security.Tests
         private static WebView Page => (WebView)Device.Find("webviewImageWebView");
 
         [Fact]
-        public void ARecordOnItsOwnSiteGetsItsLoginFilledAndOneThatEndsOnAnotherSiteDoesNot()
+        public void ARecordOnItsOwnSiteGetsItsLoginFilledAndOneThatEndsOnAnotherSiteOrHasAutofillOffDoesNot()
         {
             string site = "http://127.0.0.1:" + m_port;
+            Dictionary<string, string> off = KeychainMaker.Login("carl", "secret", site + "/login");
+            off["autofill"] = "1";
+            off["autofillenabled"] = "0";
             KeychainMaker.Make(Documents, "Private", "pw1",
                 ("Local", KeychainMaker.Login("anna", "it's\\me", site + "/login")),
-                ("Moved", KeychainMaker.Login("bob", "hunter2", site + "/moved")));
+                ("Moved", KeychainMaker.Login("bob", "hunter2", site + "/moved")), ("Off", off));
             Start();
             LogIn(0, "pw1");
             Do(() => Device.PickRow("list", RowOf(o => o is WalletFolder f && f.GetAllObjects(false).Any(r => r.Name == "Local"))));
@@ -114,6 +119,34 @@ namespace Security.Tests
             Assert.Equal("http://localhost:" + m_port + "/login", Page.Url);
             Assert.Equal("Sign in", Page.Title);
             Assert.Empty(Page.EvaluatedScripts);
+
+            Do(() => Device.Back());
+            int switchedOff = RowOf(o => o is WalletObject r && r.Name == "Off");
+            Do(() => Device.Row("list", switchedOff).FindViewById(Android.Resource.Id.Icon1).PerformClick());
+            Assert.Equal(site + "/login", Page.Url);
+            Assert.Empty(Page.EvaluatedScripts);
+        }
+
+        [Fact]
+        public void TheWebViewActionOfAnAddressRowOpensThatAddress()
+        {
+            string site = "http://127.0.0.1:" + m_port;
+            KeychainMaker.Make(Documents, "Private", "pw1",
+                ("Shop", new Dictionary<string, string> { { "url", site + "/login" }, { "homepage", site + "/home" } }));
+            Start();
+            // The user's schema in place of the keychain's passwords schema, with a second address field.
+            string schemas = Directory.CreateDirectory(Path.Combine(Galvira.AppBase.App.Singleton.AppDataPath, "Schemas")).FullName;
+            File.WriteAllText(Path.Combine(schemas, "Passwords.xml"), "<WalletSchema><GUID>4b435348-0000-0000-0000-000000000005</GUID>"
+                + "<Name>Password</Name><Fields><Field><ColName>url</ColName><Caption>Address</Caption><Type>URL</Type></Field>"
+                + "<Field><ColName>homepage</ColName><Caption>Home page</Caption><Type>URL</Type></Field></Fields></WalletSchema>");
+            LogIn(0, "pw1");
+            Do(() => Device.PickRow("list", RowOf(o => o is WalletFolder f && f.GetAllObjects(false).Any(r => r.Name == "Shop"))));
+            Do(() => Device.PickRow("list", 0));
+
+            Do(() => Device.PickRow("list", RowOf(o => o is WalletPreviewItem p && p.Id == "homepage")));
+            Do(() => Device.ChooseMenuItem(Device.TopActivity.GetString(Galvira.Resource.String.preview_webView)));
+
+            Assert.Equal(site + "/home", Page.Url);
         }
     }
 }

@@ -142,7 +142,7 @@ namespace Galvira.BotUtil
       {
         InputMethodManager aManager = (InputMethodManager)aActivity.GetSystemService(Context.InputMethodService);
         if (aManager != null)
-          aManager.HideSoftInputFromWindow(null, HideSoftInputFlags.NotAlways);
+          aManager.HideSoftInputFromWindow(aActivity.Window.DecorView.WindowToken, HideSoftInputFlags.NotAlways);
       }
       catch { }
     }

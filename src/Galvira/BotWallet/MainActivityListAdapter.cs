@@ -177,6 +177,12 @@ namespace Galvira.BotWallet
                     aImageViewIconAction.Tag = nPosition;
 
                 }
+                else
+                {
+                    // A recycled row may still carry the icon and handler of a record.
+                    aImageViewIconAction.SetImageDrawable(null);
+                    aImageViewIconAction.Click -= IconViewAction_Click;
+                }
 
                 int nOID;
                 nOID = aObject.OID;

@@ -221,7 +221,7 @@ namespace Galvira.BotWallet
                         break;
 
                     case Resource.String.preview_webView:
-                        StartActivity(typeof(WebViewActivity));
+                        StartActivity(new Intent(this, typeof(WebViewActivity)).PutExtra(WebViewActivity.EXTRA_URL, m_aActionItem.Value));
                         break;
                 }
 

@@ -40,8 +40,8 @@ namespace Galvira.BotWallet
         public PwdGenFragment(bool fCopyToClipboard = false, WalletSchemaField aField = null, string sOldText = "")
             : base(Resource.Layout.pwdgen_formfragment)
         {
-            // Field limits are clamped into 1..48 and min is lowered to max when they cross, so
-            // the seek bar range is never negative.
+            // Field limits are clamped into 1..48 (a max of 0 means no limit) and min is lowered to
+            // max when they cross, so the seek bar range is never negative.
             if (aField != null)
             {
                 m_nMinLength = aField.MinLength;
@@ -52,7 +52,7 @@ namespace Galvira.BotWallet
                 {
                     m_nMinLength = MINLENGTH;
                 }
-                if (m_nMaxLength > MAXLENGTH)
+                if (m_nMaxLength > MAXLENGTH || m_nMaxLength < MINLENGTH)
                 {
                     m_nMaxLength = MAXLENGTH;
                 }
@@ -146,7 +146,8 @@ namespace Galvira.BotWallet
             m_aSpinnerController = FormAddSpinner(Resource.Array.pwdgen_mode);
             m_aSpinnerController.Mandatory = true;
             // With no field charset the spinner starts at index 1, which maps to Text mode. A
-            // schema charset forces index 0 (Digits) and locks the spinner.
+            // schema charset forces index 0 and locks the spinner; passwords then come from that
+            // charset.
             if (string.IsNullOrEmpty(m_sCharset))
             {
                 m_aSpinnerController.SelectedIndex = 1;
@@ -195,7 +196,7 @@ namespace Galvira.BotWallet
             }
             else
             {
-                sPassword = PasswordGenerator.Generate(this.PasswordLength, PasswordGenerator.GetCharset(_GetMode()));
+                sPassword = PasswordGenerator.Generate(this.PasswordLength, string.IsNullOrEmpty(m_sCharset) ? PasswordGenerator.GetCharset(_GetMode()) : m_sCharset);
             }
 
             int nStrengthBits = PasswordGenerator.GetStrength(sPassword);

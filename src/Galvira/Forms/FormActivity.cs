@@ -66,9 +66,16 @@ namespace Galvira.Forms
 
             Window.SetNavigationBarColor(Resources.GetColor(Resource.Color.AskDark));
 
+            // Recreated by the system after the process ended, the activity has no form: the
+            // static parameter was lost with the process, so there is nothing to show.
+            if (m_aForm == null)
+            {
+                Finish();
+                return;
+            }
+
             // The fragment view must exist before the title and the OK and Cancel buttons can be
-            // looked up in it. A null m_aForm fails here and again at the event subscription
-            // below.
+            // looked up in it.
             View vFragmentView = ReplaceFragment(0, m_aForm);
 
             if (m_sTitle != null)

@@ -71,6 +71,8 @@ namespace Galvira.Forms
         {
             m_aFragmentView = aLayoutInflater.Inflate(m_nLayoutResID, aViewGroup, false);
             m_aFormLayout = (ViewGroup)m_aFragmentView.FindViewById(Resource.Id.FormLayout);
+            // A view made again on this instance gets new controllers; those of the old view go.
+            m_vFormItems.Clear();
             
             // Items are created first and then filled with data. Acceptability is only computed
             // once both have run, so it reflects the loaded values.

@@ -66,12 +66,11 @@ namespace Galvira.Forms
 
         public override void Select()
         {
-            // If the button cannot take focus, focus moves to the nearest focusable view above it.
-            // When FocusSearch finds nothing, the call returns null and the chained RequestFocus
-            // throws.
+            // If the button cannot take focus, focus moves to the nearest focusable view above it,
+            // if there is one.
             if (!m_aButton.RequestFocus())
             {
-                m_aButton.FocusSearch(FocusSearchDirection.Up).RequestFocus();
+                m_aButton.FocusSearch(FocusSearchDirection.Up)?.RequestFocus();
             }
         }
 

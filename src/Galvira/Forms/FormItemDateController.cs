@@ -262,8 +262,8 @@ public class FormItemDateController : FormItemController
     if (m_aCheckBox != null)
     {
       // A mandatory item hides its check box; otherwise the box follows the button's visibility,
-      // which assumes a button is present.
-      m_aCheckBox.Visibility = Mandatory ? ViewStates.Gone : m_aButton.Visibility;
+      // and without a button it stays visible.
+      m_aCheckBox.Visibility = Mandatory ? ViewStates.Gone : (m_aButton != null ? m_aButton.Visibility : ViewStates.Visible);
     }
 
     // Check whether the form is acceptable

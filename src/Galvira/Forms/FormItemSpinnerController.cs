@@ -354,7 +354,14 @@ public class FormItemSpinnerController : FormItemController
 
   protected override void OnMandatoryChanged()
   {
+    // The "not specified" entry comes or goes at position 0, so the selection moves with its item.
+    int nPosition = m_aSpinner.SelectedItemPosition + (Mandatory ? -1 : 1);
+
     m_aAdapter.NotifyDataSetChanged();
+    if (nPosition >= 0)
+    {
+      m_aSpinner.SetSelection(nPosition);
+    }
   }
 
   /// <summary>

@@ -109,8 +109,9 @@ internal static class Bot {
       Android.Views.InputMethods.InputMethodManager aImeManager = (Android.Views.InputMethods.InputMethodManager)oService;
 
       if (aImeManager != null) {
-        // Passes a null window token. All exceptions are swallowed, so this never throws.
-        aImeManager.HideSoftInputFromWindow(null, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
+        // The keyboard is hidden for the activity's window. All exceptions are swallowed, so this
+        // never throws.
+        aImeManager.HideSoftInputFromWindow(aActivity.Window.DecorView.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
       }
     } catch {
     }

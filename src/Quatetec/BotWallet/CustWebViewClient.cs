@@ -63,7 +63,10 @@ namespace Galvira.BotWallet
 		/// </summary>		
 		public override void OnPageFinished(WebView view, string url)
 		{
-            // Page finish is forwarded only to the activity.
+            // Raise the finish event
+			if (PageFinished != null)
+				PageFinished (this, new AsyncCompletedEventArgs (null, false, url));
+
             if (m_aActivity != null)
                 m_aActivity.OnPageFinished(view, url);
 		}

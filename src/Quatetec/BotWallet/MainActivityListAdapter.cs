@@ -130,6 +130,12 @@ namespace Quatetec.BotWallet
           // passes it straight to GetObject.
           aShowDetailImageView.Tag = nPosition;
         }
+        else
+        {
+          // A recycled row may still carry the icon and handler of a record.
+          aShowDetailImageView.SetImageDrawable(null);
+          aShowDetailImageView.Click -= IconViewAction_Click;
+        }
 
         int nOID = aObject.OID;
         aView.SetBackgroundResource( 0 );

@@ -265,7 +265,7 @@ namespace Quatetec.BotWallet
                         break;
                     case Resource.String.previewactivity_openwebview:
                         {
-                            StartActivity(typeof(WebViewActivity));
+                            StartActivity(new Intent(this, typeof(WebViewActivity)).PutExtra(WebViewActivity.EXTRA_URL, m_aActionItem.Value));
                         }
                         break;
                 }

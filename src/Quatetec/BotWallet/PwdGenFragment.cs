@@ -42,8 +42,9 @@ namespace Quatetec.BotWallet
         #region Constructors
 
         /// <summary>
-        /// The clamp order matters: min is raised to 1, max is cut to 48, then min is capped at
-        /// max. Example: a schema with 0..60 becomes 1..48. A schema with 50..60 becomes 48..48.
+        /// The clamp order matters: min is raised to 1, max is cut to 48 (a max of 0 means no limit),
+        /// then min is capped at max. Example: a schema with 0..60 becomes 1..48. A schema with
+        /// 50..60 becomes 48..48.
         /// </summary>
         public PwdGenFragment(bool fCopyToClipboard = false, WalletSchemaField aField = null, string sOldText = "")
             : base(Resource.Layout.pwdgen_fragment)
@@ -60,7 +61,7 @@ namespace Quatetec.BotWallet
                     m_nMinLength = MINLENGTH;
                 }
 
-                if (m_nMaxLength > MAXLENGTH)
+                if (m_nMaxLength > MAXLENGTH || m_nMaxLength < MINLENGTH)
                 {
                     m_nMaxLength = MAXLENGTH;
                 }
@@ -164,8 +165,8 @@ namespace Quatetec.BotWallet
             m_aSpinnerController = FormAddSpinner(Resource.Array.pwdgenfragment_chimodeitems);
             m_aSpinnerController.Mandatory = true;
 
-            // When the schema field supplies a charset, the mode is fixed to Normal and the
-            // spinner is locked. Otherwise it defaults to HumanReadable.
+            // When the schema field supplies a charset, the mode is fixed to Normal, the spinner is
+            // locked and passwords come from that charset. Otherwise it defaults to HumanReadable.
             if (string.IsNullOrEmpty(m_sCharset))
             {
                 m_aSpinnerController.SelectedIndex = ((int)PasswordMode.HumanReadable);
@@ -223,8 +224,8 @@ namespace Quatetec.BotWallet
         {
             string sPassword;
 
-            // HumanReadable uses the text generator. All other modes draw from the charset of the
-            // selected mode.
+            // HumanReadable uses the text generator. All other modes draw from the field's charset,
+            // or else from the charset of the selected mode.
             PasswordMode aMode = _GetMode();
 
             if (aMode == PasswordMode.HumanReadable)
@@ -233,7 +234,7 @@ namespace Quatetec.BotWallet
             }
             else
             {
-                sPassword = PasswordGenerator.Generate(PasswordLength, PasswordGenerator.GetCharset(_GetMode()));
+                sPassword = PasswordGenerator.Generate(PasswordLength, string.IsNullOrEmpty(m_sCharset) ? PasswordGenerator.GetCharset(_GetMode()) : m_sCharset);
             }
 
             m_aTxtPwdStrength.Text = String.Format(GetString(Resource.String.globals_WithoutSpecialChar_PasswordStrength), PasswordGenerator.GetStrength(sPassword));

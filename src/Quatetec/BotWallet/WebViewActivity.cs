@@ -23,13 +23,15 @@ using Quatetec;
 namespace Galvira.BotWallet
 {
   /// <summary>
-  /// Keyboard and orientation changes are declared as handled, so rotating the device keeps this
-  /// activity and its page instead of recreating them.
+  /// Keyboard, orientation and screen size changes are declared as handled, so rotating the device
+  /// keeps this activity and its page instead of recreating them.
   /// </summary>
-  [Activity( Theme = "@style/mainactivity", ConfigurationChanges=Android.Content.PM.ConfigChanges.Keyboard | Android.Content.PM.ConfigChanges.KeyboardHidden | Android.Content.PM.ConfigChanges.Orientation, Name="galvira.WebViewActivity", WindowSoftInputMode = SoftInput.StateAlwaysHidden )]
+  [Activity( Theme = "@style/mainactivity", ConfigurationChanges=Android.Content.PM.ConfigChanges.Keyboard | Android.Content.PM.ConfigChanges.KeyboardHidden | Android.Content.PM.ConfigChanges.Orientation | Android.Content.PM.ConfigChanges.ScreenSize, Name="galvira.WebViewActivity", WindowSoftInputMode = SoftInput.StateAlwaysHidden )]
   public class WebViewActivity : Activity
   {
     private const string LOGTAG = "WebViewActivity";
+    /// <summary>The address to open (an intent extra); without it the record's URL is opened.</summary>
+    public const string EXTRA_URL = "QUATETEC_EXTRA_URL";
 
     private MainState m_aMainState;
     private ImageButton m_aEditImageButton;
@@ -123,8 +125,8 @@ namespace Galvira.BotWallet
   }
 
     /// <summary>
-    /// Every resume reloads the record's URL, so coming back from the edit form starts again on the
-    /// record's start page.
+    /// Every resume reloads the address given to the activity, or else the record's URL, so coming
+    /// back from the edit form starts again on that page.
     /// </summary>
     protected override void OnResume()
     {
@@ -243,7 +245,8 @@ namespace Galvira.BotWallet
           sPassword = aObject["password"];
           sUserFieldName = aObject["Username_field"];
           sPwdFieldName = aObject["Password_field"];
-          // Both autofill flags are read from the record, but the fill below never consults them.
+          // A record with autofill settings ("autofill") is filled only while its autofill is
+          // enabled; a record without them is filled.
           bAutofillRecord = aObject["autofill"] == "1";
           bAutofillEnabled = aObject["autofillenabled"] == "1";
         }
@@ -257,8 +260,8 @@ namespace Galvira.BotWallet
           bAutofillEnabled = aObject["AutofillEnabled"] == "1";
         }
 
-        //check if we are on the right page
-        if (!IsMatchingSite(url, aObject.URL))
+        //check if autofill is wanted and if we are on the right page
+        if ((bAutofillRecord && !bAutofillEnabled) || !IsMatchingSite(url, aObject.URL))
         {
           return;
         }
@@ -430,7 +433,8 @@ namespace Galvira.BotWallet
       // no current object throws.
       aActionBar.Title = Txt.GetFavTitle( aObject.Name, this );
 
-      string sUrl = aObject.URL; 
+      string sUrl = Intent.GetStringExtra( EXTRA_URL );
+      sUrl = sUrl != null ? PrepareUrl( sUrl ) : aObject.URL;
       if (sUrl != null)
       {
         this.m_aWebView.LoadUrl(sUrl);

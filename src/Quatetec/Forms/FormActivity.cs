@@ -49,6 +49,14 @@ namespace Quatetec.Forms
 
       Window.SetNavigationBarColor(Resources.GetColor(Resource.Color.background));
 
+      // Recreated by the system after the process ended, the activity has no form: the static
+      // parameter was lost with the process, so there is nothing to show.
+      if (m_aForm == null)
+      {
+        Finish();
+        return;
+      }
+
       // The form fragment must be set by now, through FormParam or SetForm, since its view
       // provides the buttons and the title.
       View aView = ReplaceFragment(0, m_aForm);

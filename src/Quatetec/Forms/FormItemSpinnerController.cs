@@ -258,8 +258,11 @@ namespace Quatetec.Forms
         protected override void OnMandatoryChanged()
         {
             // The row count changes by one when Mandatory toggles, so the spinner must redraw with
-            // the new offset.
+            // the new offset, and the selection moves with its item.
+            int nPosition = m_aSpinner.SelectedItemPosition + (Mandatory ? -1 : 1);
             m_aAdapter.NotifyDataSetChanged(); // hides the initial selection in the dropdown
+            if (nPosition >= 0)
+                m_aSpinner.SetSelection(nPosition);
         }
 
         #endregion

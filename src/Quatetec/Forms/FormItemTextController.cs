@@ -41,14 +41,13 @@ namespace Quatetec.Forms
             m_fPassword = fPassword;
             m_fEnabled = true;
 
-            // Only password fields get the monospace font and listeners. Plain fields therefore
-            // never raise TextChanged or LostFocus and are not trimmed on focus loss.
+            // Only password fields get the monospace font; every field gets the listeners.
             if (fPassword)
             {
                 aEditText.SetTypeface(Typeface.Monospace, TypefaceStyle.Normal);
-                aEditText.TextChanged += EditText_TextChanged;
-                aEditText.FocusChange += EditText_FocusChange;
             }
+            aEditText.TextChanged += EditText_TextChanged;
+            aEditText.FocusChange += EditText_FocusChange;
         }
 
         #endregion
