@@ -403,7 +403,17 @@ namespace Galvira
 				m_nSecFlags = aSubFile.SecurityFlags;
 				m_tFileGuid = aSubFile.FileGuid;
 				m_aSubFile = aSubFile;
-				Main.OpenModel (aSubFile);
+				// A wallet whose folder table cannot be read is reported and not opened.
+				try
+					{
+					Main.OpenModel (aSubFile);
+					}
+				catch (Exception x)
+					{
+					xResult = x;
+					Close (false);
+					eResult = SubFileResult.PackageCorrupt;
+					}
 				}
 			else
 				{

@@ -1,5 +1,10 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Text;
+using System.Xml;
+using Galvira.AppBase;
+using Galvira.BranoRel.Model;
 using Galvira.SubFileSystem;
 using Galvira.Util;
 using Quatetec.Encryption;
@@ -68,6 +73,46 @@ namespace Security.Tests
 
             File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
             Assert.Equal(SubFileResult.PackageCorrupt, new SubFile().Select(path, out _));
+        }
+
+        private static AppXmlReader ReadManifest(string xml, AppManifest manifest)
+        {
+            AppXmlReader reader = new AppXmlReader(new MemoryStream(Encoding.UTF8.GetBytes(xml)), new byte[16]);
+            manifest.ReadManifestXml(reader);
+            return reader;
+        }
+
+        [Fact]
+        public void TheAppManifestLoadsOnlyAsShippedAndKeepsItsAboutText()
+        {
+            string shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "Manifest.xml"));
+            ReadManifest(shipped, new AppManifest()).EnforceHash();
+            Assert.Throws<XmlException>(() => ReadManifest(shipped.Replace("encrypted", "plain"), new AppManifest()).EnforceHash());
+
+            // A block of the phone's language that translates only some texts keeps the others.
+            AppManifest manifest = new AppManifest();
+            string localized = "<Localized Lang=\"" + CultureInfo.CurrentUICulture.TwoLetterISOLanguageName + "\"><AppShopLinkBodyText>Shop</AppShopLinkBodyText></Localized>";
+            ReadManifest(shipped.Replace("<Hash>", localized + "<Hash>"), manifest);
+            Assert.Equal("Security keeps your passwords in encrypted keychains.", manifest.AppAbout);
+        }
+
+        [Fact]
+        public void AUserSchemaKeepsItsFieldsAndACopyOfItSavesElsewhere()
+        {
+            WalletSchema schema = new WalletSchema { Name = "Club" };
+            schema.Fields.Add(new WalletSchemaField(schema) { ColName = "Level", Caption = "Level", Type = WalletFieldType.Choice });
+            schema.Fields.Add(new WalletSchemaField(schema) { ColName = "Member", Caption = "Member", Type = WalletFieldType.Token, MinLength = 4, MaxLength = 8 });
+            string file = Path.Combine(m_folder, "Club.xml");
+            schema.SaveAs(file);
+
+            WalletSchema read = WalletSchema.Load(file);
+            Assert.Empty(((WalletSchemaField)read.Fields[0]).Choices);
+            Assert.Equal((4, 8), (((WalletSchemaField)read.Fields[1]).MinLength, ((WalletSchemaField)read.Fields[1]).MaxLength));
+
+            WalletSchema copy = read.Copy();
+            copy.Name = "Club 2";
+            copy.Save();
+            Assert.Equal("Club", WalletSchema.Load(file).Name);
         }
 
         [Theory]

@@ -147,11 +147,12 @@ namespace Galvira.AppBase
 
 				aXmlReader.ReadEndElement();
 
-				// A matching block with no AppAbout sets AppAbout to null, and the Replace calls
-				// after loading would then throw.
+				// A matching block with no AppAbout keeps the default AppAbout, which the Replace
+				// calls after loading need.
 				if (sLang == sLangId)
 				{
-					AppAbout = sAppAbout;
+					if (sAppAbout != null)
+						AppAbout = sAppAbout;
 					AppShopLinkHeadingText = sAppShopLinkHeadingText;
 					AppShopLinkBodyText = sAppShopLinkBodyText;
 				}

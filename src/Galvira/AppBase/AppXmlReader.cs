@@ -125,10 +125,12 @@ namespace Galvira.AppBase
 
 		internal void EnforceHash()
 		{
-			// Computes the hash and reads the <Hash> element
+			// Computes the hash and reads the <Hash> element; they must match
 
 			String	sComputedHash = this.ComputeHash();
 			String	sReadHash = this.ReadHash();
+			if (sComputedHash != sReadHash)
+				throw new XmlException("AppXmlReader: Hash mismatch!");
 		}
 	}
 

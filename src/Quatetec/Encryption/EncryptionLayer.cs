@@ -345,17 +345,17 @@ namespace Quatetec.Encryption
 
         public void Reset()
         {
-            if (m_data.Length > 0)
+            if (m_data != null && m_data.Length > 0)
             {
                 Array.Clear(m_data, 0, m_data.Length);
             }
 
-            if (m_crypt.Length > 0)
+            if (m_crypt != null && m_crypt.Length > 0)
             {
                 Array.Clear(m_crypt, 0, m_crypt.Length);
             }
 
-            if (m_chunk.Length > 0)
+            if (m_chunk != null && m_chunk.Length > 0)
             {
                 Array.Clear(m_chunk, 0, m_chunk.Length);
             }
@@ -579,6 +579,7 @@ namespace Quatetec.Encryption
             m_el.SetIV(m_header.iv);
             m_el.SetSalt(m_header.salt);
             m_el.SetPassword(password);
+            m_password = System.Text.Encoding.UTF8.GetBytes(password);
         }
 
         public void SetPassword(byte[] password, bool use_cpassword=false)
@@ -659,7 +660,8 @@ namespace Quatetec.Encryption
             m_header.iv = m_el.GetIV();
             m_el.SetSalt(m_header.salt);
 
-            // set password (will always be SHA256)
+            // set password (will always be SHA256, which "EC03" tells readers)
+            m_header.magic = System.Text.Encoding.UTF8.GetBytes("EC03");
             SetPassword(newpassword);
 
             // calculate new password verifier

@@ -760,7 +760,7 @@ Types[(int)GenericEntry.EntryType.Header] = "Header";
 
     public byte[] OpenAttachment(bool drop = false)
     {
-      // Returns null when the entry has no attachment.
+      // Returns null when the entry has no attachment or it cannot be opened.
       if (!m_data.ContainsKey("binaryfilename")) return null;
 
       EncryptedContainer ec = new EncryptedContainer();
@@ -771,7 +771,7 @@ Types[(int)GenericEntry.EntryType.Header] = "Header";
       ec.Path = m_keychain.Path + m_guid + ".bin";
       ec.Prefetch();
       ec.SetPassword(m_password);
-      ec.Open();
+      if (ec.Open() != 0) return null;
       byte[] data = ec.GetData();
       if (drop)
       {

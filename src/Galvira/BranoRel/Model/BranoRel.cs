@@ -494,10 +494,11 @@ namespace Galvira.BranoRel.Model
 			WalletSchema	aCopy;
 			
 			aCopy = (WalletSchema) this.Clone ();
-			// A copy gets a fresh GUID and loses its preset name, so it is never taken for the
-			// schema it came from. Clone keeps both, and also keeps the file name.
+			// A copy gets a fresh GUID and loses its preset name and file name, so it is never
+			// taken for (or saved over) the schema it came from. Clone keeps all three.
 			aCopy.m_sSchemaGUID = WalletModel.GenerateGUID ();
 			aCopy.m_sPresetName = null;
+			aCopy.m_sFileName = null;
 			return aCopy;
 		}
 		public	void	Clear ()
@@ -937,13 +938,16 @@ namespace Galvira.BranoRel.Model
 				aXmlWriter.WriteElementString ( "Mandatory", XmlConvert.ToString ( m_fMandatory ) );
 				aXmlWriter.WriteElementString ( "Visible", XmlConvert.ToString ( m_fVisible ) );
 				
-				// Lengths are written only for these four types, while ReadXml also accepts them
-				// for Token, Multiline, URL, EMail and Phone. For those types a non-default length
-				// is lost on save.
+				// Lengths are written for the same types that ReadXml reads them for.
 				if ( m_nType == WalletFieldType.Text ||
 					 m_nType == WalletFieldType.Password ||
 					 m_nType == WalletFieldType.Number ||
-					 m_nType == WalletFieldType.Decimal)
+					 m_nType == WalletFieldType.Decimal ||
+					 m_nType == WalletFieldType.Token ||
+					 m_nType == WalletFieldType.Multiline ||
+					 m_nType == WalletFieldType.URL ||
+					 m_nType == WalletFieldType.EMail ||
+					 m_nType == WalletFieldType.Phone)
 				{
 					if ( m_nMinLength != 0 )
 						aXmlWriter.WriteElementString ( "MinLength", XmlConvert.ToString ( m_nMinLength ) );
@@ -977,14 +981,13 @@ namespace Galvira.BranoRel.Model
 				if ( m_nType == WalletFieldType.Choice )
 				{
 					aXmlWriter.WriteStartElement ( "Choices" );
-					// m_vsChoices must not be null here. It is set when a Choice field is read
-					// from XML or when AddChoice is called, so a new Choice field with no choices
-					// added would throw.
-					foreach ( String sChoice in m_vsChoices )
+					// Choices is empty for a new Choice field with no choices added; the full end
+					// tag keeps such an empty list readable by ReadXml.
+					foreach ( String sChoice in Choices )
 					{
 						aXmlWriter.WriteElementString ( "Choice", sChoice );
 					}
-					aXmlWriter.WriteEndElement ();
+					aXmlWriter.WriteFullEndElement ();
 				}
 			}
 			aXmlWriter.WriteEndElement ();

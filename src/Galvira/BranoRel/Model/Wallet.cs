@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Xml;
 using Galvira.SubFileSystem;
@@ -329,9 +330,12 @@ public class Wallet
 	// Replace schema in model (save under same GUID)
 	this.SaveSchema(aNewSchema);
 
-	// Destroy old schema
-	m_vaSchemas.Remove(aOldSchema.SchemaGUID);
-	this.Delete(aOldSchema.SchemaGUID);
+	// Destroy old schema, unless the new one took its GUID
+	if (aOldSchema.SchemaGUID != aNewSchema.SchemaGUID)
+	{
+	  m_vaSchemas.Remove(aOldSchema.SchemaGUID);
+	  this.Delete(aOldSchema.SchemaGUID);
+	}
   }
 
 
@@ -599,11 +603,11 @@ public class Wallet
 	if (aInput == null)
 	  return;
 
+	// A folder table that cannot be read fails the open.
 	try
 	{
 	  m_aFolders.Read(aInput);
 	}
-	catch { return; }
 	finally
 	{
 	  aInput.Close();
@@ -736,9 +740,8 @@ public class Wallet
 
 	// Titel
 	aWriter.Write("<title>");
-	// Names are written without HTML escaping, so markup characters in a folder or file name end
-	// up in the page as they stand.
-	aWriter.Write(m_aRootFolder.Name);
+	// Names are HTML-encoded, so markup characters in a folder or file name show as typed.
+	aWriter.Write(WebUtility.HtmlEncode(m_aRootFolder.Name));
 	aWriter.Write("</title>");
 
 	// Charset
@@ -895,13 +898,13 @@ public class Wallet
 
 	// Titel
 	aWriter.Write("<H1>");
-	aWriter.Write(m_aRootFolder.Name);
+	aWriter.Write(WebUtility.HtmlEncode(m_aRootFolder.Name));
 	aWriter.Write("</H1>");
 
 	// Wallet-Filename
 	aWriter.Write("<div class=\"sub\">");
 	// This dereferences SubFile, so export requires a vault backed by a SubFile.
-	aWriter.Write("Wallet: " + m_aSubFile.Filename);
+	aWriter.Write("Wallet: " + WebUtility.HtmlEncode(m_aSubFile.Filename));
 	aWriter.Write("</div>");
 
 	// Export-Datum

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Text;
 using Galvira;
 using Galvira.AppBase;
@@ -678,7 +679,7 @@ namespace Galvira.BranoRel.Model
 			aWriter.Write("\">");
 			if (m_sName != null)
 				{
-				aWriter.Write(m_sName);
+				aWriter.Write(WebUtility.HtmlEncode(m_sName));
 				}
 			aWriter.Write("</a>");
 			aWriter.Write("</H2>");
@@ -707,7 +708,7 @@ namespace Galvira.BranoRel.Model
 					aWriter.Write("\">");
 					if (aObject.Name != null)
 						{
-						aWriter.Write(aObject.Name);
+						aWriter.Write(WebUtility.HtmlEncode(aObject.Name));
 						}
 					aWriter.Write("</a>");
 					aWriter.Write("</li>");
@@ -724,7 +725,7 @@ namespace Galvira.BranoRel.Model
 						aWriter.Write("\">");
 						if (aFolder.Name != null)
 							{
-							aWriter.Write(aFolder.Name);
+							aWriter.Write(WebUtility.HtmlEncode(aFolder.Name));
 							}
 						aWriter.Write("</a>");
 						aWriter.Write("</li>");
@@ -741,7 +742,7 @@ namespace Galvira.BranoRel.Model
 				aWriter.Write("\">");
 				if (aObject.Name != null)
 					{
-					aWriter.Write(aObject.Name);
+					aWriter.Write(WebUtility.HtmlEncode(aObject.Name));
 					}
 				aWriter.Write("</a>");
 				aWriter.Write("</H2>");

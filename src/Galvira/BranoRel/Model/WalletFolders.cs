@@ -190,7 +190,7 @@ namespace Galvira.BranoRel.Model
         }
       }
 
-      // Delete all empty Tables.
+      // Delete all empty Tables (plain folders, the root among them, stay).
       if (!(this is Quatetec.KeychainWalletFolders))
       {
         // Not done for keychain folders, as the Root folder is empty.
@@ -202,7 +202,7 @@ namespace Galvira.BranoRel.Model
           fContinue = false;
           foreach(WalletFolder aFolder in m_vaFolders)
           {
-            if (aFolder.Count == 0)
+            if (aFolder.ObjectType != WalletObjectType.Folder && aFolder.Count == 0)
             {
               m_vaFolders.Remove(aFolder);
               fContinue = true;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Globalization;
+using System.Net;
 using Galvira.Csv;
 using Galvira.Util;
 
@@ -244,12 +245,12 @@ namespace Galvira.BranoRel.Model
 
       // Export the notes in a div.
       sNotes = this.Notes;
-      // Only null is skipped; empty notes still produce an empty div. Notes and preview rows are
-      // written without escaping here.
+      // Only null is skipped; empty notes still produce an empty div. Notes are HTML-encoded here,
+      // preview rows by ToHtmlTableRow.
       if (sNotes != null)
       {
         aWriter.Write("<div class=\"notes\">");
-        aWriter.Write(sNotes);
+        aWriter.Write(WebUtility.HtmlEncode(sNotes));
         aWriter.Write("</div>");
       }
     }
@@ -308,9 +309,9 @@ namespace Galvira.BranoRel.Model
       }
       if (bEnsureNewOID)
       {
-        // Offsets the OID so that re-reading the same rows into one wallet does not collide with
+        // A fresh OID, so that re-reading the same rows into one wallet does not collide with
         // the originals.
-        nOID += 123456;
+        nOID = WalletModel.GenerateOID();
       }
       m_nOID = nOID;
       

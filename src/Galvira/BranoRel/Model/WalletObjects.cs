@@ -203,8 +203,13 @@ namespace Galvira.BranoRel.Model
       {
         // Not found. Insert before index.
         nIndex = ~nIndex;
+        m_vObjects.Insert(nIndex, aObject);   
       }
-      m_vObjects.Insert(nIndex, aObject);   
+      else
+      {
+        // An existing OID is overwritten in place, so OIDs stay unique.
+        m_vObjects[nIndex] = aObject;
+      }
       // Attaching is what lets the object's later edits save the folder table.
       aObject.SetObjectsCollection(this);
       return nIndex;
@@ -234,7 +239,8 @@ namespace Galvira.BranoRel.Model
       return aObject;
     }
     /// <summary>
-    /// Linear scan by OID; returns -1 when the OID is absent.
+    /// Linear scan of the OID ordered list; when the OID is absent it returns the bitwise
+    /// complement of the insertion point, as a binary search does.
     /// </summary>
     private int _Find(int nOID)
     {
@@ -245,8 +251,12 @@ namespace Galvira.BranoRel.Model
         {
           return nIndex;
         }
+        if (aObject.OID > nOID)
+        {
+          return ~nIndex;
+        }
       }
-      return (-1);
+      return ~m_vObjects.Count;
     }
   }
 }
