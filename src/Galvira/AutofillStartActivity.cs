@@ -80,7 +80,9 @@ namespace Galvira {
 			}
 			else {
 				var datasetName = intent.GetStringExtra(CommonUtil.EXTRA_DATASET_NAME);
-				var dataset = AutofillHelper.NewDataset(this, autofillFields, fieldCollections[datasetName]);
+				FilledAutofillFieldCollection fc = null;
+				fieldCollections?.TryGetValue(datasetName, out fc);
+				var dataset = (fc == null) ? null : AutofillHelper.NewDataset(this, autofillFields, fc);
 				SetDatasetIntent(dataset);
 			}
 		}
@@ -130,7 +132,7 @@ namespace Galvira {
 					if (fc.HelpsWithHints(focusedAutofillHints)) {
 						fDataAvailable = true;
 					}
-					map.Add(fc.GetDatasetName(), fc);
+					map.TryAdd(fc.GetDatasetName(), fc);	// a second entry of the same title keeps the first
 				}
 			}
 

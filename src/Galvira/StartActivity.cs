@@ -173,6 +173,7 @@ namespace Galvira
 				m_aAlarmManager.Cancel(m_aPendingLogOutIntent);
 				m_aPendingLogOutIntent = null;
 			}
+			m_aAlarmManager.Cancel(this);	// the logout alarm armed by OnReceiveScreenOff
 
 			// During autofill the wallet stays open, because the user may still be busy in the
 			// menu.
@@ -250,7 +251,11 @@ namespace Galvira
 				{
 					// Complete upload:
 					_SetState(StartActivityState.WaitForUpload);
-					CloudPushWallet(aWalletInfo);
+					// A push that does not start sends no AsyncCompleted, so the list comes back here.
+					if (!CloudPushWallet(aWalletInfo))
+					{
+						_SetState(StartActivityState.List);
+					}
 				}
 			}
 		}
@@ -567,12 +572,15 @@ namespace Galvira
 			}
 		}
 
-		internal void CloudPushWallet(WalletInfo aWalletInfo)
+		/// <summary>
+		/// True when the push started; its end then comes as AsyncCompleted.
+		/// </summary>
+		internal bool CloudPushWallet(WalletInfo aWalletInfo)
 		{
 			if (!NetworkAvailable())
 			{
 				MsgBox.ShowError(Resource.String.messagebox_errorpostot);
-				return;
+				return false;
 			}
 
 			if (aWalletInfo != null)
@@ -580,8 +588,10 @@ namespace Galvira
 				if (m_aWalletManager.CloudStartPushFile(aWalletInfo))
 				{
 					_ShowProgressDialog(aWalletInfo.WalletName, Resource.String.startactivity_cloud_upload_progresstitle);
+					return true;
 				}
 			}
+			return false;
 		}
 
 		internal void ShowAbout()
@@ -622,10 +632,10 @@ namespace Galvira
 				if (m_aWalletInfo is KeychainInfo)
 				{
 					// For a keychain, Busy means cloud entries must be merged first. The merge end
-					// calls _FinishMerge, which opens the keychain, so the flag is set before any
-					// path is taken.
+					// calls _FinishMerge, which opens the keychain, so the flag is set for both
+					// paths that open it (Busy and Ok), and cleared by a failed attempt.
 					nResult = (m_aWalletInfo as KeychainInfo).StartOpen(sPassword, this.WalletManager.IsOnline(false));
-					m_bOpenKeychainOnFinishSync = true;
+					m_bOpenKeychainOnFinishSync = (nResult == SubFileResult.Busy || nResult == SubFileResult.Ok);
 					if (nResult == SubFileResult.Busy)
 					{
 						// NOTE: Open Keychain will be called by _FinishMerge
@@ -1007,7 +1017,12 @@ namespace Galvira
 						m_bOpenKeychainOnFinishSync = false;
 						sCrashInfo += "4::";
 						_DisposeProgressDialog();
-						if (this is AutofillStartActivity)
+						// A keychain that did not open shows its error over the login screen.
+						if (task.IsFaulted)
+						{
+							MsgBox.ShowError(task.Exception.InnerException.Message);
+						}
+						else if (this is AutofillStartActivity)
 						{
 							sCrashInfo += "AutofillStartActivity::";
 							((AutofillStartActivity)(this)).RespondToAutofill(null);

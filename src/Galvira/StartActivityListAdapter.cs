@@ -96,6 +96,7 @@ namespace Galvira
 
 			ImageButton aSyncItemView = (ImageButton)aView.FindViewById(Android.Resource.Id.Icon2);
 			aSyncItemView.SetImageResource(Resource.Drawable.ic_arrow_circled);
+			aSyncItemView.Tag = new SyncIconTag(aWalletInfo);
 
 			return aView;
 		}
@@ -115,8 +116,7 @@ namespace Galvira
 		private void IconSync_Click(object aSender, EventArgs e)
 		{
 			ImageButton aButton = (ImageButton)aSender;
-			// The button Tag is never set in GetView, so the cast yields null and the sync switch
-			// is skipped.
+			// GetView tags the button with its row's wallet.
 			SyncIconTag aTag = (SyncIconTag)aButton.Tag;
 
 			if (aTag != null)

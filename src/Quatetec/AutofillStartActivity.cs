@@ -115,25 +115,31 @@ namespace Quatetec
             mReplyIntent = new Intent();
 
 
+            // A null collection (keychain closed, or no entry helps with the focused fields) sets no
+            // dataset.
             if (entry == null)
             {
-                SetDatasetIntent(
-                    AutofillHelper.NewDataset(this,
-                    autofillFields, GetFilledAutofillFieldCollection(this,
+                Dictionary<string, FilledAutofillFieldCollection> vFilled = GetFilledAutofillFieldCollection(this,
                         autofillFields.GetFocusedHints(), autofillFields.GetAllHints(),
-                            structureParser.Filter).Values.First(), false // all cursed online banking apps hate this option
-                ));
+                            structureParser.Filter);
+                if (vFilled != null)
+                    SetDatasetIntent(
+                        AutofillHelper.NewDataset(this,
+                        autofillFields, vFilled.Values.First(), false // all cursed online banking apps hate this option
+                    ));
             }
             else
             {
-                SetDatasetIntent(
-                    AutofillHelper.NewDataset(this,
-                    autofillFields, GetFilledAutofillFieldCollection(
+                Dictionary<string, FilledAutofillFieldCollection> vFilled = GetFilledAutofillFieldCollection(
               this,
               autofillFields.GetFocusedHints(),
               autofillFields.GetAllHints(),
-              entry).Values.First(), false
-                ));
+              entry);
+                if (vFilled != null)
+                    SetDatasetIntent(
+                        AutofillHelper.NewDataset(this,
+                        autofillFields, vFilled.Values.First(), false
+                    ));
             }
         }
 
@@ -208,7 +214,8 @@ namespace Quatetec
                     if (filledAutofillFieldCollection.HelpsWithHints(focusedAutofillHints))
                         textValuesCompletelySet = true;
 
-                    filledAutofillFieldCollections.Add(filledAutofillFieldCollection.GetDatasetName(),
+                    // TryAdd: a second entry of the same title keeps the first.
+                    filledAutofillFieldCollections.TryAdd(filledAutofillFieldCollection.GetDatasetName(),
                         filledAutofillFieldCollection);
                 }
             }

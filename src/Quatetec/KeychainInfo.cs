@@ -90,7 +90,8 @@ namespace Quatetec
     /// <summary>
     /// Loads the keychain's entries (after StartOpen, and after the cloud merge if there was one)
     /// and builds its wallet model: sets Main.KeychainInfo to this keychain and Main.MainState to
-    /// the UI state on the model's root. Runs on a worker thread (StartActivity._FinishMerge).
+    /// the UI state on the model's root. Runs on a worker thread (StartActivity._FinishMerge), whose
+    /// continuation sees a failure as the task's fault.
     /// </summary>
     public void OpenModel()
     {
@@ -100,10 +101,7 @@ namespace Quatetec
         m_aKeychain.Close();
         int nResult = m_aKeychain.Open();
         if (nResult != 0)
-        {
-          App.Singleton.Logging.Message("KeychainInfo.OpenModel: open failed (" + nResult + ") " + FilePath);
-          return;
-        }
+          throw new IOException("KeychainInfo.OpenModel: open failed (" + nResult + ") " + FilePath);
 
         KeychainWallet aWallet = new KeychainWallet(Main.NewModel(), m_aKeychain);
         Main.KeychainInfo = this;
@@ -112,6 +110,7 @@ namespace Quatetec
       catch (Exception aException)
       {
         App.Singleton.Logging.Exception(aException, "KeychainInfo.OpenModel " + FilePath, true);
+        throw;
       }
     }
 

@@ -178,6 +178,7 @@ namespace Quatetec
                 m_aAlarmManager.Cancel(m_aPendingLogOutIntent);
                 m_aPendingLogOutIntent = null;
             }
+            m_aAlarmManager.Cancel(this);
 
             // The autofill subclass keeps its wallet open when destroyed; every other instance
             // closes and expunges it.
@@ -261,7 +262,12 @@ namespace Quatetec
                 if (nSyncState == WalletSyncState.NeedsPush)
                 {
                     _SetState(StartActivityState.WaitForUpload);
-                    CloudPushWallet(aWalletInfo);
+                    // A push that does not start sends no AsyncCompleted, so the list comes back
+                    // here.
+                    if (!CloudPushWallet(aWalletInfo))
+                    {
+                        _SetState(StartActivityState.List);
+                    }
                 }
             }
         }
@@ -340,6 +346,8 @@ namespace Quatetec
                 m_aAlarmManager.Cancel(m_aPendingLogOutIntent);
                 m_aPendingLogOutIntent = null;
             }
+            // The logout alarm is set with this activity as its listener, not a pending intent.
+            m_aAlarmManager.Cancel(this);
         }
 
 
@@ -567,18 +575,23 @@ namespace Quatetec
             }
         }
 
-        internal void CloudPushWallet(WalletInfo aWalletInfo)
+        /// <summary>
+        /// True when the push started; its end then comes as AsyncCompleted.
+        /// </summary>
+        internal bool CloudPushWallet(WalletInfo aWalletInfo)
         {
             if (!NetworkAvailable())
             {
                 MsgBoxImpl.ShowError(TxtImpl.Get("startactivity_networknotavailable"), null, null);
-                return;
+                return false;
             }
 
             if (aWalletInfo != null && m_aWalletManager.CloudStartPushFile(aWalletInfo))
             {
                  _ShowProgressDialog(aWalletInfo.WalletName, Resource.String.startactivity_cloud_push_progresstitle);
+                 return true;
             }
+            return false;
         }
 
         internal void ShowAbout()
@@ -624,9 +637,9 @@ namespace Quatetec
                 // with the cloud first, and the merge result arrives later through
                 // KeychainEntriesMerged.
                 nResult = (m_aWalletInfo as KeychainInfo).StartOpen(sPassword, WalletManager.IsOnline(false));
-                // Set for every keychain open attempt, so _FinishMerge opens the model and the
-                // async handler keeps the dialog until then.
-                m_bOpenKeychainOnFinishSync = true;
+                // Set for an attempt that opens the keychain (now or after the sync), so
+                // _FinishMerge opens the model and the async handler keeps the dialog until then.
+                m_bOpenKeychainOnFinishSync = (nResult == SubFileSystem.SubFileResult.SyncNeeded || nResult == SubFileSystem.SubFileResult.Ok);
                 switch(nResult)
                 {
                     case SubFileSystem.SubFileResult.SyncNeeded:
@@ -984,9 +997,14 @@ namespace Quatetec
                         m_bOpenKeychainOnFinishSync = false;
                         sCrashInfo += "4::";
                         _DisposeProgressDialog();
-                        // The autofill subclass answers the autofill request and finishes instead
-                        // of showing the main screen.
-                        if (this is AutofillStartActivity)
+                        // A keychain that did not open shows its error over the login screen. The
+                        // autofill subclass answers the autofill request and finishes instead of
+                        // showing the main screen.
+                        if (task.IsFaulted)
+                        {
+                            MsgBoxImpl.ShowError(task.Exception.InnerException.Message);
+                        }
+                        else if (this is AutofillStartActivity)
                         {
                             sCrashInfo += "AutofillStartActivity::";
                             (this as AutofillStartActivity).RespondToAutofill(null);

@@ -15,7 +15,7 @@ namespace Quatetec
 	internal class StartActivityListAdapter : BaseAdapter
 	{
 		/// <summary>
-		/// Intended to carry the WalletInfo behind a row's sync button through View.Tag.
+		/// Carries the WalletInfo behind a row's sync button through View.Tag.
 		/// </summary>
 		private class SyncIconTag : Object
 		{
@@ -141,12 +141,12 @@ namespace Quatetec
 			ImageButton aSyncButton =
 				(ImageButton)aView.FindViewById(Android.Resource.Id.Text2);
 			aSyncButton.SetImageResource(Resource.Drawable.SyncMenuIcon);
+			aSyncButton.Tag = new SyncIconTag(aWalletInfo);
 			return (aView);
 		}
 
 		/// <summary>
-		/// Reads the SyncIconTag from the button's Tag; GetView never sets a Tag, so this reaches
-		/// the switch only if something else assigns one.
+		/// Reads the SyncIconTag that GetView sets on the button's Tag.
 		/// </summary>
 		private void IconSync_Click(object aSender, System.EventArgs e)
 		{

@@ -11,6 +11,7 @@ namespace Security.Tests
         {
             KeychainMaker.Make(Documents, "Private", "pw1",
                 ("Shop", KeychainMaker.Login("anna", "shop-pw", "https://www.shop.com")),
+                ("Shop", KeychainMaker.Login("anna", "shop-pw", "https://www.shop.com")),     // the same entry twice: two of one title
                 ("Mail", KeychainMaker.Login("anna.m", "mail-pw", "https://mail.example")));
             Start(prefs: new Dictionary<string, string> { { "Keychain_DefaultName", "Private" } });
 
