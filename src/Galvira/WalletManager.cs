@@ -171,7 +171,8 @@ namespace Galvira
                     }
                     else
                     {
-                        m_aCloud.DeleteFile(sFilePath);
+                        m_aCloudWalletInfo = aWalletInfo;
+                        m_aCloud.DeleteFile(aWalletInfo.FileName);
                     }
                 }
 
@@ -1299,7 +1300,7 @@ namespace Galvira
                     else
                     {
                         // From MergeKeychainFiles
-                        string sPath = m_vFilesToPull[0];
+                        string sPath = e.FileName;
                         m_aModifiedTimes[sPath] = m_vCloudFiles[Path.GetFileName(sPath)].Modified;
                         if (m_vFilesToPull.Count > 0)
                         {
@@ -1417,7 +1418,8 @@ namespace Galvira
                             aWalletInfo.ModifiedTime = e.CloudFile.Modified;
                             m_aModifiedTimes.Save(save: false);
 
-                            m_vCloudFiles[e.CloudFile.FileName] = e.CloudFile;
+                            if (m_vCloudFiles != null)
+                                m_vCloudFiles[e.CloudFile.FileName] = e.CloudFile;
                         }
                         OnWalletListChanged(new WalletListChangedEventArgs(false));
                     }
@@ -1491,7 +1493,7 @@ namespace Galvira
                         }
                         else
                         {
-                            App.Singleton.Logging.Message("Cloud_PushFileCompleted_OnErrorOrCancel " + e.CloudFile.FileName + " but list is empty");
+                            App.Singleton.Logging.Message("Cloud_PushFileCompleted_OnErrorOrCancel " + ((e.CloudFile==null) ? "null" : e.CloudFile.FileName) + " but list is empty");
                         }
 
                         if (!CloudStartMergeKeychainEntries())

@@ -37,6 +37,11 @@ namespace CloudHost
             }
             if (_Bearer(r) == null)
                 return;
+            if (r.Header("OCS-APIRequest") != "true")     // Nextcloud refuses OCS calls without it
+            {
+                r.Status(401);
+                return;
+            }
 
             Dictionary<string, object> aData;
             if (r.Path == "/ocs/v1.php/cloud/user")

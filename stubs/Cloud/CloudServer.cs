@@ -37,6 +37,8 @@ namespace CloudHost
         public string Folder { get; private set; }
         /// <summary>Each request as it is served (on a worker thread), as "METHOD host/path?query".</summary>
         public event Action<string> RequestServed;
+        /// <summary>For tests: the status to answer a request ("METHOD host/path?query") with instead of serving it; 0 serves it.</summary>
+        public Func<string, int> FailWith { get; set; }
 
         public void Start(string sFolder, int nPort = 0)
         {
@@ -113,7 +115,11 @@ namespace CloudHost
             string sLine = r.Method + " " + r.Host + r.Path + (r.QueryString != "" ? "?" + r.QueryString : "");
             try
             {
-                _Route(r);
+                int nFail = FailWith?.Invoke(sLine) ?? 0;
+                if (nFail != 0)
+                    r.Status(nFail);
+                else
+                    _Route(r);
             }
             catch (Exception ex)
             {

@@ -6,7 +6,10 @@ using AndroidHost;
 using CloudHost;
 using Galvira;
 using Galvira.AppBase;
+using Galvira.BotWallet;
+using Galvira.Crypto;
 using Galvira.Util;
+using Quatetec;
 using Quatetec.Encryption;
 using Xunit;
 
@@ -40,11 +43,23 @@ namespace Security.Tests
         /// <summary>Cloud button, the service's menu row, Connect: CloudActivity signs in and closes, the list is fetched.</summary>
         private static void Connect(int service)
         {
+            StartSignIn(service);
+            Device.WaitFor(() => Device.TopActivity is StartActivity);
+            CloudIdle();
+        }
+
+        private static void StartSignIn(int service)
+        {
             Do(() => Device.Tap("imageButtonCloud"));
             Do(() => Device.DialogItem(service));
             Do(() => Device.Tap("oauthactivity_actionbutton"));
-            Device.WaitFor(() => Device.TopActivity is StartActivity);
-            CloudIdle();
+        }
+
+        /// <summary>The text of the error box the sign-in screen shows.</summary>
+        private static string SignInError()
+        {
+            Device.WaitFor(() => Device.Dialog != null, 10000);
+            return Device.Dialog.Message;
         }
 
         /// <summary>Waits until no cloud listing or transfer runs and the list shows its outcome.</summary>
@@ -68,6 +83,23 @@ namespace Security.Tests
         }
 
         private static string Setting(string name) => App.Singleton.Settings.GetValue(name);
+
+        private static StartActivity StartScreen => (StartActivity)Device.Activities.First();
+
+        /// <summary>The keychain Private on the device and in the cloud, saved an hour ago; then its entry changes in the cloud.</summary>
+        private void KeychainChangedInTheCloud()
+        {
+            KeychainMaker.Make(Documents, "Private", "pw1", ("Mail", KeychainMaker.Login("anna", "s3cret")));
+            foreach (string file in Directory.GetFiles(Documents))
+            {
+                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
+                File.Copy(file, Path.Combine(m_cloudDir, Path.GetFileName(file)), true);
+            }
+            Keychain cloud = KeychainMaker.Open(m_cloudDir, "Private", "pw1");
+            cloud.GetEntry("Mail").SetData("username", "anna.cloud");
+            cloud.GetEntry("Mail").Save();
+            cloud.Close();
+        }
 
         private static string[] Names(string folder, string pattern) =>
             Directory.GetFiles(folder, pattern).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
@@ -131,18 +163,7 @@ namespace Security.Tests
         [Fact]
         public void AnEntryChangedInTheCloudIsMergedOnTheNextLogin()
         {
-            // The same keychain on the device and in the cloud, saved an hour ago; then its entry changes in the cloud.
-            KeychainMaker.Make(Documents, "Private", "pw1", ("Mail", KeychainMaker.Login("anna", "s3cret")));
-            foreach (string file in Directory.GetFiles(Documents))
-            {
-                File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(-1));
-                File.Copy(file, Path.Combine(m_cloudDir, Path.GetFileName(file)), true);
-            }
-            Keychain cloud = KeychainMaker.Open(m_cloudDir, "Private", "pw1");
-            cloud.GetEntry("Mail").SetData("username", "anna.cloud");
-            cloud.GetEntry("Mail").Save();
-            cloud.Close();
-
+            KeychainChangedInTheCloud();
             StartWithCloud();
             Connect(MAGENTA);
             LogInAndShowPasswords("pw1");
@@ -182,6 +203,103 @@ namespace Security.Tests
             Assert.False(Main.WalletManager.IsOnline());    // the refresh's probe found no connection: no listing
             LogInAndShowPasswords("pw1");
             Assert.Contains("\"Mail\"", Screen);
+        }
+
+        [Fact]
+        public void ASignInTheServerRefusesShowsTheErrorAndCanStartAgain()
+        {
+            StartWithCloud();
+            m_server.FailWith = line => line.StartsWith("GET magentacloud.de/ocs/") ? 503 : 0;
+            StartSignIn(MAGENTA);
+            Assert.Contains("(503)", SignInError());
+            Do(() => Device.DialogButton("positive"));
+            Do(() => Device.Tap("oauthactivity_back_button"));
+
+            m_server.FailWith = line => line.StartsWith("POST oauth2.googleapis.com/token") ? 503 : 0;
+            StartSignIn(GOOGLE);
+            Assert.Contains("(503)", SignInError());
+            m_server.FailWith = null;
+            Do(() => Device.DialogButton("positive"));
+            Do(() => CloudActivity.Cloud.RequestToken(null));      // what Connect calls in this state: the sign-in starts again
+            Device.WaitFor(() => Device.TopActivity is StartActivity);
+            CloudIdle();
+            Assert.Contains("Connected to Google Drive", Screen);
+        }
+
+        [Fact]
+        public void MagentaSettingsOfAnEarlierRunStillConnectAndList()
+        {
+            StartWithCloud();
+            Connect(MAGENTA);
+            // Earlier versions kept the token as access&refresh; a user info reply without an id left the account id empty.
+            CrySimpleCrypt crypt = new CrySimpleCrypt();
+            crypt.SetPassword("YOUR_MAGENTA_CLIENT_ID");           // CloudFactory's client id for Magenta
+            string[] token = crypt.Decrypt(Setting("Magenta_TokenSecret")).Split('&');
+            App.Singleton.Settings.SetValue("Magenta_TokenSecret", crypt.Encrypt(token[0] + "&" + token[1]));
+            string email = crypt.Decrypt(Setting("Magenta_AccessAuth")).Split('&')[1];
+            App.Singleton.Settings.SetValue("Magenta_AccessAuth", crypt.Encrypt("&" + email));
+            KeychainMaker.Make(m_cloudDir, "Remote", "pw1");
+
+            StartWithCloud();
+            Refresh();
+
+            Assert.Contains("\"Remote\"", Screen);
+        }
+
+        [Fact]
+        public void AMagentaPullThatFailsIsTriedAgainOnTheNextLogin()
+        {
+            KeychainChangedInTheCloud();
+            StartWithCloud();
+            Connect(MAGENTA);
+            m_server.FailWith = line => line.StartsWith("GET magentacloud.de/") && line.EndsWith(".spe") ? 500 : 0;
+            LogInAndShowPasswords("pw1");
+            Do(() => Device.PickRow("list", 0));
+            Assert.DoesNotContain("anna.cloud", Screen);
+
+            m_server.FailWith = null;
+            Do(() => Device.Back());
+            Do(() => Device.Back());
+            Do(() => Device.Back());                                 // the keychain closes
+            LogInAndShowPasswords("pw1");
+            Do(() => Device.PickRow("list", 0));
+            Assert.Contains("anna.cloud", Screen);
+        }
+
+        [Fact]
+        public void APullEndingAfterTheMergeStartedAgainIsTakenIn()
+        {
+            KeychainChangedInTheCloud();
+            StartWithCloud();
+            Connect(GOOGLE);
+            Do(() => Device.PickRow("list", 0));
+            Device.Type("PasswordEditText", "pw1");
+            Device.Find("OKButton").PerformClick();                  // the login's merge starts pulling the entry
+            // Meanwhile the entry is saved on the device and the merge starts again; it finds nothing to pull.
+            Main.WalletManager.OnKeychainEntrySaved(Directory.GetFiles(Documents, "Private_*.spe")[0]);
+            Main.WalletManager.MergeKeychainFiles();
+            Device.WaitFor(() => Device.TopActivity is MainActivity);
+            Do(() => Device.PickRow("list", 3));
+            Do(() => Device.PickRow("list", 0));
+
+            Assert.Contains("anna.cloud", Screen);
+        }
+
+        [Fact]
+        public void AWalletPushedBeforeTheFirstListingCanBeDeletedFromTheCloud()
+        {
+            StartWithCloud();
+            Connect(MAGENTA);                   // an empty account: its first listing fails, no cloud file list yet
+            string cloudFile = Path.Combine(m_cloudDir, "Travel.wlt");
+            WalletInfo wallet = Main.WalletManager.CreateWallet("Travel.wlt", "Blue-Moon-1942!");
+            Do(() => StartScreen.CloudPushWallet(wallet));
+            CloudIdle();
+            Assert.True(File.Exists(cloudFile));
+
+            Refresh();
+            Do(() => Main.WalletManager.DeleteWallet(wallet, true));
+            CloudIdle();
+            Assert.False(File.Exists(cloudFile));
         }
     }
 }

@@ -490,6 +490,8 @@ namespace Galvira.Util
 				DateTime dtDate;
 				DateTime.TryParse(sDate, out dtDate);
 
+				aHttpResponse.Close();
+
 				aFile = new CloudFile();
 				aFile.FileName = Path.GetFileName(sLocalPath);
 				aFile.Modified = dtDate.ToUniversalTime();
@@ -574,7 +576,7 @@ namespace Galvira.Util
 			}
 			catch ( Exception eX )
 			{
-				aEventArgs = new CloudPullFileAsyncCompletedEventArgs( eX.ToString() );
+				aEventArgs = new CloudPullFileAsyncCompletedEventArgs( (String)aResult.AsyncState, new AsyncCompletedEventArgs( eX, m_fCancelled, null ) );
 			}
 
 			_FinishHttpRequest();
@@ -626,6 +628,7 @@ namespace Galvira.Util
 				HttpWebResponse aHttpResponse = (HttpWebResponse)m_aHttpRequest.EndGetResponse( aResult );
 
 				int nBufferSize = (int)aHttpResponse.ContentLength;
+				aHttpResponse.Close();
 				
 				if (nBufferSize <= 0)
 					nBufferSize = 128000;
@@ -658,8 +661,11 @@ namespace Galvira.Util
 		{
 			DeleteTokenSecret();
 
-			// Clears the persisted secrets only; the ANID, e-mail and app password kept in memory
-			// are left unchanged.
+			// The account kept in memory goes with the persisted secrets.
+			m_sANID = null;
+			m_sEMail = null;
+			m_sAppPassword = null;
+			m_aCredential = null;
 			State = CloudState.Null;
 		}
 
@@ -681,9 +687,9 @@ namespace Galvira.Util
 		protected override void LoadCredential(string[] vsClientCredentials)
 		{
 			base.LoadCredential(vsClientCredentials);
-			// Expects at least three parts, as written by _StoreTokens; an older two-part value
-			// would throw here.
-			m_sInitialRefreshToken = vsClientCredentials[2];
+			// _StoreTokens writes three parts; an older two-part value has no initial refresh
+			// token.
+			m_sInitialRefreshToken = vsClientCredentials.Length > 2 ? vsClientCredentials[2] : "";
 		}
 
 		/// <summary>
@@ -776,8 +782,8 @@ namespace Galvira.Util
 					m_aSettings.SetValue("Magenta_AccessAuth", m_aCrypt.Encrypt(m_sANID + "&" + m_sEMail));
 					App.Singleton.Logging.Message("Writing Magenta_AccessAuth", false);
 
-					// When an app password is already held, nothing further runs from here, and
-					// the pending operation is not finished in this branch.
+					// When an app password is already held, the flow ends here as it does after
+					// fetching one.
 					if (m_sAppPassword == null)
 					{
 						m_aWebClient.Headers[ HttpRequestHeader.UserAgent ]		= "Quatetec Password Manager/22.3";
@@ -785,6 +791,16 @@ namespace Galvira.Util
 						m_aWebClient.Headers[ HttpRequestHeader.Authorization ]	= "Bearer " + m_sAccessToken;
 
 						_DownloadString( new Uri(m_aUrls[ "res.getapppassword" ] ), "MAGENTACLOUD_GETAPPPASSWORD" );
+					}
+					else
+					{
+						_StoreTokens();
+						_SetAuthState(OAuthState.Authorized);
+
+						if (m_nState == CloudState.Authorizing)
+							_Auth_Finish(e, true);
+						else
+							_Prepare_Finish();
 					}
 				}
 				else if (sUserState == "MAGENTACLOUD_GETAPPPASSWORD")
@@ -938,13 +954,15 @@ namespace Galvira.Util
 
 			switch (nPreviousState)
 			{
+				case (CloudState.Authorizing):
+					// A failed request of the sign-in ends the auth flow.
+					_Auth_Finish(aAsyncArgs, false);
+					return;
 				case (CloudState.FindingAllFiles):
 					aArgs = new CloudFindAllFilesAsyncCompletedEventArgs(null, aAsyncArgs);
 					break;
 				case (CloudState.PullingFile):
-					// A plain AsyncCompletedEventArgs does not cast to the pull-file type, so the
-					// pull-file handler receives null here.
-					aArgs = aAsyncArgs;
+					aArgs = new CloudPullFileAsyncCompletedEventArgs(m_sFileToPull, aAsyncArgs);
 					break;
 				case (CloudState.PushingFile):
 					aArgs = new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs);
@@ -1043,12 +1061,13 @@ namespace Galvira.Util
 				m_dtAccessTokenExpires		= dtAccessTokenExpires;
 				m_sRefreshToken				= sRefreshToken;
 
-				// User info is fetched only if account id or e-mail is missing; if neither is
-				// missing, nothing further is started from here.
-				if (m_sANID == null || m_sEMail == null)
+				// User info is fetched only if account id or e-mail is missing (an empty account
+				// id counts as missing); otherwise nothing further is started from here.
+				if (m_sANID == null || m_sANID.Length == 0 || m_sEMail == null)
 				{
 					m_aWebClient.Headers[ HttpRequestHeader.Accept ]		= "application/json";
 					m_aWebClient.Headers[ HttpRequestHeader.Authorization ]	= "Bearer " + m_sAccessToken;
+					m_aWebClient.Headers[ "OCS-APIRequest" ]				= "true";
 
 					_DownloadString( new Uri( m_aUrls[ "res.userinfo" ] ), "MAGENTACLOUD_USERINFO");
 				}

@@ -475,9 +475,9 @@ namespace Galvira.Util
 			if (m_nOAuthState != OAuthState.TemporaryCredentials)
 				throw new InvalidOperationException();
 
-			// A token exchange or refresh was the last request issued, so the call returns false
-			// and starts nothing else.
-			if (m_sCurrentAction == "CHECK_FOR_ACCESS_TOKEN")
+			// While a token exchange or refresh is still running, the call returns false and
+			// starts nothing else.
+			if (m_sCurrentAction == "CHECK_FOR_ACCESS_TOKEN" && m_aWebClient.IsBusy)
 				return (false);
 
 			m_sAuthCode = sVerifier;
@@ -656,7 +656,7 @@ namespace Galvira.Util
 			// offset of +1:30 gives "+0130".
 			iso8601 += localTimeZoneOffset == TimeSpan.Zero ? "Z" :
 			    String.Format("{0}{1:00}{2:00}", localTimeZoneOffset > TimeSpan.Zero ? "+" : "-",
-			                 localTimeZoneOffset.Hours, localTimeZoneOffset.Minutes);
+			                 Math.Abs(localTimeZoneOffset.Hours), Math.Abs(localTimeZoneOffset.Minutes));
 			return iso8601;
 		}
 
@@ -1011,12 +1011,16 @@ namespace Galvira.Util
 
 		protected virtual void OnErrorComplete(AsyncCompletedEventArgs aAsyncArgs)
 		{
-			// Same dispatch as OnCancelledComplete.
+			// Same dispatch as OnCancelledComplete, and a failed sign-in ends the auth flow.
 			CloudState nPrevState = State;
 			State = GetAuthState();
 
 			switch (nPrevState)
 			{
+				case CloudState.Authorizing:
+					_Auth_Finish(aAsyncArgs, false);
+					return;
+
 				case CloudState.PushingFile:
 					OnPushFileCompleted(new CloudPushFileAsyncCompletedEventArgs(null, aAsyncArgs));
 					return;
