@@ -534,8 +534,9 @@ namespace Galvira
 				CloudActivity.OAuthParam = aCloud;
 				CloudActivity.OAuthNameParam = aCloud.Name;
 				CloudActivity.OAuthDisplayNameParam = aCloud.DisplayName;
-				// The handler unsubscribes itself when the result arrives, so each auth attempt
-				// adds exactly one subscription.
+				// The handler unsubscribes itself when the result arrives; a sign-in left with the
+				// device's Back key sends none, so its subscription is dropped here first.
+				CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
 				CloudActivity.OAuthResultEvent += OAuthActivity_OAuthResultEvent;
 				CloudActivity.Cloud = aCloud;
 				StartActivityForResult(typeof(CloudActivity), REQUESTCODE_CLOUDACTIVITY);

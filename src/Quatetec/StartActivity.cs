@@ -537,7 +537,8 @@ namespace Quatetec
 
                 // Static members pass the service to the sign-in activity; the handler
                 // unsubscribes itself when called, so a new subscription is needed for each
-                // sign-in.
+                // sign-in; one left by a sign-in closed with the Back key is dropped first.
+                CloudActivity.OAuthResultEvent -= OAuthActivity_OAuthResultEvent;
                 CloudActivity.OAuthResultEvent += OAuthActivity_OAuthResultEvent;
                 CloudActivity.Cloud = aOAuthCloudService;
                 StartActivityForResult(typeof(CloudActivity), REQUESTCODE_CLOUDACTIVITY);

@@ -108,6 +108,10 @@ namespace Security.Tests
         public void EachServiceConnectsKeepsItsTokenEncryptedAndDisconnects()
         {
             StartWithCloud();
+            // A sign-in left with the device's Back key: the next one connects and stays connected.
+            Do(() => Device.Tap("imageButtonCloud"));
+            Do(() => Device.DialogItem(DROPBOX));
+            Do(() => Device.Back());
 
             foreach (var (service, name, shown) in new[] { (DROPBOX, "Dropbox2", "Dropbox"), (GOOGLE, "Google", "Google Drive"),
                                                             (MICROSOFT, "Microsoft", "OneDrive"), (MAGENTA, "Magenta", "MagentaCLOUD") })
