@@ -127,7 +127,7 @@ public class Wallet
 	  {
 		WalletFolderInfo info = aSchema.GetFolderInfo();
 		info.Name = aSchema.PresetName; // override name of folder with name from schema.PresetName
-		info.ParentOID = 0; // root
+		info.ParentOID = WalletModel.ROOTFOLDEROID;
 
 		m_aFolders.Create(info);
 	  }
@@ -137,7 +137,7 @@ public class Wallet
 	WalletFolderInfo aInfo = new WalletFolderInfo();
 	aInfo.Name = Txt.Get("Wallet_TextNotes");
 	aInfo.ObjectType = WalletObjectType.TextNotes;
-	aInfo.ParentOID = 0; // root
+	aInfo.ParentOID = WalletModel.ROOTFOLDEROID;
 
 	m_aFolders.Create(aInfo);
 
@@ -150,7 +150,7 @@ public class Wallet
   {
 	// An OID of -1 is the parent marker used by the root and the virtual folders, so it never
 	// names a real folder.
-	if (nOID == -1)
+	if (nOID == WalletModel.INVALIDOID)
 	  return null;
 
 	// OIDs 0 to 3 are reserved for the root, history, search and categories folders. History,
@@ -158,16 +158,16 @@ public class Wallet
 	// or Search have run.
 	switch (nOID)
 	{
-	  case 0: // root
+	  case WalletModel.ROOTFOLDEROID:
 		return m_aRootFolder;
 
-	  case 1: // history
+	  case WalletModel.HISTORYFOLDEROID:
 		return m_aHistoryFolder;
 
-	  case 3: // categories
+	  case WalletModel.CATEGORIESFOLDEROID:
 		return m_aCategoriesFolder;
 
-	  case 2: // search
+	  case WalletModel.SEARCHFOLDEROID:
 		return m_aSearchFolder;
 
 	  default:
@@ -177,7 +177,7 @@ public class Wallet
 
   public WalletObject GetObject(int nOID)
   {
-	if (nOID == -1)
+	if (nOID == WalletModel.INVALIDOID)
 	  return null;
 
 	foreach (WalletFolder aFolder in m_aFolders)
@@ -520,8 +520,8 @@ public class Wallet
 	aInfo.Name = sName;
 	aInfo.IconName = "Wallet.ico";
 	aInfo.ObjectType = WalletObjectType.Folder;
-	aInfo.OID = 0;
-	aInfo.ParentOID = -1;
+	aInfo.OID = WalletModel.ROOTFOLDEROID;
+	aInfo.ParentOID = WalletModel.INVALIDOID;
 
 	return m_aFolders.Create(aInfo);
   }
@@ -532,8 +532,8 @@ public class Wallet
 	aInfo.Name = Txt.Get(2131558491);
 	aInfo.IconName = "Search.ico";
 	aInfo.ObjectType = WalletObjectType.Links;
-	aInfo.OID = 2;
-	aInfo.ParentOID = -1;
+	aInfo.OID = WalletModel.SEARCHFOLDEROID;
+	aInfo.ParentOID = WalletModel.INVALIDOID;
 
 	return new WalletLinkFolder(this, aInfo);
   }
@@ -546,8 +546,8 @@ public class Wallet
 	  aInfo.Name = Txt.Get(2131558488);
 	  aInfo.IconName = "History.ico";
 	  aInfo.ObjectType = WalletObjectType.Links;
-	  aInfo.OID = 1;
-	  aInfo.ParentOID = -1;
+	  aInfo.OID = WalletModel.HISTORYFOLDEROID;
+	  aInfo.ParentOID = WalletModel.INVALIDOID;
 
 	  m_aHistoryFolder = new WalletLinkFolder(this, aInfo);
 
@@ -578,8 +578,8 @@ public class Wallet
 	  aInfo.Name = Txt.Get(2131558483);
 	  aInfo.IconName = "Categories.ico";
 	  aInfo.ObjectType = WalletObjectType.Links;
-	  aInfo.OID = 3;
-	  aInfo.ParentOID = -1;
+	  aInfo.OID = WalletModel.CATEGORIESFOLDEROID;
+	  aInfo.ParentOID = WalletModel.INVALIDOID;
 
 	  m_aCategoriesFolder = new WalletLinkFolder(this, aInfo);
 	}
@@ -614,12 +614,12 @@ public class Wallet
 	}
 
 	// Look for root folder (OID 0)
-	m_aRootFolder = m_aFolders.GetFolder(0);
+	m_aRootFolder = m_aFolders.GetFolder(WalletModel.ROOTFOLDEROID);
 	if (m_aRootFolder == null)
 	  m_aRootFolder = _CreateRootFolder(Txt.Get("Wallet_RootFolderName"));
 
 	// Remove history folder if present (old style .tor)
-	WalletFolder aHistoryFolder = m_aFolders.GetFolder(1);
+	WalletFolder aHistoryFolder = m_aFolders.GetFolder(WalletModel.HISTORYFOLDEROID);
 	if (aHistoryFolder != null)
 	{
 	  m_aFolders.Delete(aHistoryFolder);

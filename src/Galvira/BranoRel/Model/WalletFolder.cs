@@ -72,7 +72,7 @@ namespace Galvira.BranoRel.Model
 			m_nParentOID		= aFolderInfo.ParentOID;
 			// An OID of -1 in the info marks a new folder and gets a freshly generated OID; any
 			// other value is kept as given.
-			if (aFolderInfo.OID == -1)
+			if (aFolderInfo.OID == WalletModel.INVALIDOID)
 				m_nOID			= WalletModel.GenerateOID();
 			else
 				m_nOID			= aFolderInfo.OID;
@@ -97,14 +97,14 @@ namespace Galvira.BranoRel.Model
 			m_sTableGUID		= aFolderRecord[WALLETFOLDER_INDEX_TABLEGUID];
 			// OIDs 0 and 1 have a fixed parent and type whatever the stored record says. The root
 			// is always a plain folder and history is always a link folder, both with parent -1.
-			if (m_nOID == 0)// Special System folder is always the root folder...
+			if (m_nOID == WalletModel.ROOTFOLDEROID)// Special System folder is always the root folder...
 				{
-				m_nParentOID = -1;
+				m_nParentOID = WalletModel.INVALIDOID;
 				m_nObjectType = WalletObjectType.Folder;
 				}
-			if (m_nOID == 1)// Special history folder...
+			if (m_nOID == WalletModel.HISTORYFOLDEROID)// Special history folder...
 				{
-				m_nParentOID = -1;
+				m_nParentOID = WalletModel.INVALIDOID;
 				m_nObjectType = WalletObjectType.Links;
 				}
 			}
@@ -130,11 +130,11 @@ namespace Galvira.BranoRel.Model
 			{
 			// A parent of -1 marks a top-level folder. Parent 3 is looked up through the wallet
 			// rather than the folder list, because the folder list may not hold it.
-			if (m_nParentOID == -1)
+			if (m_nParentOID == WalletModel.INVALIDOID)
 				return null;
-			else if (m_nParentOID == 3)
+			else if (m_nParentOID == WalletModel.CATEGORIESFOLDEROID)
 				{
-				return Wallet.GetFolder(3);
+				return Wallet.GetFolder(WalletModel.CATEGORIESFOLDEROID);
 				}
 			return m_aFolders.GetFolder(m_nParentOID);
 			}
@@ -236,7 +236,7 @@ namespace Galvira.BranoRel.Model
 			// Folders whose parent OID is 3 hold no table of their own. Their content is rebuilt
 			// on each call from the keychain entries whose category equals this folder's name, and
 			// it is always sorted by name whatever fSort says.
-			if (m_nParentOID == 3) // Keychain folder, construct from actual keychain list
+			if (m_nParentOID == WalletModel.CATEGORIESFOLDEROID) // Keychain folder, construct from actual keychain list
 				{
 				List<WalletObject> objectsInFolder = new List<WalletObject>();
 				var keychainWallet = this.Wallet as KeychainWallet;
@@ -287,7 +287,7 @@ namespace Galvira.BranoRel.Model
 					{
 					// The history folder (OID 1) sorts by visit stamp, newest first; every other
 					// folder sorts by name.
-					if (m_nOID == 1)
+					if (m_nOID == WalletModel.HISTORYFOLDEROID)
 						{
 						Array.Sort(aObjects, new VisitDateComparer());
 						}
@@ -324,7 +324,7 @@ namespace Galvira.BranoRel.Model
 		public IWalletObject[] GetAllContent(bool fIncludeSpecialFolders)
 			{
 			List<IWalletObject> aList = new List<IWalletObject>();
-			if (fIncludeSpecialFolders && m_nOID == 0)
+			if (fIncludeSpecialFolders && m_nOID == WalletModel.ROOTFOLDEROID)
 				{
 				WalletLinkFolder aSearchFolder = m_aWallet.SearchFolder;
 				if (aSearchFolder != null)
@@ -342,7 +342,7 @@ namespace Galvira.BranoRel.Model
 
 			// Subfolders of the root keep storage order; every other folder sorts its subfolders
 			// by name. Special folders are listed first, and only for the root.
-			WalletFolder[] aSubFolders = GetAllSubFolders(OID != 0);
+			WalletFolder[] aSubFolders = GetAllSubFolders(OID != WalletModel.ROOTFOLDEROID);
 			aList.AddRange(aSubFolders);
 
 			WalletObject[] aObjects = GetAllObjects(true);
@@ -409,7 +409,7 @@ namespace Galvira.BranoRel.Model
 			{
 			if (WalletModel.IsMetaFolderOID(m_nOID, false))
 				return false;
-			if (aObject.OID == 0 || WalletModel.IsMetaFolderOID(aObject.OID, false))
+			if (aObject.OID == WalletModel.ROOTFOLDEROID || WalletModel.IsMetaFolderOID(aObject.OID, false))
 				return false;
 
 			if (WalletModel.IsFolderObjectType(aObject.ObjectType))
@@ -447,7 +447,7 @@ namespace Galvira.BranoRel.Model
 			{
 			if (WalletModel.IsMetaFolderOID(m_nOID, false))
 				return false;
-			if (aObject.OID == 0 || WalletModel.IsMetaFolderOID(aObject.OID, false))
+			if (aObject.OID == WalletModel.ROOTFOLDEROID || WalletModel.IsMetaFolderOID(aObject.OID, false))
 				return false;
 
 			if (WalletModel.IsFolderObjectType(aObject.ObjectType))
@@ -501,7 +501,7 @@ namespace Galvira.BranoRel.Model
 			{
 			if (WalletModel.IsMetaFolderOID(m_nOID, false))
 				return false;
-			if (aObject.OID == 0)
+			if (aObject.OID == WalletModel.ROOTFOLDEROID)
 				return false;
 
 			if (WalletModel.IsFolderObjectType(aObject.ObjectType))
@@ -529,7 +529,7 @@ namespace Galvira.BranoRel.Model
 			{
 			if (WalletModel.IsMetaFolderOID(m_nOID, false))
 				return null;
-			if (aObject.OID == 0)
+			if (aObject.OID == WalletModel.ROOTFOLDEROID)
 				return null;
 
 			if (WalletModel.IsFolderObjectType(aObject.ObjectType))
@@ -684,7 +684,7 @@ namespace Galvira.BranoRel.Model
 			aWriter.Write("</a>");
 			aWriter.Write("</H2>");
 			// The root folder has no parent, so it gets no parent link.
-			if (m_nOID != 0)
+			if (m_nOID != WalletModel.ROOTFOLDEROID)
 				{
 				aWriter.Write("<div class=\"parent\">");
 				aWriter.Write("<a href=\"#");
@@ -717,7 +717,7 @@ namespace Galvira.BranoRel.Model
 					{
 					// The history folder is left out of both the index list and the exported
 					// sections.
-					if (aFolder.OID != 1) // skip history folder
+					if (aFolder.OID != WalletModel.HISTORYFOLDEROID)
 						{
 						aWriter.Write("<li>");
 						aWriter.Write("<a href=\"#");
@@ -758,7 +758,7 @@ namespace Galvira.BranoRel.Model
 			// subfolders
 			foreach (WalletFolder aFolder in aSubFolders)
 				{
-				if (aFolder.OID != 1) // skip history folder
+				if (aFolder.OID != WalletModel.HISTORYFOLDEROID)
 					aFolder.ExportHTML(aWriter);
 				}
 			}
@@ -979,7 +979,7 @@ namespace Galvira.BranoRel.Model
 			// Renames and icon changes to folder OID 2 stay in memory only; no other folder is
 			// affected by this rule. For all other folders the folder list is marked dirty and
 			// flushed at once.
-			if (m_nOID != 2)
+			if (m_nOID != WalletModel.SEARCHFOLDEROID)
 				{
 				m_aFolders.SetDirty();
 				m_aWallet.FlushFolders();
@@ -996,7 +996,7 @@ namespace Galvira.BranoRel.Model
 			{
 			if (nFolderOID == m_nParentOID)
 				return true;
-			if (m_nParentOID == -1)
+			if (m_nParentOID == WalletModel.INVALIDOID)
 				return false;
 
 			WalletFolder aParentFolder = GetParent();
@@ -1130,8 +1130,8 @@ namespace Galvira.BranoRel.Model
 		public WalletFolderInfo()
 			{
 			// -1 means "no OID yet" for OID and "top level" for ParentOID.
-			OID = -1;
-			ParentOID = -1;
+			OID = WalletModel.INVALIDOID;
+			ParentOID = WalletModel.INVALIDOID;
 			}
 
 		public override string ToString()

@@ -108,7 +108,7 @@ namespace Galvira.BranoRel.Model
       ArrayList vaFolders = new ArrayList();
       foreach (WalletFolder aFolder in m_vaFolders)
       {
-        if (aFolder.ParentOID == nParentOID && aFolder.OID != 0)
+        if (aFolder.ParentOID == nParentOID && aFolder.OID != WalletModel.ROOTFOLDEROID)
         {
           vaFolders.Add(aFolder);
         }
@@ -149,7 +149,7 @@ namespace Galvira.BranoRel.Model
     public void Delete(WalletFolder aFolder)
     {
       aFolder.DeleteAllObjects();
-      aFolder.SetParentOID(-1);
+      aFolder.SetParentOID(WalletModel.INVALIDOID);
       int nIndex = _Find(aFolder.OID);
       m_vaFolders.RemoveAt(nIndex);
       m_fDirty = true;
@@ -177,7 +177,7 @@ namespace Galvira.BranoRel.Model
       StreamReader aStreamReader = new StreamReader(aStream, Encoding.UTF8); 
       CsvReader    aCsvReader    = new CsvReader(aCsvFile, aStreamReader);
       // Seven columns per folder row, the same width that Write uses.
-      CsvRecord    aCsvRecord    = new CsvRecord(7);
+      CsvRecord    aCsvRecord    = new CsvRecord(WalletFolder.WALLETFOLDER_COUNT_VALUES);
 
       while (aCsvReader.ReadRecord(aCsvRecord) != 0)
       {
@@ -225,7 +225,7 @@ namespace Galvira.BranoRel.Model
 			aCsvFile.Asv	= true; 
 
 			CsvWriter			aCsvWriter	= new CsvWriter(aCsvFile, aStreamWriter);
-			CsvRecord aCsvRecord	= new CsvRecord(7);
+			CsvRecord aCsvRecord	= new CsvRecord(WalletFolder.WALLETFOLDER_COUNT_VALUES);
 
 			foreach (WalletFolder aFolder in m_vaFolders)
 			{

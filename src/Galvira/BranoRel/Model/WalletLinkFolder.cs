@@ -63,7 +63,7 @@ namespace Galvira.BranoRel.Model
         return false;
       }
       // Can't linkt to a root folder or a meta-folder. Only normal objects.
-      if (aObject.OID == 0 || WalletModel.IsMetaFolderOID(aObject.OID))
+      if (aObject.OID == WalletModel.ROOTFOLDEROID || WalletModel.IsMetaFolderOID(aObject.OID))
       {
         return false;
       }
@@ -118,7 +118,7 @@ namespace Galvira.BranoRel.Model
     internal int FindLeastRecentlyUsed()
     {
       int nLeastTimeStamp = int.MaxValue;
-      int nLeastTargetOID = -1;
+      int nLeastTargetOID = WalletModel.INVALIDOID;
       foreach (WalletLinkObject aLink in this.Objects)
       {
         int nVisitStamp = aLink.TargetVisitStamp;

@@ -24,7 +24,7 @@ namespace Galvira.BranoRel.Model
       get 
       {
         // An unparsable or missing value gives -1, meaning no target.
-        int nTargetOID = Txt.TryParseInt32(this[COLNAME_TARGETOID], -1);
+        int nTargetOID = Txt.TryParseInt32(this[COLNAME_TARGETOID], WalletModel.INVALIDOID);
         return nTargetOID;
       }
       set 
@@ -43,7 +43,7 @@ namespace Galvira.BranoRel.Model
         if (m_aLinkTarget == null)
         {
           int nTargetOID = TargetOID;
-          if (nTargetOID != -1)
+          if (nTargetOID != WalletModel.INVALIDOID)
           {
             m_aLinkTarget = base.Folder.Wallet.GetIObject(nTargetOID);
           }

@@ -34,7 +34,7 @@ namespace Galvira.BranoRel.Model
       if (nOID == HISTORYFOLDEROID ||
           nOID == SEARCHFOLDEROID  ||
           nOID == CATEGORIESFOLDEROID ||
-          (bIncludeRoot && nOID == 0))
+          (bIncludeRoot && nOID == ROOTFOLDEROID))
       {
         return true;
       }

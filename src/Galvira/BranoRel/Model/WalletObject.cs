@@ -46,7 +46,7 @@ namespace Galvira.BranoRel.Model
       m_nObjectType				= nObjectType;
 			m_aCsvRecord				= new CsvRecord(aFolder.GetCsvTable());
 			// -1 means no OID yet; one is created lazily on first read of OID.
-			m_nOID					    = -1;
+			m_nOID					    = WalletModel.INVALIDOID;
 			m_fDirty			      = true;
 		}
 
@@ -164,7 +164,7 @@ namespace Galvira.BranoRel.Model
       get 
       {
         // Assigned lazily, so an object that is never written or compared keeps no OID.
-        if (m_nOID == -1)
+        if (m_nOID == WalletModel.INVALIDOID)
         {
           m_nOID = WalletModel.GenerateOID();
         }
@@ -301,9 +301,9 @@ namespace Galvira.BranoRel.Model
       // We might get back a StringEmpty value, which we will interpret as if the value is missing.
       // We will replace it with the newly generated OID. This should be rare. 
 			string sOID = m_aCsvRecord[COLINDEX_OID];
-      int    nOID = Txt.TryParseInt32(sOID, -1);
+      int    nOID = Txt.TryParseInt32(sOID, WalletModel.INVALIDOID);
       // A missing or unparsable OID gets a fresh one, so every object read has an OID.
-      if (nOID == -1)
+      if (nOID == WalletModel.INVALIDOID)
       {
         nOID = WalletModel.GenerateOID();
       }
@@ -349,11 +349,11 @@ namespace Galvira.BranoRel.Model
       // copied by index, schema fields by column name. Subheaders have no column.
       WalletSchema aSchema = m_aFolder.GetSchema();
       CsvRecord    aNewRecord = new CsvRecord(m_aFolder.GetCsvTable());
-      aNewRecord[0] = m_aCsvRecord[0];
-      aNewRecord[1] = m_aCsvRecord[1];
-      aNewRecord[2] = m_aCsvRecord[2];
-      aNewRecord[3] = m_aCsvRecord[3];
-      aNewRecord[4] = m_aCsvRecord[4];
+      aNewRecord[COLINDEX_OID] = m_aCsvRecord[COLINDEX_OID];
+      aNewRecord[COLINDEX_UPDATESTAMP] = m_aCsvRecord[COLINDEX_UPDATESTAMP];
+      aNewRecord[COLINDEX_NAME] = m_aCsvRecord[COLINDEX_NAME];
+      aNewRecord[COLINDEX_ICONNAME] = m_aCsvRecord[COLINDEX_ICONNAME];
+      aNewRecord[COLINDEX_NOTES] = m_aCsvRecord[COLINDEX_NOTES];
       foreach (WalletSchemaField aField in aSchema.Fields)
       {
         if (aField.Type != WalletFieldType.SubHeader)
