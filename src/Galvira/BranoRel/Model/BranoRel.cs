@@ -137,10 +137,7 @@ namespace Galvira.BranoRel.Model
 		// base
 		protected override WalletObject OnCreateObject()
 		{
-			WalletRecordObject aRecord;
-			
-			aRecord = new WalletRecordObject ( this );
-			return aRecord;
+			return new WalletRecordObject ( this );
 		}
 		
 		/// <summary>

@@ -33,8 +33,7 @@ namespace Galvira.BranoRel.Model
 
     protected override WalletObject OnCreateObject()
     {
-      WalletLinkObject aNewLink = new WalletLinkObject(this);
-      return aNewLink;
+      return new WalletLinkObject(this);
     }
 
     /// <summary>

@@ -24,8 +24,7 @@ namespace Galvira.BranoRel.Model
       get 
       {
         // An unparsable or missing value gives -1, meaning no target.
-        int nTargetOID = Txt.TryParseInt32(this[COLNAME_TARGETOID], WalletModel.INVALIDOID);
-        return nTargetOID;
+        return Txt.TryParseInt32(this[COLNAME_TARGETOID], WalletModel.INVALIDOID);
       }
       set 
       {
@@ -146,8 +145,7 @@ namespace Galvira.BranoRel.Model
     {
       get 
       {
-        int nVisitStamp = Txt.TryParseInt32(this[COLNAME_TARGETVISITSTAMP], 0);
-        return nVisitStamp;
+        return Txt.TryParseInt32(this[COLNAME_TARGETVISITSTAMP], 0);
       }
     }
     internal

@@ -35,8 +35,7 @@ namespace Galvira.BranoRel.Model
       }
       // The sign of the difference gives the order. Example: OIDs 5 and 9 give -4, so 5 sorts
       // first.
-      int nComparison = (nOfX - nOfY);
-      return nComparison;
+      return nOfX - nOfY;
     }
 
     public static WalletObjectComparer Comparer = new WalletObjectComparer();
@@ -106,8 +105,7 @@ namespace Galvira.BranoRel.Model
       int nIndex = _Find(nOID);
       if (nIndex >= 0)
       {
-        WalletObject aObject = (WalletObject)m_vObjects[nIndex];
-        return aObject;
+        return (WalletObject)m_vObjects[nIndex];
       }
       return null;
     }

@@ -122,8 +122,7 @@ public class WalletSchemas : ICollection
 	public WalletSchema GetSchema(String sSchemaGUID)
 	{
 		// Returns null when no schema has this GUID.
-		WalletSchema aSchema = (WalletSchema) m_vaSchemas[sSchemaGUID];
-		return aSchema;
+		return (WalletSchema) m_vaSchemas[sSchemaGUID];
 	}
 
 	public WalletSchema FindSchema(String sSchemaName)
