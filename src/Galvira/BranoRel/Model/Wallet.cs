@@ -283,25 +283,25 @@ public class Wallet
 
 	WalletObject[] aObjects = m_aHistoryFolder.GetAllObjects(false);
 		
-	WalletLinkObject a = null;
+	WalletLinkObject aVisitedLink = null;
 	foreach (WalletLinkObject aLink in aObjects)
 	{
 	  if (aLink.TargetOID == nOID)
 	  {
-		a = aLink;
-		a.Visit();
+		aVisitedLink = aLink;
+		aVisitedLink.Visit();
 
 		break;
 	  }
 	}
 
 	// Not in the list - add the object and set him to the top
-	if (a == null)
+	if (aVisitedLink == null)
 	{
-	  a = (WalletLinkObject)m_aHistoryFolder.CreateObject();
-	  a.TargetOID = nOID;
+	  aVisitedLink = (WalletLinkObject)m_aHistoryFolder.CreateObject();
+	  aVisitedLink.TargetOID = nOID;
 
-	  m_aHistoryFolder.Objects.InternalInsertObject(a);
+	  m_aHistoryFolder.Objects.InternalInsertObject(aVisitedLink);
 	}
 		
 	// Keep the list nice and short (pruning)
@@ -556,12 +556,12 @@ public class Wallet
 	  {
 		// The history file is named after the vault's FileGuid, so each vault keeps its own
 		// history even when several share the same HistoryFolderPath.
-		m_sHistoryFolderPath = Path.Combine(m_aModel.HistoryFolderPath, m_aSubFile.FileGuid + ".history");
+		m_sHistoryFilePath = Path.Combine(m_aModel.HistoryFolderPath, m_aSubFile.FileGuid + ".history");
 		_LoadHistory();
 	  }
 	  else // is Keychain
 	  {
-		m_sHistoryFolderPath = Path.Combine(m_aModel.HistoryFolderPath, ((Quatetec.KeychainWallet)this).Keychain.Name + ".history");
+		m_sHistoryFilePath = Path.Combine(m_aModel.HistoryFolderPath, ((Quatetec.KeychainWallet)this).Keychain.Name + ".history");
 		_LoadHistory();
 	  }
 	}
@@ -647,9 +647,9 @@ public class Wallet
   {
 	try
 	{
-	  if (File.Exists(m_sHistoryFolderPath))
+	  if (File.Exists(m_sHistoryFilePath))
 	  {
-		using (Stream aInput = File.OpenRead(m_sHistoryFolderPath))
+		using (Stream aInput = File.OpenRead(m_sHistoryFilePath))
 		{
 		  m_aHistoryFolder.LoadTable(aInput, true);
 		}
@@ -662,7 +662,7 @@ public class Wallet
   {
 	try
 	{
-	  using (Stream aOutput = File.Create(m_sHistoryFolderPath))
+	  using (Stream aOutput = File.Create(m_sHistoryFilePath))
 	  {
 		m_aHistoryFolder.SaveTable(aOutput);
 	  }
@@ -932,7 +932,7 @@ public class Wallet
   protected WalletFolders m_aFolders;
   protected WalletFolder m_aRootFolder;
   private WalletLinkFolder m_aHistoryFolder;
-  private string m_sHistoryFolderPath;
+  private string m_sHistoryFilePath;
   private WalletFolder m_aCategoriesFolder;
   private WalletLinkFolder m_aSearchFolder;
   private string m_sLastSearchPattern;
