@@ -229,8 +229,8 @@ namespace Galvira.BranoRel.Model
 			// listed.
 			if (m_nObjectType == WalletObjectType.Links)
 				{
-				WalletLinkFolder Folder = (WalletLinkFolder)this;
-				Folder.RemoveDeadLinks();
+				WalletLinkFolder aLinkFolder = (WalletLinkFolder)this;
+				aLinkFolder.RemoveDeadLinks();
 				}
 
 			// Folders whose parent OID is 3 hold no table of their own. Their content is rebuilt
@@ -250,8 +250,8 @@ namespace Galvira.BranoRel.Model
 						// wallet object are logged and skipped rather than failing the whole
 						// listing.
 						int entryOID = gfoidl.HashFunktionen.CRC32.GetHash(entry.GetGuid());
-						WalletObject keychainProjectedFolderTarget = keychainWallet.GetObject(entryOID);
-						if (keychainProjectedFolderTarget == null)
+						WalletObject entryObject = keychainWallet.GetObject(entryOID);
+						if (entryObject == null)
 							{
 							App.Singleton.Logging.Message("Category object not found for guid: " + entry.GetGuid() + " oid:" + entryOID.ToString());
 							continue;
@@ -260,14 +260,14 @@ namespace Galvira.BranoRel.Model
 						// the preview's siblings (prev/next) hold the same objects. This branch casts
 						// this folder to WalletLinkFolder, so any folder placed under OID 3 must be a
 						// link folder.
-						WalletObject o = null;
+						WalletObject entryLink = null;
 						foreach (WalletLinkObject aLink in Objects)
-							if (aLink.TargetOID == entryOID) { o = aLink; break; }
-						if (o == null)
-							o = (this as WalletLinkFolder).LinkHere(keychainProjectedFolderTarget);
-						if (o != null)
+							if (aLink.TargetOID == entryOID) { entryLink = aLink; break; }
+						if (entryLink == null)
+							entryLink = (this as WalletLinkFolder).LinkHere(entryObject);
+						if (entryLink != null)
 							{
-							objectsInFolder.Add(o);
+							objectsInFolder.Add(entryLink);
 							}
 						}
 					}

@@ -117,17 +117,17 @@ namespace Galvira.BranoRel.Model
     internal int FindLeastRecentlyUsed()
     {
       int nLeastTimeStamp = int.MaxValue;
-      int nLeastTargetOID = WalletModel.INVALIDOID;
+      int nLeastRecentLinkOID = WalletModel.INVALIDOID;
       foreach (WalletLinkObject aLink in this.Objects)
       {
         int nVisitStamp = aLink.TargetVisitStamp;
         if (nVisitStamp < nLeastTimeStamp)
         {
           nLeastTimeStamp = nVisitStamp;
-          nLeastTargetOID = aLink.OID;
+          nLeastRecentLinkOID = aLink.OID;
         }
       }
-      return nLeastTargetOID;
+      return nLeastRecentLinkOID;
     }
   }
 }

@@ -14,28 +14,28 @@ namespace Galvira.BranoRel.Model
     public int Compare(object x, object y)
     {
       IWalletObject IWalletX = x as IWalletObject;
-      int nOfX;
+      int nOIDX;
       if (IWalletX != null)
       {
-        nOfX = IWalletX.OID;
+        nOIDX = IWalletX.OID;
       }
       else
       {
-        nOfX = (int)x;
+        nOIDX = (int)x;
       }
       IWalletObject IWalletY = y as IWalletObject;
-      int nOfY;
+      int nOIDY;
       if (IWalletY != null)
       {
-        nOfY = IWalletY.OID;
+        nOIDY = IWalletY.OID;
       }
       else
       {
-        nOfY = (int)y;
+        nOIDY = (int)y;
       }
       // The sign of the difference gives the order. Example: OIDs 5 and 9 give -4, so 5 sorts
       // first.
-      return nOfX - nOfY;
+      return nOIDX - nOIDY;
     }
 
     public static WalletObjectComparer Comparer = new WalletObjectComparer();
