@@ -44,7 +44,7 @@ namespace Galvira.Csv
       }
     }
 
-    public int nRecordNumber
+    public int RecordNumber
     {
       get { return m_nRecordNumber; }
     }
