@@ -13,21 +13,21 @@ namespace Galvira.BranoRel.Model
   {
     public int Compare(object x, object y)
     {
-      IWalletObject IWalletX = x as IWalletObject;
+      IWalletObject aWalletX = x as IWalletObject;
       int nOIDX;
-      if (IWalletX != null)
+      if (aWalletX != null)
       {
-        nOIDX = IWalletX.OID;
+        nOIDX = aWalletX.OID;
       }
       else
       {
         nOIDX = (int)x;
       }
-      IWalletObject IWalletY = y as IWalletObject;
+      IWalletObject aWalletY = y as IWalletObject;
       int nOIDY;
-      if (IWalletY != null)
+      if (aWalletY != null)
       {
-        nOIDY = IWalletY.OID;
+        nOIDY = aWalletY.OID;
       }
       else
       {
@@ -47,21 +47,21 @@ namespace Galvira.BranoRel.Model
   {
     public int Compare(object x, object y)
     {
-      IWalletObject IWalletX = x as IWalletObject;
+      IWalletObject aWalletX = x as IWalletObject;
       string sNameX;
-      if (IWalletX != null)
+      if (aWalletX != null)
       {
-        sNameX = IWalletX.Name;
+        sNameX = aWalletX.Name;
       }
       else
       {
         sNameX = x.ToString();
       }
-      IWalletObject IWalletY = y as IWalletObject;
+      IWalletObject aWalletY = y as IWalletObject;
       string sNameY;
-      if (IWalletY != null)
+      if (aWalletY != null)
       {
-        sNameY = IWalletY.Name;
+        sNameY = aWalletY.Name;
       }
       else
       {
