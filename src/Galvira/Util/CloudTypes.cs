@@ -25,7 +25,7 @@ namespace Galvira.Util
         bool SupportsModifiedTimeMilliseconds { get; }
 
         void FindAllFiles();
-        void PushFile(string sLocalFilePath, string sCloudFileNam, DateTime tModified);
+        void PushFile(string sLocalFilePath, string sCloudFileName, DateTime tModified);
         void PullFile(string sCloudFileName, string sLocalFilePath);
         void DeleteFile(string sFileName);
 
