@@ -51,7 +51,7 @@ namespace Galvira.Util
 
 		protected string m_sRedirectUrl;
 
-		protected bool m_bUserState;
+		protected bool m_bUseState;
 		protected bool m_bUseClaims;
 		protected string m_sState;
 		protected string m_sClaims;
@@ -117,7 +117,7 @@ namespace Galvira.Util
 		}
 
 
-		protected int m_bIgnoreUploadStringStatusCode = -1;
+		protected int m_nIgnoreUploadStringStatusCode = -1;
 
 		protected string m_sAccessToken = "";
 		protected string m_sRefreshToken = "";
@@ -137,7 +137,7 @@ namespace Galvira.Util
 
 			m_sClientId = sClientId;
 			m_sClientSecret = sClientSecret;
-			m_bUserState = bUseState;
+			m_bUseState = bUseState;
 			m_bUseClaims = bUseClaims;
 
 			m_aUrls = new Dictionary<string, string>();
@@ -220,7 +220,7 @@ namespace Galvira.Util
 		protected void SetState(string sState)
 		{
 			m_sState = sState;
-			m_bUserState = true;
+			m_bUseState = true;
 		}
 
 		protected void SetClaims(string sClaims)
@@ -244,7 +244,7 @@ namespace Galvira.Util
 			m_sState = "guid=" + App.Singleton.Manifest.AppInstallationGUID + "&lang=" + App.Singleton.Manifest.LanguageId;
 			m_sRedirectUrl = sBase + "&action=save";
 
-			if (!m_bUserState)
+			if (!m_bUseState)
 				m_sRedirectUrl = m_sRedirectUrl + "&" + m_sState;
 
 			m_sAuthCheckUrl = sBase + "&action=get&guid=" + App.Singleton.Manifest.AppInstallationGUID;
@@ -407,7 +407,7 @@ namespace Galvira.Util
 				"&response_type=" + m_sResponseType +
 				"&scope=" + UrlQueryParam.PercentEncode(m_sRequestedScope) +
 				"&redirect_uri=" + UrlQueryParam.PercentEncode(m_sRedirectUrl);
-			if (m_bUserState)
+			if (m_bUseState)
 				sAuthUrl += "&state=" + UrlQueryParam.PercentEncode(m_sState);
 
 			if (m_bUseClaims)
@@ -698,7 +698,7 @@ namespace Galvira.Util
 
 				// Only the instance field is compared here. A match means the caller handles this
 				// status itself, and the method returns true.
-				if (m_bIgnoreUploadStringStatusCode != (int)statusCode)
+				if (m_nIgnoreUploadStringStatusCode != (int)statusCode)
 				{
 					System.Console.WriteLine("Error on " + e.ToString() + ": [" + statusCode.ToString() + "] " + sError + " | " + (e.UserState != null ? e.UserState.ToString() : ""));
 					App.Singleton.Logging.Message("Error on " + e.ToString() + ": [" + statusCode.ToString() + "] " + sError + " | " + (e.UserState != null ? e.UserState.ToString() : ""));
@@ -723,12 +723,12 @@ namespace Galvira.Util
 		{
 			if (e.Cancelled || e.Error != null)
 			{
-				bool bResult = HandleErrorOrCancel(e, m_bIgnoreUploadStringStatusCode);
+				bool bResult = HandleErrorOrCancel(e, m_nIgnoreUploadStringStatusCode);
 				if (bResult)
 				{
 					// The ignored status code applies once and is reset before the subclass
 					// handler sees the result.
-					m_bIgnoreUploadStringStatusCode = -1;
+					m_nIgnoreUploadStringStatusCode = -1;
 					OnUploadStringCompleted(sender, e);
 				}
 				return;
