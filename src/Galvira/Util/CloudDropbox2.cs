@@ -142,7 +142,7 @@ namespace Galvira.Util
             SetupWebClientAuthHeaders();
             m_aWebClient.Headers[HttpRequestHeader.ContentType] = "application/json";
 
-            string sLoginUrlWithRoot = m_sRootUrl + (sCursor == null ? "2/files/list_folder" : "2/files/list_folder/continue");
+            string sListFolderUrl = m_sRootUrl + (sCursor == null ? "2/files/list_folder" : "2/files/list_folder/continue");
             
             string sBodyData;
             if(sCursor == null) 
@@ -155,7 +155,7 @@ namespace Galvira.Util
                 sBodyData = "{ \"cursor\": \"" + sCursor + "\" }";
             }
 
-            _UploadString(new Uri(sLoginUrlWithRoot), "POST", sBodyData, "FIND_ALL_FILES");
+            _UploadString(new Uri(sListFolderUrl), "POST", sBodyData, "FIND_ALL_FILES");
         }
 
         //=========================================================================================
@@ -233,8 +233,8 @@ namespace Galvira.Util
             // successful download, so a failed pull leaves the old file in place.
             string sDestinationFileName = Path.GetTempFileName();
             m_sCurrentAction = "DOWNLOAD_FILE";
-            string sLoginUrlWithRoot = "https://content.dropboxapi.com/2/files/download";
-            _DownloadFile(new Uri(sLoginUrlWithRoot), sDestinationFileName, new string[] { sDestinationFileName, m_sFileToPull });
+            string sDownloadUrl = "https://content.dropboxapi.com/2/files/download";
+            _DownloadFile(new Uri(sDownloadUrl), sDestinationFileName, new string[] { sDestinationFileName, m_sFileToPull });
         }
 
         //=========================================================================================
