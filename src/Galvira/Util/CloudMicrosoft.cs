@@ -411,8 +411,8 @@ namespace Galvira.Util
 
 			if (sAction == "UPLOAD_FILE_CREATE_SESSION")
 			{
-				string sXml = Encoding.UTF8.GetString(e.Result);
-				JsonValue aJson = JsonValue.Parse(sXml);
+				string sJson = Encoding.UTF8.GetString(e.Result);
+				JsonValue aJson = JsonValue.Parse(sJson);
 				string sUploadUrl = aJson["uploadUrl"].ValueAsString;
 				_PushFile_Upload(sUploadUrl);
 				return;
