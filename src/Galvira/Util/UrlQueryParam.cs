@@ -28,19 +28,19 @@ namespace Galvira.Util
       if (sEncodedParam != null && sEncodedParam != "")
       {
         int i = sEncodedParam.IndexOf('=');
-        string x, y;
+        string sName, sValue;
         if (i < 0)
         {
-          x = sEncodedParam;
-          y = String.Empty;
+          sName = sEncodedParam;
+          sValue = String.Empty;
         }
         else
         {
-          x = sEncodedParam.Substring(0, i);
-          y = sEncodedParam.Substring(i + 1);
+          sName = sEncodedParam.Substring(0, i);
+          sValue = sEncodedParam.Substring(i + 1);
         }
-        m_sName = Uri.UnescapeDataString(x);
-        m_sValue = Uri.UnescapeDataString(y);
+        m_sName = Uri.UnescapeDataString(sName);
+        m_sValue = Uri.UnescapeDataString(sValue);
       }
     }
 
