@@ -199,8 +199,7 @@ namespace Galvira.Util
             // UTC mod time is already set from CloudModifiedToDateTime, this is sending pre-formated string back
             // to the cloud. However, we need to use UTC to avoid the timezone having been appended. As said just above,
             // we already have it formatted as UTC.
-            string sConvTime = date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff") + "Z";
-            return sConvTime;
+            return date.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fff") + "Z";
         }
 
         //=========================================================================================
@@ -352,8 +351,7 @@ namespace Galvira.Util
         private string GetIdFromUri(string uri)
         {
             int index = uri.LastIndexOf("/");
-            string fileName = uri.Substring(index + 1);
-            return fileName;
+            return uri.Substring(index + 1);
         }
 
         protected override void OnDownloadStringCompleted(Object sender, DownloadStringCompletedEventArgs e)

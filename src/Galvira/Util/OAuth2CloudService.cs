@@ -374,8 +374,7 @@ namespace Galvira.Util
 		{
 			// Builds 64 characters from 39 symbols. All of them are unreserved URL characters, so
 			// the verifier can be sent without encoding.
-			string sCodeVerifier = OAuth2CloudService.RandomString(64, "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789-_~");
-			return sCodeVerifier;
+			return OAuth2CloudService.RandomString(64, "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789-_~");
 		}
 
 		/// <summary>
@@ -755,8 +754,7 @@ namespace Galvira.Util
 						}
 						else
 						{
-							Exception ex = new Exception("Error refreshing token");
-							throw ex;
+							throw new Exception("Error refreshing token");
 						}
 					}
 					else
@@ -802,8 +800,7 @@ namespace Galvira.Util
 						}
 						else
 						{
-							Exception ex = new Exception("Error refreshing token");
-							throw ex;
+							throw new Exception("Error refreshing token");
 						}
 					}
 					else
@@ -903,8 +900,7 @@ namespace Galvira.Util
 		private string GetIdFromUri(string uri)
 		{
 			int lastSlashIndex = uri.LastIndexOf("/");
-			string id = uri.Substring(lastSlashIndex + 1);
-			return (id);
+			return (uri.Substring(lastSlashIndex + 1));
 		}
 
 		private int GetHttpStatuscodeFromString(string sMessage)
@@ -915,8 +911,7 @@ namespace Galvira.Util
 				string sCode = System.Text.RegularExpressions.Regex.Match(sMessage, @"\(\d+\)").Value;
 				sCode = sCode.Replace("(", "");
 				sCode = sCode.Replace(")", "");
-				int iCode = Convert.ToInt32(sCode);
-				return iCode;
+				return Convert.ToInt32(sCode);
 			}
 			catch (Exception)
 			{
