@@ -71,9 +71,7 @@ namespace Galvira.Util
       HttpStatusCode nHttpStatusCode = 0;
       aXmlGetData = null;
 
-      WebRequest aWebReq = System.Net.WebRequest.Create(m_aServiceUrl);
-
-      HttpWebRequest aWebRequest = (HttpWebRequest)aWebReq;
+      HttpWebRequest aWebRequest = (HttpWebRequest)System.Net.WebRequest.Create(m_aServiceUrl);
       aWebRequest.Method = sMethod;
       aWebRequest.UserAgent = "Galvira XmlHttpClient";
       // Redirects are not followed, so a 3xx status is returned to the caller as is.
@@ -133,11 +131,11 @@ namespace Galvira.Util
       finally
       {
         if (aWebResponse != null)
-          ((IDisposable)aWebResponse).Dispose();
+          aWebResponse.Dispose();
         if (aPostStream != null)
-          ((IDisposable)aPostStream).Dispose();
+          aPostStream.Dispose();
         if (aGetStream != null)
-          ((IDisposable)aGetStream).Dispose();
+          aGetStream.Dispose();
       }
       return nHttpStatusCode;
     }
