@@ -31,13 +31,11 @@ namespace Galvira.Util
 
 		public string BuildDropboxConnectAppUrl()
 		{
-			string sCallbackUrl = string.Format("dbapi-1://1/connect?k={0}&s={1:X8}", m_sClientIdentifier, m_nClientSecretHash);
-			return sCallbackUrl;
+			return string.Format("dbapi-1://1/connect?k={0}&s={1:X8}", m_sClientIdentifier, m_nClientSecretHash);
 		}
 		public string BuildDropboxConnectUrl()
 		{
-			string sCallbackUrl = string.Format("https://www.dropbox.com/1/connect_login?k={0}&s={1:X8}", m_sClientIdentifier, m_nClientSecretHash);
-			return sCallbackUrl;
+			return string.Format("https://www.dropbox.com/1/connect_login?k={0}&s={1:X8}", m_sClientIdentifier, m_nClientSecretHash);
 		}
 
 		public bool ProcessDropboxCallbackUrl(string sUrl)
