@@ -322,7 +322,7 @@ namespace Galvira.Util
 
 					// A 404 means the app folder does not exist yet; the error is still reported
 					// to the caller, and the folder is created afterwards.
-					if (eX.ToString().Contains("404") || (aHttpResponse != null && (int)aHttpResponse.StatusCode == 404))
+					if (eX.ToString().Contains("404") || (aHttpResponse != null && aHttpResponse.StatusCode == HttpStatusCode.NotFound))
 					{
 						fCreateAppFolder = true;
 					}
