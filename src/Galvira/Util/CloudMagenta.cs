@@ -199,9 +199,9 @@ namespace Galvira.Util
 					{
 						// WebDAV paths have the form files/<ANID>/<app folder>, so the account id
 						// must be known before any file request.
-						string aFolderUrl = m_aUrls["res.folder"] + m_sANID + m_sAppFolderName;
+						string sFolderUrl = m_aUrls["res.folder"] + m_sANID + m_sAppFolderName;
 
-						m_aHttpRequest = _BeginHttpRequest(aFolderUrl, "PROPFIND");
+						m_aHttpRequest = _BeginHttpRequest(sFolderUrl, "PROPFIND");
 						// Depth 1 lists the folder and its direct children only, not the whole
 						// tree.
 						m_aHttpRequest.Headers.Set("Depth", "1");
@@ -372,8 +372,8 @@ namespace Galvira.Util
 
 		private void _CreateAppFolder()
 		{
-			string aUrl = m_aUrls[ "res.folder" ] + m_sANID + m_sAppFolderName;
-			m_aHttpRequest = _BeginHttpRequest(aUrl, "MKCOL");
+			string sUrl = m_aUrls[ "res.folder" ] + m_sANID + m_sAppFolderName;
+			m_aHttpRequest = _BeginHttpRequest(sUrl, "MKCOL");
 
 			// MKCOL creates the collection; its callback only ends the request and does not notify
 			// listeners.
@@ -1109,12 +1109,12 @@ namespace Galvira.Util
 					{
 						if (webEx.Response != null)
 						{
-							var sStream = webEx.Response.GetResponseStream();
-							if (sStream != null)
+							var aStream = webEx.Response.GetResponseStream();
+							if (aStream != null)
 							{
-								using (var sReader = new System.IO.StreamReader(sStream))
+								using (var aReader = new System.IO.StreamReader(aStream))
 								{
-									var sData = sReader.ReadToEnd();
+									var sData = aReader.ReadToEnd();
 								}
 							}
 						}
