@@ -446,9 +446,9 @@ namespace Galvira.Util
 		/// </summary>
 		protected override void OnDownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
 		{
-			string[] sUserState = (string[])e.UserState;
-			string sTempFile = sUserState[0];
-			string sFinalFile = sUserState[1];
+			string[] vsUserState = (string[])e.UserState;
+			string sTempFile = vsUserState[0];
+			string sFinalFile = vsUserState[1];
 
 			File.Delete(sFinalFile);
 			File.Move(sTempFile, sFinalFile);
