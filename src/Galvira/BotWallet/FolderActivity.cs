@@ -84,7 +84,7 @@ namespace Galvira.BotWallet
             m_aCancelButton.Click += CancelButton_Click;
 
             // Keep the window content out of screenshots on SDK 11 and above
-            if ((int)Build.VERSION.SdkInt >= 11)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
                 Window.SetFlags(WindowManagerFlags.Secure, WindowManagerFlags.Secure);
         }
 

@@ -67,7 +67,7 @@ namespace Quatetec.BotWallet
             
 
             // The Secure flag blocks screenshots and screen recording of the shown secrets.
-            if ((int)Build.VERSION.SdkInt >= 11) // Honeycomb
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
             {
                 // Disable screenshots.
                 Window.SetFlags(WindowManagerFlags.Secure, WindowManagerFlags.Secure);
@@ -350,7 +350,7 @@ namespace Quatetec.BotWallet
 
         private void _UpdateActionBar()
         {
-            if ((int)Build.VERSION.SdkInt >= 11) // Honeycomb
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
             {
                 ActionBar aActionBar = ActionBar;
                 if (aActionBar == null)
