@@ -327,8 +327,8 @@ namespace Galvira.BotWallet
         {
           try
           {
-            Intent aActivity = new Intent( sAction, Android.Net.Uri.Parse( sData ) );
-            this.StartActivity( aActivity );
+            Intent aIntent = new Intent( sAction, Android.Net.Uri.Parse( sData ) );
+            this.StartActivity( aIntent );
           }
           catch( Exception e2 )
           {
@@ -344,10 +344,10 @@ namespace Galvira.BotWallet
     {
       FormActivity.FormParam = new RecordFragment();
 
-      Intent aActivity = new Intent( this, typeof( FormActivity ) );
-      aActivity.SetAction( Intent.ActionEdit );
+      Intent aIntent = new Intent( this, typeof( FormActivity ) );
+      aIntent.SetAction( Intent.ActionEdit );
 
-      this.StartActivity( aActivity );
+      this.StartActivity( aIntent );
     }
 
     private void LeftArrowImageButton_Click( object sender, EventArgs e )

@@ -205,10 +205,10 @@ namespace Quatetec.BotWallet
 
       IMenuItem aMenuItem = aMenu.FindItem( Resource.Id.main_optionmenu_new_record );
       IMenuItem aMenuItemFolder = aMenu.FindItem( Resource.Id.main_optionmenu_new_folder );
-      IMenuItem aMenuItemRename = aMenu.FindItem( Resource.Id.main_optionmenu_pwdgen );
+      IMenuItem aMenuItemPwdGen = aMenu.FindItem( Resource.Id.main_optionmenu_pwdgen );
       IMenuItem aMenuItemSearch = aMenu.FindItem( Resource.Id.main_optionmenu_search );
 
-      aMenuItemRename.SetVisible( false );
+      aMenuItemPwdGen.SetVisible( false );
       aMenuItemSearch.SetVisible( false );
 
       bool bCategoriesSubFolder = WalletModel.IsCategoriesSubFolder( m_aMainState.CurrentFolder );
@@ -379,40 +379,40 @@ namespace Quatetec.BotWallet
       m_aMainState.NewObject();
       FormActivity.FormParam = new RecordFragment();
 
-      Intent aActivity = new Intent( this, typeof( FormActivity ) );
-      aActivity.SetAction( Intent.ActionInsert );
+      Intent aIntent = new Intent( this, typeof( FormActivity ) );
+      aIntent.SetAction( Intent.ActionInsert );
 
-      this.StartActivity( aActivity );
+      this.StartActivity( aIntent );
     }
 
     private void _NewFolder()
     {
       m_aMainState.NewFolder();
 
-      Intent aActivity = new Intent( this, typeof( FolderActivity ) );
-      aActivity.SetAction( Intent.ActionInsert );
+      Intent aIntent = new Intent( this, typeof( FolderActivity ) );
+      aIntent.SetAction( Intent.ActionInsert );
 
-      this.StartActivity( aActivity );
+      this.StartActivity( aIntent );
     }
 
     private void _PwdGenerator()
     {
       FormActivity.FormParam = new PwdGenFragment( true, null, "" );
 
-      Intent aActivity = new Intent( this, typeof( FormActivity ) );
-      aActivity.SetAction( Intent.ActionEdit );
+      Intent aIntent = new Intent( this, typeof( FormActivity ) );
+      aIntent.SetAction( Intent.ActionEdit );
 
-      this.StartActivityForResult( aActivity, 0 );
+      this.StartActivityForResult( aIntent, 0 );
     }
 
     private void _Rename()
     {
       FormActivity.FormParam = new RenameFragment();
 
-      Intent aActivity = new Intent( this, typeof( FormActivity ) );
-      aActivity.SetAction( Intent.ActionEdit );
+      Intent aIntent = new Intent( this, typeof( FormActivity ) );
+      aIntent.SetAction( Intent.ActionEdit );
 
-      this.StartActivityForResult( aActivity, 0 );
+      this.StartActivityForResult( aIntent, 0 );
     }
 
     private void _UpdateView()
