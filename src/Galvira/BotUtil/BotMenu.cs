@@ -57,8 +57,7 @@ public class BotMenu {
   public BotMenuItem GetItem(int index) {
     if (index < 0 || index >= m_vMenuItems.Count) return null;
 
-    BotMenuItem aMenuItem = m_vMenuItems[index];
-    return aMenuItem;
+    return m_vMenuItems[index];
   }
 
   /// <summary>

@@ -267,8 +267,7 @@ namespace Galvira.BotWallet
         }
 
 
-        string sJavaScript = "";
-          sJavaScript = m_sScript +  " Quatetec_fill('" + EscapeToJavascript(sUserName)+ "', '" + EscapeToJavascript(sPassword) + "'); ";
+        string sJavaScript = m_sScript +  " Quatetec_fill('" + EscapeToJavascript(sUserName)+ "', '" + EscapeToJavascript(sPassword) + "'); ";
 
         // Before API 19 EvaluateJavascript does not exist, so the script is run through a
         // javascript: URL instead.
@@ -310,7 +309,7 @@ namespace Galvira.BotWallet
             this.m_aClipboard.Text = m_aWebView.Url;
             // The toast reuses the password-copied text and replaces the word "Passwort" with
             // "Text", which has an effect only when that resource reads exactly that way.
-            Toast.MakeText( this.ApplicationContext, this.GetString( Resource.String.CopyPasswordToClipboard ).ToString().Replace( "Passwort", "Text" ), ToastLength.Short ).Show();
+            Toast.MakeText( this.ApplicationContext, this.GetString( Resource.String.CopyPasswordToClipboard ).Replace( "Passwort", "Text" ), ToastLength.Short ).Show();
             break;
 
           case Resource.String.cpWebPage:

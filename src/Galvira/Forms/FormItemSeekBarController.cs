@@ -46,8 +46,7 @@ namespace Galvira.Forms
 
         protected override string GetText()
         {
-            int nValue = m_aSeekBar.Progress;
-            return nValue.ToString();
+            return m_aSeekBar.Progress.ToString();
         }
 
         protected override void SetText(string sText)

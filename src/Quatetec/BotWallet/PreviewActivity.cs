@@ -220,7 +220,7 @@ namespace Quatetec.BotWallet
                 aClipboardManager.Text = sText;
 
                 //---auto copying---
-                Toast.MakeText(ApplicationContext, GetString(Resource.String.previewactivity_copytoclipboard_text).ToString().Replace("Passwort", "Text"), ToastLength.Short).Show();
+                Toast.MakeText(ApplicationContext, GetString(Resource.String.previewactivity_copytoclipboard_text).Replace("Passwort", "Text"), ToastLength.Short).Show();
             }
         }
 

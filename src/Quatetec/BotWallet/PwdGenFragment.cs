@@ -338,8 +338,7 @@ namespace Quatetec.BotWallet
         {
             get
             {
-                int nValue = m_aPwdLengthController.Value + m_nMinLength;
-                return nValue;
+                return m_aPwdLengthController.Value + m_nMinLength;
             }
             set
             {
@@ -363,7 +362,7 @@ namespace Quatetec.BotWallet
                 // Add to clipboard
                 Android.Text.ClipboardManager clipboard = (Android.Text.ClipboardManager)Activity.GetSystemService(Android.Content.Context.ClipboardService);
                 clipboard.Text = m_aPwdEditTextCtrl.Text;
-                Toast.MakeText(Activity.ApplicationContext, GetString(Resource.String.pwdgenfragment_clipboard_completed).ToString(), ToastLength.Short).Show();
+                Toast.MakeText(Activity.ApplicationContext, GetString(Resource.String.pwdgenfragment_clipboard_completed), ToastLength.Short).Show();
             }
         }
 
