@@ -134,7 +134,7 @@ public class RecordFragment : FormFragment {
             // Each button captures its own field and controller, so the generator result goes to
             // the matching password field.
             FieldObject oMyField = new FieldObject(aField);
-            aButton.Click += (object e, EventArgs f) => { _Button_Click(aPwdEditTextCtrl, oMyField); };
+            aButton.Click += (object aSender, EventArgs e) => { _Button_Click(aPwdEditTextCtrl, oMyField); };
 
             FormAddView(aButton);
             break;

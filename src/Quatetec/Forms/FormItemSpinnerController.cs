@@ -170,7 +170,7 @@ namespace Quatetec.Forms
         {
             string sText = GetText(nPosition);
             // Null text stands for the placeholder row and is shown as the PleaseSelect string.
-            string sText2 = (sText == null ? m_aContext.GetString(Resource.String.PleaseSelect) : sText);
+            string sShownText = (sText == null ? m_aContext.GetString(Resource.String.PleaseSelect) : sText);
 
             if (aConvertView == null)
             {
@@ -180,7 +180,7 @@ namespace Quatetec.Forms
             // Recycled views are reused, so the label is reset on every call.
             TextView aTextView = (TextView)aConvertView.FindViewById(Android.Resource.Id.Text1);
             if (aTextView != null)
-                aTextView.Text = sText2;
+                aTextView.Text = sShownText;
 
             return aConvertView;
         }
