@@ -362,7 +362,7 @@ namespace Quatetec.BotWallet
       m_aSearchEditText.Text = null;
       // Search(null) creates or resets the search link folder without navigating, so OID_Search
       // exists before the first search request.
-      WalletLinkFolder aLinkFolder = this.m_aMainState.CurrentWallet.Search( null );
+      this.m_aMainState.CurrentWallet.Search( null );
     }
 
     private void _StartNewSearch()

@@ -175,7 +175,6 @@ namespace Quatetec.BotWallet
     /// </summary>
     public IWalletObject GetObject( int nPosition )
     {
-      bool bHasHeader = this._HasHeader();
       if( nPosition < 0 || nPosition >= m_vContent.Length )
       {
         return null;
