@@ -120,13 +120,13 @@ namespace Galvira {
 			}
 
 			var sFilterPreprocessed = PrepareFilter(sFilter);
-			var stage1 = Main.KeychainInfo.Keychain.GetEntriesFiltered(GenericEntry.EntryType.Password, "", sFilterPreprocessed);
+			var entries = Main.KeychainInfo.Keychain.GetEntriesFiltered(GenericEntry.EntryType.Password, "", sFilterPreprocessed);
 			// if it comes back empty, use the sloppy filter
-			if (stage1.Count == 0) {
-				var stage2 = PrepareFilter(sFilter, bSloppy: true);
-				stage1 = Main.KeychainInfo.Keychain.GetEntriesFiltered(GenericEntry.EntryType.Password, "", stage2);
+			if (entries.Count == 0) {
+				var sSloppyFilter = PrepareFilter(sFilter, bSloppy: true);
+				entries = Main.KeychainInfo.Keychain.GetEntriesFiltered(GenericEntry.EntryType.Password, "", sSloppyFilter);
 			}
-			foreach (var entry in stage1) {
+			foreach (var entry in entries) {
 				var fc = GetFieldCollection(allAutofillHints, entry);
 				if (fc != null) {
 					if (fc.HelpsWithHints(focusedAutofillHints)) {
