@@ -586,7 +586,7 @@ namespace Galvira
                 // rounding skew between local and cloud times never triggers a transfer. The
                 // exception is a local file that is newer and was quick-saved: that one still goes
                 // through the newer/older comparison below.
-                if (Math.Abs(dSecondsDiff) <= 17 && // rounding issues, last run only 1-2 seconds before is the problem
+                if (Math.Abs(dSecondsDiff) <= WalletInfo.GLITCHSECONDS && // rounding issues, last run only 1-2 seconds before is the problem
                     !( // a newer local file after a quick save is always compared
                     aLocalModified > aCloud.Modified && m_aModifiedTimes.WasLocalQuickSave(sLocalPath)
                     )
@@ -718,7 +718,7 @@ namespace Galvira
                 double dSecondsDiff = (aCloud.Modified - aLocalModified).TotalSeconds;
                 // Same 17-second tolerance as for entries: within it nothing is queued, unless the
                 // local copy is newer and was quick-saved.
-                if (Math.Abs(dSecondsDiff) <= 17 && // rounding issues, last run only 1-2 seconds before is the problem
+                if (Math.Abs(dSecondsDiff) <= WalletInfo.GLITCHSECONDS && // rounding issues, last run only 1-2 seconds before is the problem
                     !( // a newer local file after a quick save is always compared
                     aLocalModified > aCloud.Modified && m_aModifiedTimes.WasLocalQuickSave(sLocalPath)
                     )
