@@ -104,7 +104,7 @@ namespace Galvira
 			m_aPasswordEditText.InputType = fShowPassword ? (InputTypes.ClassText | InputTypes.TextVariationVisiblePassword) : (InputTypes.ClassText | InputTypes.TextVariationPassword);
 			// Below API level 11 the input type alone may not mask the text, so a password
 			// transformation is set explicitly.
-			if ((int)Android.OS.Build.VERSION.SdkInt < 11)
+			if (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.Honeycomb)
 				{
 				m_aPasswordEditText.TransformationMethod = PasswordTransformationMethod.Instance;
 				}
