@@ -110,7 +110,7 @@ namespace Galvira
 			// set.
 			if (sPassword == sPassword2)
 				{
-				int nStrength = PasswordGenerator.GetStrength (sPassword, (int)0);
+				int nStrength = PasswordGenerator.GetStrength (sPassword, 0);
 				var nRating = PasswordGenerator.GetRating (nStrength);
 				// A weak password is still accepted once the user confirms the warning; the
 				// dialog's callback sets it, so nothing is set if the dialog is dismissed without
@@ -154,7 +154,7 @@ namespace Galvira
 			// rating.
 			if (sPassword !=null && sPassword != "")
 				{
-				int nStrength = PasswordGenerator.GetStrength (sPassword, (int)0);
+				int nStrength = PasswordGenerator.GetStrength (sPassword, 0);
 				var nRating = PasswordGenerator.GetRating (nStrength);
 
 				sSecurityText = _GetSecurityIndicationText (nRating);
