@@ -16,8 +16,7 @@ namespace Galvira.BotUtil
     public static int ScaleDP(Context aContext, double nDP)
     {
       double nDensity = aContext.Resources.DisplayMetrics.Density;
-      int nPixels = (int)Math.Round(nDensity * nDP);
-      return nPixels;
+      return (int)Math.Round(nDensity * nDP);
     }
 
     /// <summary>
@@ -26,8 +25,7 @@ namespace Galvira.BotUtil
     public static int UnscaleDP(Context aContext, double nPixels)
     {
       double nDensity = aContext.Resources.DisplayMetrics.Density;
-      int nDP = (int)Math.Round(nPixels / nDensity);
-      return nDP;
+      return (int)Math.Round(nPixels / nDensity);
     }
 
     /// <summary>
@@ -36,21 +34,18 @@ namespace Galvira.BotUtil
     public static int ScaleSP(Context aContext, double nSP)
     {
       double nScaledDensity = aContext.Resources.DisplayMetrics.ScaledDensity;
-      int nPixels = (int)Math.Round(nScaledDensity * nSP);
-      return nPixels;
+      return (int)Math.Round(nScaledDensity * nSP);
     }
 
     public static int WidthDP(Context aContext)
     {
       int nWidthPixels = aContext.Resources.DisplayMetrics.WidthPixels;
-      int nWidthDP = UnscaleDP(aContext, nWidthPixels);
-      return nWidthDP;
+      return UnscaleDP(aContext, nWidthPixels);
     }
     public static int HeightDP(Context aContext)
     {
       int nHeightPixels = aContext.Resources.DisplayMetrics.HeightPixels;
-      int nHeightDP = UnscaleDP(aContext, nHeightPixels);
-      return nHeightDP;
+      return UnscaleDP(aContext, nHeightPixels);
     }
 
     public static string GetScreenDpi(Context aContext)
