@@ -163,8 +163,7 @@ namespace Galvira.AppBase
 		{
 			get
 			{
-				String sBuild = m_aAssemblyName.VersionCompatibility.ToString();
-				return sBuild;
+				return m_aAssemblyName.VersionCompatibility.ToString();
 			}
 		}
 
@@ -399,11 +398,7 @@ namespace Galvira.AppBase
 		/// </summary>
 		public AppSettings CreateSettings(String sPublisher, String sBaseName, String sFileName)
 		{
-			AppSettings aSettings;
-
-			aSettings = new AppSettingsAndroid(m_aAndroidContext);
-
-			return aSettings;
+			return new AppSettingsAndroid(m_aAndroidContext);
 		}
 
 		public void FlushSettings()

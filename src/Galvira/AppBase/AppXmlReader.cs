@@ -110,17 +110,14 @@ namespace Galvira.AppBase
 		{
 			// Finishes the hash, so it is computed once after all elements are read.
 			byte[] vbHash = m_aMD.HashFinal();
-			String sBase64Hash = Convert.ToBase64String(vbHash, 0, vbHash.Length);
-
-			return sBase64Hash;
+			return Convert.ToBase64String(vbHash, 0, vbHash.Length);
 		}
 
 		internal String ReadHash()
 		{
 			// Read the <Hash> element
 			
-			String	sHash = m_aXmlReader.ReadElementString("Hash");
-			return sHash;
+			return m_aXmlReader.ReadElementString("Hash");
 		}
 
 		internal void EnforceHash()
