@@ -243,8 +243,7 @@ namespace Galvira
 		public static string GetDeletedMarkerFilename (string sFileName)
 			{
 			string sFileBaseName = Path.GetFileNameWithoutExtension (sFileName);
-			string sDeletedMarkerFilename = sFileBaseName + ".deleted";
-			return sDeletedMarkerFilename;
+			return sFileBaseName + ".deleted";
 			}
 
 

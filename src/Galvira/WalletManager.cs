@@ -252,8 +252,7 @@ namespace Galvira
                 return "";
             }
 
-            string sGuid = sFileName.Substring(sKeychainName.Length + 1, nGUIDSize);
-            return sGuid;
+            return sFileName.Substring(sKeychainName.Length + 1, nGUIDSize);
         }
 
         /* static */
@@ -293,8 +292,7 @@ namespace Galvira
                 return "";
             }
 
-            string sGuid = sFileName.Substring(sKeychainName.Length + 1, nGUIDSize);
-            return sGuid;
+            return sFileName.Substring(sKeychainName.Length + 1, nGUIDSize);
         }
 
         /* static */
