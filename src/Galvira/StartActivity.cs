@@ -484,8 +484,7 @@ namespace Galvira
 				// When connected, the only item is Disconnect at position 0.
 				aMenu.Choose((object aSender, DialogClickEventArgs aClick) =>
 				  {
-					  int aPos = aClick.Which;
-					  if (aPos == 0)
+					  if (aClick.Which == 0)
 					  {
 						  m_aWalletManager.ConnectCloud(null);
 					  }
@@ -1002,8 +1001,7 @@ namespace Galvira
 				{
 					sCrashInfo += "OpenKeychainOnFinishSync::";
 					Quatetec.KeychainHelper aHelper = new Quatetec.KeychainHelper();
-					var sKeychainName = m_aWalletInfo.WalletName;
-					aHelper.SetDefaultKeychainName(sKeychainName);
+					aHelper.SetDefaultKeychainName(m_aWalletInfo.WalletName);
 					_ShowProgressDialog(m_aWalletInfo.WalletName, Resource.String.startactivity_opening);
 					sCrashInfo += "OpenKeychainOnFinishSync2::";
 					// OpenModel runs off the UI thread. The continuation is scheduled on the
