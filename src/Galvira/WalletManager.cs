@@ -198,7 +198,7 @@ namespace Galvira
             WalletInfo aWalletInfo = bIsKeychain ?
                                      new KeychainInfo(this, sFilePath, NTPServerRequest.Get()) :
                                      new WalletInfo(this, sFilePath, NTPServerRequest.Get());
-            // Both constructors take the current NTP time. A sketch of its use follows.
+            // Both constructors take the current NTP time.
             SubFileResult aResult = aWalletInfo.Create(sPassword);
             if (aResult == SubFileResult.Success)
             {
