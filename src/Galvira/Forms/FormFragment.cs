@@ -22,8 +22,8 @@ namespace Galvira.Forms
         /// Margins are in dp and converted with Bot.ScaleDP when layout parameters are created.
         /// Changing them affects only views added afterwards.
         /// </summary>
-        private int m_nVMargin = 4;
-        private int m_nHMargin = 16;
+        private int m_nVMargin = VMARGIN_DEFAULT;
+        private int m_nHMargin = HMARGIN_DEFAULT;
         private List<FormItemController> m_vFormItems;
         private bool m_fEnabled;
         /// <summary>
@@ -420,7 +420,7 @@ namespace Galvira.Forms
         {
             // The date picker is a two-slot row: a check box sized to its content (-2 is
             // WrapContent) and a button taking the remaining width (0 shares the width).
-            FormBeginRow(-2, 0);
+            FormBeginRow(LinearLayout.LayoutParams.WrapContent, 0);
 
             CheckBox aPartialCheckBox = new CheckBox(Activity);
             LinearLayout.LayoutParams aLP = FormCreateLayoutParams();
