@@ -85,7 +85,7 @@ namespace Galvira.BotWallet
         protected override void OnFormCreate(LayoutInflater aLayoutInflater, View aFragmentView, ViewGroup aFormLayout)
         {
             // Password
-            FormAddLabel(Resource.String.pwdgen_password, 8);
+            FormAddLabel(Resource.String.pwdgen_password, VMARGIN_LABELDEFAULT);
             FormBeginRow(new int[] { 0, Bot.ScaleDP(Activity, 48) });
             m_aPwdEditTextCtrl = FormAddEditText(InputTypes.Null, false);
             m_aPwdEditTextCtrl.Text = m_sOldText;
@@ -105,7 +105,7 @@ namespace Galvira.BotWallet
 
 
             // Length
-            m_aTxtSeekBarValue = FormAddLabel(string.Format(GetString(Resource.String.pwdgen_length), m_nLabelPwdLength.ToString()), 8);
+            m_aTxtSeekBarValue = FormAddLabel(string.Format(GetString(Resource.String.pwdgen_length), m_nLabelPwdLength.ToString()), VMARGIN_LABELDEFAULT);
             // The range passed is max minus min; for a fixed-length field both are equal and the
             // range is 0.
             int nLength = m_nMaxLength - m_nMinLength;
@@ -129,7 +129,7 @@ namespace Galvira.BotWallet
             LinearLayout.LayoutParams           aLayoutParams1 = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
             aLayoutParams1.Gravity = GravityFlags.CenterVertical;
             m_aTxtPwdStrength.LayoutParameters = aLayoutParams1;
-            m_aTxtPwdStrength.TextSize = 18;
+            m_aTxtPwdStrength.TextSize = TEXTSIZE_NORMAL;
             m_aTxtPwdStrength.Text = string.Format(GetString(Resource.String.pwdGen_bits), nStrengthBits.ToString());
 
             LinearLayout aLayout = new LinearLayout(this.Activity);
@@ -150,15 +150,15 @@ namespace Galvira.BotWallet
             // charset.
             if (string.IsNullOrEmpty(m_sCharset))
             {
-                m_aSpinnerController.SelectedIndex = 1;
+                m_aSpinnerController.SelectedIndex = (int)PasswordMode.Text;
             }
             else
             {
-                m_aSpinnerController.SelectedIndex = 0;
+                m_aSpinnerController.SelectedIndex = (int)PasswordMode.Digits;
                 m_aSpinnerController.Enabled = false;
             }
 
-            this.VMargin = 4;
+            this.VMargin = VMARGIN_DEFAULT;
 
             this._UpdatePasswordStrengthImageView(m_sOldText);
 

@@ -83,7 +83,7 @@ namespace Galvira.BotWallet
 
             // The name row has no Tag, so the tag loops in fill-in and read-out skip it. It is
             // read and written directly through m_aNameTextController.
-            FormAddLabel(Resource.String.form_label_name, 8);
+            FormAddLabel(Resource.String.form_label_name, VMARGIN_LABELDEFAULT);
             m_aNameTextController = FormAddEditText(InputTypes.ClassText, false);
             m_aNameTextController.Mandatory = true;
             m_aNameTextController.MaxLength = 256;
@@ -109,7 +109,7 @@ namespace Galvira.BotWallet
                         }
                         else
                         {
-                            FormAddLabel(aField.Caption, 8);
+                            FormAddLabel(aField.Caption, VMARGIN_LABELDEFAULT);
                         }
 
                         switch (aField.Type)
