@@ -273,8 +273,7 @@ namespace Galvira.BotWallet
         {
             get
             {
-                int nLength = m_aPwdLengthController.Value + m_nMinLength;
-                return nLength;
+                return m_aPwdLengthController.Value + m_nMinLength;
             }
 
             set
