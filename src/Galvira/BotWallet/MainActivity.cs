@@ -508,11 +508,11 @@ namespace Galvira.BotWallet
                 if (aActionBar != null)
                 {
                     aActionBar.SetDisplayHomeAsUpEnabled(true);
-                    Android.Graphics.Drawables.Drawable aNonNullDrawable;
+                    Android.Graphics.Drawables.Drawable aDrawable;
 #pragma warning disable CS0618 // Type or member is obsolete
-                    aNonNullDrawable = Resources.GetDrawable(Resource.Drawable.action_background);
+                    aDrawable = Resources.GetDrawable(Resource.Drawable.action_background);
 #pragma warning restore CS0618 // Type or member is obsolete
-                    aActionBar.SetBackgroundDrawable(aNonNullDrawable);
+                    aActionBar.SetBackgroundDrawable(aDrawable);
                     // The options menu depends on the current folder, so it is rebuilt after each
                     // navigation.
                     InvalidateOptionsMenu();

@@ -126,9 +126,9 @@ namespace Galvira.BotWallet
             int nStrengthBits = PasswordGenerator.GetStrength(m_sOldText);
 
             m_aTxtPwdStrength = new TextView(this.Activity);
-            LinearLayout.LayoutParams           aLayoutParams1 = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
-            aLayoutParams1.Gravity = GravityFlags.CenterVertical;
-            m_aTxtPwdStrength.LayoutParameters = aLayoutParams1;
+            LinearLayout.LayoutParams           aTextLayoutParams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent);
+            aTextLayoutParams.Gravity = GravityFlags.CenterVertical;
+            m_aTxtPwdStrength.LayoutParameters = aTextLayoutParams;
             m_aTxtPwdStrength.TextSize = TEXTSIZE_NORMAL;
             m_aTxtPwdStrength.Text = string.Format(GetString(Resource.String.pwdGen_bits), nStrengthBits.ToString());
 
