@@ -76,13 +76,13 @@ namespace Galvira.Forms
 
             // The fragment view must exist before the title and the OK and Cancel buttons can be
             // looked up in it.
-            View vFragmentView = ReplaceFragment(0, m_aForm);
+            View aFragmentView = ReplaceFragment(0, m_aForm);
 
             if (m_sTitle != null)
             {
                 // The title goes into the layout's own title view when there is one, and into the
                 // window title otherwise.
-                TextView aCaption = (TextView)vFragmentView.FindViewById(Android.Resource.Id.Title);
+                TextView aCaption = (TextView)aFragmentView.FindViewById(Android.Resource.Id.Title);
                 if (aCaption != null)
                 {
                     aCaption.Text = m_sTitle;
@@ -93,8 +93,8 @@ namespace Galvira.Forms
                 }
             }
 
-            m_aOKButton = (Button)vFragmentView.FindViewById(Resource.Id.FormOKButton);
-            m_aCancelButton = (Button)vFragmentView.FindViewById(Resource.Id.FormCancelButton);
+            m_aOKButton = (Button)aFragmentView.FindViewById(Resource.Id.FormOKButton);
+            m_aCancelButton = (Button)aFragmentView.FindViewById(Resource.Id.FormCancelButton);
 
             if (m_aOKButton != null)
             {
