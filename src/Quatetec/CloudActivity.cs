@@ -553,9 +553,7 @@ namespace Quatetec
         {
             // For example, "oauthactivity_statustemporary" with the service name "X" looks up
             // "oauthactivity_statustemporary_x".
-            string sRes = Text.Get(sId + "_" + sCloudServiceId.ToLower(), null);
-            
-            return sRes;
+            return Text.Get(sId + "_" + sCloudServiceId.ToLower(), null);
         }
 
         public Drawable GetDrawableByName(string sId)

@@ -844,8 +844,7 @@ Types[(int)GenericEntry.EntryType.Header] = "Header";
           {
             /* Keep the original password as entry password, hex encoded */
             string hexoldpw = BitConverter.ToString(oldpassword).Replace("-", string.Empty);
-            String sOldpw = hexoldpw;
-            m_data["entrypassword"] = sOldpw;
+            m_data["entrypassword"] = hexoldpw;
           }
           m_password = newpassword;
 

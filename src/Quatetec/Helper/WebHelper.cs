@@ -37,8 +37,7 @@ namespace Quatetec.Helper
         {
             JsonSerializerSettings setting = new JsonSerializerSettings();
             setting.StringEscapeHandling = StringEscapeHandling.EscapeNonAscii;
-            string result = JsonConvert.SerializeObject(input, setting);
-            return result;
+            return JsonConvert.SerializeObject(input, setting);
         }
 
         public static string JsonEscapeString(string sInput)
@@ -239,7 +238,6 @@ namespace Quatetec.Helper
             headers[HttpRequestHeader.Connection] = "close";
             headers[HttpRequestHeader.UserAgent] = App.Singleton.Manifest.AppBaseName + "/" + App.Singleton.AppBuild;
 
-            string tempResult;
             string content = null;
             string currentHeader = "";
             using (TcpClient client = new TcpClient(uri.Host, uri.Port))
@@ -275,9 +273,7 @@ namespace Quatetec.Helper
             }
 
             int iBody = content.IndexOf("\r\n\r\n");
-            tempResult = content.Substring(iBody + 4);
-
-            return tempResult;
+            return content.Substring(iBody + 4);
         }
 
 
