@@ -544,14 +544,14 @@ namespace Quatetec.Encryption
             {
                 for (int i = 0; i < m_data.Length; i++)
                 {
-                    m_data[i] = (byte)0;
+                    m_data[i] = 0;
                 }
             }
             if (m_chunk != null && m_chunk.Length > 0)
             {
                 for (int i = 0; i < m_chunk.Length; i++)
                 {
-                    m_chunk[i] = (byte)0;
+                    m_chunk[i] = 0;
                 }
             }
         }

@@ -160,11 +160,11 @@ namespace Quatetec.Helper
             WebResponse response;
             try
             {
-                response = (HttpWebResponse)myHttpWebRequest.GetResponse();
+                response = myHttpWebRequest.GetResponse();
             }
             catch (WebException ex)
             {
-                response = (HttpWebResponse)ex.Response;
+                response = ex.Response;
             }
 
             Stream responseStream = response.GetResponseStream();
