@@ -16,7 +16,7 @@ namespace Quatetec
 
         /// <summary>
         /// The current UTC time from the SNTP server named by the "NTPServer" preference
-        /// ("host" or "host:port"; the local cloud stand-in's host and port when "CloudServer" is
+        /// ("host" or "host:port"; the host and port of the "CloudServer" server when that is
         /// set), or the device clock when none is set or the server does not answer in time.
         /// </summary>
         public static DateTime Get()

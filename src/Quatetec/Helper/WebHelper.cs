@@ -198,7 +198,7 @@ namespace Quatetec.Helper
 
         /// <summary>
         /// The address to request for a cloud URL. When the "CloudServer" preference holds a base
-        /// URL (the local stand-in of the cloud hosts), the request goes there, the original host
+        /// URL (a local server in place of the cloud hosts), the request goes there, the original host
         /// as the first path segment: https://api.dropboxapi.com/2/files/upload becomes
         /// http://127.0.0.1:5000/api.dropboxapi.com/2/files/upload. URLs on that server stay.
         /// </summary>
