@@ -201,7 +201,7 @@ namespace Quatetec.Encryption
                 using (HMACSHA256 hmac = new HMACSHA256())
                 {
                     Medo.Security.Cryptography.Pbkdf2 pbkdf2 = new Medo.Security.Cryptography.Pbkdf2(hmac, passwordBytes, m_salt, m_rounds);
-                    m_enc.Key = pbkdf2.GetBytes(32);
+                    m_enc.Key = pbkdf2.GetBytes(KEY_SIZE_BYTES);
                 }
             }
             else 
@@ -218,7 +218,7 @@ namespace Quatetec.Encryption
                 using (HMACSHA256 hmac = new HMACSHA256())
                 {
                     Medo.Security.Cryptography.Pbkdf2 pbkdf2 = new Medo.Security.Cryptography.Pbkdf2(hmac, password, m_salt, m_rounds);
-                    m_enc.Key = pbkdf2.GetBytes(32);
+                    m_enc.Key = pbkdf2.GetBytes(KEY_SIZE_BYTES);
                 }
             }
             else
