@@ -163,7 +163,7 @@ namespace Quatetec
 
             if (m_aScreenOffBroadcastReceiver != null)
             {
-                UnregisterReceiver((BroadcastReceiver)m_aScreenOffBroadcastReceiver);
+                UnregisterReceiver(m_aScreenOffBroadcastReceiver);
                 m_aScreenOffBroadcastReceiver = null;
             }
 
