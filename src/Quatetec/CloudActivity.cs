@@ -146,7 +146,7 @@ namespace Quatetec
             string sOAuthNameLower = m_aOAuth.Name.ToLower();
             m_aTitleIcon.SetImageDrawable(GetDrawableByName(sOAuthNameLower));
 
-            // Labels setzen, die mittels Implementierung von TxtImpl gebaut sind
+            // Labels setzen, die mittels Implementierung von Text gebaut sind
             m_aTitleLabel.Text = Text.Get("oauthactivity_titlelabel_" + m_aOAuth.Name.ToLower(), null);
             m_aPromptLabel.Text = Text.Get("oauthactivity_promptlabel_" + m_aOAuth.Name.ToLower(), null);
         }
@@ -544,7 +544,7 @@ namespace Quatetec
 		/// Methode ergänzt die Grundkomponente der Id um den Namen der Cloud.
 		/// Dadurch kann Tooltip zu jeweiliger Cloud in den Resourcen definiert werden.
 		/// Das jeweilige Label
-		/// muss dann im entsprechenden TxtImpl-Eintrag <b>id</b>_<b>cloudname</b> (lowcase) existieren.
+		/// muss dann im entsprechenden Text-Eintrag <b>id</b>_<b>cloudname</b> (lowcase) existieren.
 		/// </summary>
 		/// <param name="sId">Basis Id</param>
 		/// <param name="sCloudServiceId">Type der Cloud</param>
