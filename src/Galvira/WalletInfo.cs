@@ -105,7 +105,7 @@ namespace Galvira
 
 		/// <summary>
 		/// Gets the wallet name. This is the 
-		/// file name without the extension, if it is .wlt, .sollaza or .esf, otherwise it's the
+		/// file name without the extension, if it is .wlt, .spm or .esf, otherwise it's the
 		/// file name with its extension.
 		/// </summary>
 		public string WalletName
