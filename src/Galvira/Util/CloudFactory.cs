@@ -92,7 +92,6 @@ namespace Galvira.Util
                 sMagentaKey = "YOUR_MAGENTA_API_KEY";
                 sClientSecret = "YOUR_MAGENTA_CLIENT_SECRET";
                 sClientId = "YOUR_MAGENTA_CLIENT_ID";
-                sClientId = "YOUR_MAGENTA_CLIENT_ID";
                 if (sClientId != "") return new CloudMagenta(sClientId, sMagentaKey, sClientSecret);
             }
             else if (strServiceName == "Google")
